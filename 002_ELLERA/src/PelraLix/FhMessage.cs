@@ -3,9 +3,6 @@ using System.Text;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Threading;
-using Yaulw;
-
-using ELLERA.Common.Models;
 
 namespace PelraLix
 {
