@@ -7,7 +7,6 @@ namespace DallaLia.PelraLix
   using System.Diagnostics;
   using System.Threading;
   using System.Threading.Tasks;
-  using System.Configuration;
   using System.Net;
   using System.Reflection;
   using System.IO;

@@ -2209,7 +2209,7 @@ namespace DallaLia.PelraLix
 
       private HostInfo GetMobileHostInfo()
       {
-         var core = PelraLix.GetCoreImpl(login: true);
+         var core = PelraLix.GetCoreImpl(throwOnFailure: true);
          return new HostInfo()
          {
             CoreApplication = core.GetProductEnum(),
@@ -2618,7 +2618,7 @@ namespace DallaLia.PelraLix
          {
             string name = req.GetArg<string>(0);
             string reasonCode = req.ArgCount > 1 ? req.GetArg<string>(1) : "";
-            if (!String.IsNullOrWhiteSpace(reasonCode) && !PelraLix.GetCoreImpl(login: true).IsAppointmentReasonActive(fhCon, reasonCode))
+            if (!String.IsNullOrWhiteSpace(reasonCode) && !PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, reasonCode))
                reasonCode = "";
 
             // If we have a reason, names need to match for ones that we look up
@@ -2640,7 +2640,7 @@ namespace DallaLia.PelraLix
                   {
                      // New reason code?
                      var rr = key.Substring(LocalDatabase.MobileSbReasonKeyPrefix(fhCon).Length);
-                     if (PelraLix.GetCoreImpl(login: true).IsAppointmentReasonActive(fhCon, rr))
+                     if (PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, rr))
                         reasonCode = rr;
                      else
                         reasonCode = "";
@@ -2681,7 +2681,7 @@ namespace DallaLia.PelraLix
             if (!IsPathInFolder(storagePath, templatePath))
                return FhMessage.MakeError(req.Id, "P", "ArgumentException", "Invalid superbill template name '{0}'", name);
 
-            if (!String.IsNullOrWhiteSpace(reasonCode) && !PelraLix.GetCoreImpl(login: true).IsAppointmentReasonActive(fhCon, reasonCode))
+            if (!String.IsNullOrWhiteSpace(reasonCode) && !PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, reasonCode))
                reasonCode = "";
 
             // Reason can only be mapped to one template

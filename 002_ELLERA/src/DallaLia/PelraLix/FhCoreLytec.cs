@@ -1783,7 +1783,7 @@ where p.[Chart Number] = @chartNo"));
 			for (int n = 0; n < billing.Details.Length; n++)
 			{
 				var detail = billing.Details[n];
-				var charge = new DallaLia.Model.ChargeInfo()
+				var charge = new ChargeInfo()
 				{
 					AppointmentId = billing.AppointmentId,
 					BillingNote = detail.BillingNote,
@@ -1812,7 +1812,7 @@ where p.[Chart Number] = @chartNo"));
 				}
 				else
 				{
-					charge.DiagnosisCodes.AddRange(detail.DiagnosisCodes.Select(code => new DallaLia.Model.ChargeInfo.Diagnosis() { Icd9Code = code }));
+					charge.DiagnosisCodes.AddRange(detail.DiagnosisCodes.Select(code => new ChargeInfo.Diagnosis() { Icd9Code = code }));
 				}
 				ImportTransaction(fhCon, charge, n + 1, true);
 			}

@@ -1,5 +1,8 @@
 using ELLERA.Common.Models;
 using DallaLia.Model;
+using AppointmentInfo = ELLERA.Common.Models.AppointmentInfo;
+using PatientInfo = ELLERA.Common.Models.PatientInfo;
+using AddressInfo = ELLERA.Common.Models.AddressInfo;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -123,7 +126,7 @@ namespace DallaLia.PelraLix {
 			r.ResourceId = s.S("Resource");
 			r.IsRepeating = s.I("RepeatID", 0) != 0;
 			r.CopayAmount = s.D("Patient Copay", 0M);
-			r.EligibilityStatus = (EligibilityStatusEnum)s.I("VerificationStatus", (int)EligibilityStatusEnum.NotChecked);
+			r.EligibilityStatus = (EligibilityStatusEnum)s.I("VerificationStatus", (int)EligibilityStatusEnum.None);
 
 			// Grab the Appointment Case Information
 			r.SelectedCase = LoadCaseInfoRec(s, r.Patient == null ? null : r.Patient.ChartId, apptCaseAlias, apptCaseGuarantorPatAlias);

@@ -348,7 +348,7 @@ namespace DallaLia.PelraLix
 
 				new Thread(new ThreadStart(() =>
 				{
-					while (!DallaLia.DallaLia.Exiting)
+					while (!DallaLia.Exiting)
 					{
 						Thread.Sleep(2000);
 					}
@@ -366,7 +366,7 @@ namespace DallaLia.PelraLix
 				}));
 
 				Log.Info(Log.NO_CON, "Entering RPC loop");
-				while (!DallaLia.DallaLia.Exiting)
+				while (!DallaLia.Exiting)
 				{
 					Log.Debug(Log.NO_CON, "ThreadMain - waiting for RPC request");
 					try
@@ -483,7 +483,7 @@ namespace DallaLia.PelraLix
 					}
 					catch (Exception ex)
 					{
-						if (!DallaLia.DallaLia.Exiting)
+						if (!DallaLia.Exiting)
 						{
 							Log.Exception(Log.NO_CON, ex, "ThreadMain(RPC)");
 							Thread.Sleep(DEFAULT_POLL_SECS * 1000);
@@ -496,7 +496,7 @@ namespace DallaLia.PelraLix
 				Log.Exception(Log.NO_CON, ex, "Unhandled exception in PelraLix:ThreadMain");
 			}
 
-			if (!DallaLia.DallaLia.Exiting)
+			if (!DallaLia.Exiting)
 			{ 
 				Log.Error(Log.NO_CON, "Unhandled exception in ThreadMain. Stopping the service.");
 				Program.ServiceInstance.Stop();
