@@ -1,21 +1,6 @@
 using System;
-using System.Net.Security;
 using System.ServiceProcess;
 using System.Threading;
-using PelraLix;
-using Advantage.Data.Provider;
-using DallaLia.API3;
-using DallaLia.API3.Models;
-using DallaLia.Core;
-using DallaLia.PelraLix;
-using DallaLia.MobileAppReflex;
-using RemoteSupport;
-using ELLERA.Common.Models;
-using draleRex.Common;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Converters;
-using DallaLia.Shared;
 
 
 namespace DallaLia {

@@ -6,18 +6,10 @@ using System.Net;
 using System.Text;
 using System.Linq;
 using System.Reflection;
-using Advantage.Data.Provider;
 using ELLERA.Common.Models;
-using Converters;
 using PelraLix;
-using draleRex.Common;
-using draleRex.Security;
-using DallaLia.Core;
 using DallaLia.PelraLix;
-using DallaLia.RapidErx;
 using Newtonsoft.Json;
-using RemoteSupport;
-using UtilityLibrary;
 
 using System.Data.SQLite;
 

@@ -5,6 +5,7 @@ namespace DallaLia
 	public class Log
 	{
 		internal static Yaulw.File.Logging Base;
+		internal const int NO_CON = 0;
 		public static bool Interactive = false;
 		static string LogFnam;
 		const string TimestampFormat = "yyMMdd.HHmmss.fff";
@@ -78,8 +79,8 @@ namespace DallaLia
 			Log.Error(tag, "...{0}: {1}", e.GetType().Name, e.Message);
 			if ((e.StackTrace ?? "") != "")
 				Error(tag, "...{0}", e.StackTrace);
-			for (Exception e2 = e.InnerException; e2 != null; e2 = e2.InnerException)
-				Exception(tag, e2, "...inner exception follows...");
+			if (e.InnerException != null)
+				Exception(tag, e.InnerException, "...inner exception follows...");
 		}
 
 		public static void Debug(int tag, string fmt, params object[] args)

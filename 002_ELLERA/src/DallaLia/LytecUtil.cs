@@ -3,13 +3,9 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-using UtilityLibrary;
 
 using ELLERA.Common;
-using ELLERA.Common.Converters;
 using ELLERA.Common.Models;
-using ELLERA.Common.Models.Encryption;
-using Converters;
 using PelraLix;
 using DallaLia;
 
