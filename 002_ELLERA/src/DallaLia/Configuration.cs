@@ -25,11 +25,13 @@ namespace DallaLia
           System.Diagnostics.Process[] aDallaLia = System.Diagnostics.Process.GetProcessesByName("DallaLia");
           if (aDallaLia == null || aDallaLia.Length < 1)
             return "DallaLia process not found";
-          _Configuration = System.Configuration.ConfigurationManager.OpenExeConfiguration(aDallaLia[0].MainModule.FileName);
+          // Under Mono the main module is the runtime itself, so there it is this assembly's file.
+          string exePath = Type.GetType("Mono.Runtime") == null ? aDallaLia[0].MainModule.FileName : typeof(Configuration).Assembly.Location;
+          _Configuration = System.Configuration.ConfigurationManager.OpenExeConfiguration(exePath);
           // This follows the .NET rule of the executable path plus ".config", for example
           // C:\x\DallaLia.exe becomes C:\x\DallaLia.exe.config.
-          _ConfigPath = aDallaLia[0].MainModule.FileName + ".config";
-          return (_Configuration == null) ? "OpenExeConfiguration(" + aDallaLia[0].MainModule.FileName + ") failed" : null;
+          _ConfigPath = exePath + ".config";
+          return (_Configuration == null) ? "OpenExeConfiguration(" + exePath + ") failed" : null;
         }
 
         return "Already have configuration!";

@@ -363,7 +363,7 @@ namespace DallaLia.PelraLix
 						{
 						}
 					}
-				}));
+				})).Start();
 
 				Log.Info(Log.NO_CON, "Entering RPC loop");
 				while (!DallaLia.Exiting)
@@ -374,7 +374,8 @@ namespace DallaLia.PelraLix
 						var sec = new PipeSecurity();
 						sec.SetAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.FullControl, AccessControlType.Allow));
 
-						using (var pipe = new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.None, 65535, 65535, sec))
+						// Mono has neither message mode nor pipe security: there the pipe is a plain byte pipe.
+						using (var pipe = Type.GetType("Mono.Runtime") == null ? new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.None, 65535, 65535, sec) : new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1))
 						using (var pipeRdr = new StreamReader(pipe, Encoding.UTF8, false, 65535))
 						{
 							// Wait for a request from another process.
