@@ -405,7 +405,7 @@ namespace DallaLia.PelraLix
           if (newWakeTime < WakeTime)
             {
             Timer.Stop();
-            Timer.Interval = secs * 1000;
+            Timer.Interval = Math.Max(1, secs * 1000);
             WakeTime = newWakeTime;
             Timer.Start();
             }
@@ -785,7 +785,7 @@ namespace DallaLia.PelraLix
               }
 
             // If it is a deletion of an appointment, get rid of the corresponding message cache entry
-            if (tr.Action == TriggerRec.ActionEnum.Delete && tr.TableType == TriggerRec.TableTypeEnum.Appointment)
+            if (success && tr.Action == TriggerRec.ActionEnum.Delete && tr.TableType == TriggerRec.TableTypeEnum.Appointment)
               Impl.DeleteCachedHL7(this, "apptrec." + tr.KeyValue);
             }
           catch (Exception ex)
