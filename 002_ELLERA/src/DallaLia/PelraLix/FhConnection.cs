@@ -597,7 +597,7 @@ namespace DallaLia.PelraLix
             Log.Debug(LogTag, "Polling {0} (Events: {1})", Cfg.ConName, LoopState.TriggeredEventDesc());
 
           // If a connection is required, make one
-          if (Sock.ReadyState == WebSocketState.Closed)
+          if (Sock.ReadyState == WebSocketState.Closed || Sock.ReadyState == WebSocketState.Connecting)
             {
             if (LoopState.CheckReset_TryConnectionsTime())
               {
