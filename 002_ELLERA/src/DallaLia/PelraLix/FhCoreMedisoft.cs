@@ -696,7 +696,7 @@ namespace DallaLia.PelraLix {
 			List<FacilityInfo> ret = new List<FacilityInfo>();
 			using (DbCon dbCon = NewPracticeCon(fhCon, true))
 			using (DbStmt s = dbCon.NewStmt()) {
-				s.Open("SELECT [Code],[Name] FROM mwadd WHERE Type='Facility' OR Type='Laboratory' AND [Inactive] = false order by [Name]");
+				s.Open("SELECT [Code],[Name] FROM mwadd WHERE (Type='Facility' OR Type='Laboratory') AND [Inactive] = false order by [Name]");
 				while (s.Read())
 					ret.Add(new FacilityInfo() { Code = s.S("Code"), Name = s.S("Name") });
 				return ret.ToArray();
