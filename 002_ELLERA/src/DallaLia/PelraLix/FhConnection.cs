@@ -12,6 +12,7 @@ namespace DallaLia.PelraLix
   using System.IO;
   using global::PelraLix;
   using global::DallaLia.Model;
+  using global::ELLERA.Common.Models;
   using WebSocketSharp;
 
   public class FhConnection: IDisposable
