@@ -136,7 +136,7 @@ namespace StandInServers
 			Directory.CreateDirectory (dir);
 			string name = string.Format ("{0:yyyyMMdd-HHmmss}-{1:D5}-{2}-{3}.hl7", DateTime.Now, Interlocked.Increment (ref ReceivedCount), reqType, msgType);
 			name = string.Join ("_", name.Split (Path.GetInvalidFileNameChars ()));
-			File.WriteAllText (Path.Combine (dir, name), hl7.Replace ("\r\n", "\r").Replace ('\r', '\n'));
+			File.WriteAllText (Path.Combine (dir, name), hl7.Replace ("\r\n", "\r").Replace ('\r', '\n') + "\n");
 			Console.WriteLine ("Practice {0}: {1} kept in {2}", PracticeGuid, msgType, name);
 			return hl7.StartsWith ("MSH|") ? null : name + ": not an HL7 message (no MSH segment first)";
 		}
