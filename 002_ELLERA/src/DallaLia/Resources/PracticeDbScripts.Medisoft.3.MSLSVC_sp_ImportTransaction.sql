@@ -88,4 +88,4 @@ BEGIN
          CASE WHEN i.icd10Code4 <> '' THEN i.icd10Code4 ELSE i.icd9Code4 END,
          i.detailNote, NOW(), NOW()
       FROM __input i;
-END;
+END
