@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using CrossProduct.Core;
 using Yaulw;
-using Yaulw.SQL;
 
 namespace DallaLia.PelraLix
 {
