@@ -4,8 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using Yaulw.WPF;
-using Yaulw.File;
 
 namespace Setup
 {

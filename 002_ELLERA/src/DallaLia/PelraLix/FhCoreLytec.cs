@@ -8,7 +8,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using CrossProduct.Core;
-using Yaulw;
 
 namespace DallaLia.PelraLix
 {
