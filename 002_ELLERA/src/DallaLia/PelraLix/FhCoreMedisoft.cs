@@ -1852,6 +1852,8 @@ namespace DallaLia.PelraLix {
 				int caseNo = s.IsEof ? 0 : s.I("Case Number", 0);
 				if (caseNo > 0)
 					s.AddPar("caseNo", caseNo);
+				else
+					s.RebindPars();
 
 				// load pat, case, ins and guarantor info
 
