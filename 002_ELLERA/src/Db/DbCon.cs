@@ -7,7 +7,7 @@ using System.Data.Common;
 public class DbCon : IDisposable {
   public delegate void LogMethod(string msg);
 
-  private DbConnection Con;
+  private DbConnection Connection;
   private LogMethod Logger;
   internal DbTransaction Tran;
 
@@ -17,12 +17,12 @@ public class DbCon : IDisposable {
   public DbCon(DbConnection connection, string connStr) {
     if (connection.GetType().Name == "AdsConnection")
       DbStmt.ParamChar = ':';
-    Con = connection;
-    Con.ConnectionString = connStr;
-    Con.Open();
+    Connection = connection;
+    Connection.ConnectionString = connStr;
+    Connection.Open();
   }
 
-  public DbConnection GetDbCon() => Con;
+  public DbConnection GetDbCon() => Connection;
 
   /// <summary>
   /// Sets the logger that statements made afterwards get; returns the previous one.
@@ -50,6 +50,6 @@ public class DbCon : IDisposable {
   }
 
   public void Dispose() {
-    Con.Dispose();
+    Connection.Dispose();
   }
 }

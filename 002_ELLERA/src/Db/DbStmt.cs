@@ -18,11 +18,11 @@ public class DbStmt : IDisposable {
   public static char ParamChar = '@';
 
   private DbCon Con;
-  private DbCommand Cmd;
+  private DbCommand Command;
   private DbCon.LogMethod Logger;
-  private List<DbParameter> Pars = new List<DbParameter>();
-  private DbDataReader Rdr;
-  private Dictionary<string, int> Cols = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+  private List<DbParameter> PendingParameters = new List<DbParameter>();
+  private DbDataReader Reader;
+  private Dictionary<string, int> Columns = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
   private bool RowNotRead;
 
   public bool IsEof { get; private set; } = true;
@@ -30,7 +30,7 @@ public class DbStmt : IDisposable {
   internal DbStmt(DbCon con, DbCon.LogMethod logger) {
     Con = con;
     Logger = logger;
-    Cmd = con.GetDbCon().CreateCommand();
+    Command = con.GetDbCon().CreateCommand();
   }
 
   public DbCon.LogMethod SetLogger(DbCon.LogMethod logger) {
@@ -49,14 +49,14 @@ public class DbStmt : IDisposable {
   /// Adds a parameter for the next statement, replacing one of the same name.
   /// </summary>
   public void AddPar(string name, object value) {
-    DbParameter p = Cmd.CreateParameter();
+    DbParameter p = Command.CreateParameter();
     p.ParameterName = name;
     p.Value = DbValue(value);
-    int ix = Pars.FindIndex(x => x.ParameterName == name);
+    int ix = PendingParameters.FindIndex(x => x.ParameterName == name);
     if (ix < 0)
-      Pars.Add(p);
+      PendingParameters.Add(p);
     else
-      Pars[ix] = p;
+      PendingParameters[ix] = p;
   }
 
   /// <summary>
@@ -71,36 +71,36 @@ public class DbStmt : IDisposable {
   /// Sets the value of a parameter bound to the command, for ReOpen.
   /// </summary>
   public void SetPar(string name, object value) {
-    Cmd.Parameters[name].Value = DbValue(value);
+    Command.Parameters[name].Value = DbValue(value);
   }
 
   /// <summary>
   /// The parameters waiting for the next statement.
   /// </summary>
-  public List<DbParameter> GetPars() => Pars;
+  public List<DbParameter> GetPars() => PendingParameters;
 
   /// <summary>
   /// Makes the parameters bound to the last statement wait for the next one again.
   /// </summary>
   public void RebindPars() {
-    foreach (DbParameter p in Cmd.Parameters)
-      if (!Pars.Exists(x => x.ParameterName == p.ParameterName))
-        Pars.Add(p);
+    foreach (DbParameter p in Command.Parameters)
+      if (!PendingParameters.Exists(x => x.ParameterName == p.ParameterName))
+        PendingParameters.Add(p);
   }
 
   private void Bind(string sql) {
     Close();
-    Cmd.CommandText = sql;
-    Cmd.CommandType = CommandType.Text;
-    Cmd.Parameters.Clear();
-    Cmd.Parameters.AddRange(Pars.ToArray());
-    Pars.Clear();
+    Command.CommandText = sql;
+    Command.CommandType = CommandType.Text;
+    Command.Parameters.Clear();
+    Command.Parameters.AddRange(PendingParameters.ToArray());
+    PendingParameters.Clear();
   }
 
   private void Run() {
-    Cmd.Transaction = Con.Tran;
+    Command.Transaction = Con.Tran;
     if (Logger != null)
-      Logger(Cmd.CommandText);
+      Logger(Command.CommandText);
   }
 
   /// <summary>
@@ -108,8 +108,8 @@ public class DbStmt : IDisposable {
   /// </summary>
   public void Prepare(string sql) {
     Bind(sql);
-    Cmd.Transaction = Con.Tran;
-    Cmd.Prepare();
+    Command.Transaction = Con.Tran;
+    Command.Prepare();
   }
 
   /// <summary>
@@ -127,11 +127,11 @@ public class DbStmt : IDisposable {
   public bool ReOpen() {
     Close();
     Run();
-    Rdr = Cmd.ExecuteReader();
-    for (int i = 0; i < Rdr.FieldCount; i++)
-      if (!Cols.ContainsKey(Rdr.GetName(i)))
-        Cols.Add(Rdr.GetName(i), i);
-    IsEof = !Rdr.Read();
+    Reader = Command.ExecuteReader();
+    for (int i = 0; i < Reader.FieldCount; i++)
+      if (!Columns.ContainsKey(Reader.GetName(i)))
+        Columns.Add(Reader.GetName(i), i);
+    IsEof = !Reader.Read();
     RowNotRead = true;
     return !IsEof;
   }
@@ -144,7 +144,7 @@ public class DbStmt : IDisposable {
       RowNotRead = false;
       return !IsEof;
     }
-    IsEof = !Rdr.Read();
+    IsEof = !Reader.Read();
     return !IsEof;
   }
 
@@ -154,7 +154,7 @@ public class DbStmt : IDisposable {
   public int Exec(string sql) {
     Bind(sql);
     Run();
-    return Cmd.ExecuteNonQuery();
+    return Command.ExecuteNonQuery();
   }
 
   /// <summary>
@@ -162,9 +162,9 @@ public class DbStmt : IDisposable {
   /// </summary>
   public int ExecSp(string procName) {
     Bind(procName);
-    Cmd.CommandType = CommandType.StoredProcedure;
+    Command.CommandType = CommandType.StoredProcedure;
     Run();
-    return Cmd.ExecuteNonQuery();
+    return Command.ExecuteNonQuery();
   }
 
   /// <summary>
@@ -228,13 +228,13 @@ public class DbStmt : IDisposable {
   /// </summary>
   public object O(string col) {
     if (IsEof) return null;
-    object v = Rdr.GetValue(Cols[col]);
+    object v = Reader.GetValue(Columns[col]);
     return v is DBNull ? null : v;
   }
 
   public bool IsNull(string col) => O(col) == null;
 
-  public bool HasFld(string col) => Cols.ContainsKey(col);
+  public bool HasFld(string col) => Columns.ContainsKey(col);
 
   public string S(string col, string def = null) {
     object v = O(col);
@@ -270,16 +270,16 @@ public class DbStmt : IDisposable {
   /// Closes the reader, so the statement can run another query.
   /// </summary>
   public void Close() {
-    if (Rdr != null) {
-      Rdr.Dispose();
-      Rdr = null;
+    if (Reader != null) {
+      Reader.Dispose();
+      Reader = null;
     }
-    Cols.Clear();
+    Columns.Clear();
     IsEof = true;
   }
 
   public void Dispose() {
     Close();
-    Cmd.Dispose();
+    Command.Dispose();
   }
 }
