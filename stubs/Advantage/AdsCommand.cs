@@ -63,6 +63,8 @@ namespace Advantage.Data.Provider {
 		protected override void Dispose(bool disposing) {
 			if (disposing && run != null)
 				run.Dispose();
+			if (disposing)
+				holder.Dispose();
 			base.Dispose(disposing);
 		}
 
