@@ -77,6 +77,8 @@ namespace MedisoftInstall {
 				install.SetValue("MEDIDATADIR", data);
 			}
 			var practices = args.Skip(1).ToArray();
+			// Medisoft's folder of common application data, where the service keeps its own Mobile.db.
+			Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Medisoft"));
 			Directory.CreateDirectory(data);
 			Create(Path.Combine(data, AdsConnection.FreeTablesFile), new[] { "create table MWDBList ([Data Path] char)" }, practices.Select(p => data + @"\" + p));
 			Create(Path.Combine(data, "SharedData.add"), new[] { "create table RGNPDS ([Version] char, [Prefix] char, [Serial Number] char, [Upgrade From Serial Number] char)" });

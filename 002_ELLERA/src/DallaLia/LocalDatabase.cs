@@ -80,7 +80,7 @@ namespace DallaLia {
     /// call in the process.
     /// </summary>
     private static DbCon OpenConForProd(string prodName) {
-      string sDbPath = GetDbFile(prodName);
+      string sDbPath = GetDbFile(prodName).Replace('\\', Path.DirectorySeparatorChar); // native SQLite takes the path as written
       SQLiteConnection con = new SQLiteConnection();
       DbCon ret = new DbCon(con, "Data Source=" + sDbPath + ";FailIfMissing=False");
       ret.SetLogger(msg => Log.Debug(0, "{0}", msg.Trim().Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ").Replace("\t", " ")));
