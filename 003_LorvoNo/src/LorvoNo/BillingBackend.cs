@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Data;
-using Advantage.Data.Provider;
 using Newtonsoft.Json;
 using System.Text;
 using PelraLix;

@@ -90,6 +90,19 @@ namespace LorvoNo {
       }
     }
 
+    internal override void EnumRevenueCodes(Action<string, string> func) {
+      using (var con = NewPracticeCon()) {
+        using (var cmd = con.NewStmt()) {
+          // Inactive revenue codes are skipped, as for the other Lytec code tables.
+          cmd.Open("select [Code], [Description] from [Revenue Code] where [Inactive] = 0");
+
+          while (cmd.Read()) {
+            func(cmd.S("Code", "").Trim(), cmd.S("Description", "").Trim());
+          }
+        }
+      }
+    }
+
     internal override string[] GetCPTLookupSections() {
       return null;
     }

@@ -1,4 +1,3 @@
-using Advantage.Data.Provider;
 using PelraLix;
 using LorvoNo.Forms;
 using LorvoNo.GuiUtils;
@@ -293,7 +292,7 @@ namespace LorvoNo
             return (rsp.Type == "OK");
         }
 
-        internal static FhMessage SendReceiveRPC(string server, FhMessage request, Action waitAction)
+        internal static FhMessage SendReceiveRPC(string server, FhMessage request, Action waitAction = null)
         {
             return SendReceiveRPC_Internal(server, request, waitAction, false).Msg;
         }

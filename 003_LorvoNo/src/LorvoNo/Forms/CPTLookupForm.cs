@@ -4,10 +4,9 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using CPTLookupPresenter;
+using static LorvoNo.Forms.CPTLookupPresenter;
 using DallaLia;
-using DallaLia.Util;
-using DallaLia.Api;
+using static DallaLia.Util;
 using Newtonsoft.Json.Linq;
 
 namespace LorvoNo.Forms
@@ -16,7 +15,7 @@ namespace LorvoNo.Forms
 	{
 		// Fields
 
-		CPTLookupPresenter.CPTLookupPresenter Presenter;
+		CPTLookupPresenter Presenter;
 		Font BoldFont;
 
 		int CheckedCt;
@@ -56,7 +55,7 @@ namespace LorvoNo.Forms
 			: base( ctx )
 		{
 			InitializeComponent();
-			Presenter = new CPTLookupPresenter.CPTLookupPresenter( this, ctx );
+			Presenter = new CPTLookupPresenter( this, ctx );
 			BoldFont = new Font(ResultsTreeCtl.Font, FontStyle.Bold);
 		}
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LorvoNo;
 using PelraLix;
-using Libs.Plugin;
 
 namespace LorvoNo.Forms
 {

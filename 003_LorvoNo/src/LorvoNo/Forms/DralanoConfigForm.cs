@@ -3,13 +3,12 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 
-using DallaLia.Util;
+using static DallaLia.Util;
 
 namespace LorvoNo.Forms
 {
     using PelraLix;
     using LibCLR;
-    using CALVEZAComms;
 
     /// <summary>
     /// The FH Config Dialog.

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Windows.Forms;
 
 using PelraLix;
-using DallaLia.Util;
+using static DallaLia.Util;
 
 namespace LorvoNo.Forms
 {

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 using LibCLR;
 using PelraLix;
-using DallaLia.Util;
+using static DallaLia.Util;
 
 using static LorvoNo.LorvoNo;
 

@@ -1,9 +1,7 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using Libs;
 using Newtonsoft.Json;
-using Libs.Plugin;
 using CefSharp;
 using CefSharp.WinForms;
 

@@ -1,7 +1,6 @@
 using System;
 using Newtonsoft.Json;
 using System.Windows.Forms;
-using Libs.Plugin;
 using System.Collections.Specialized;
 using System.Text;
 

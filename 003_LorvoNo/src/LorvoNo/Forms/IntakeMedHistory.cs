@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
-using DallaLia.Util;
-using DallaLiaApi;
+using static DallaLia.Util;
 
 namespace LorvoNo.Forms
 {

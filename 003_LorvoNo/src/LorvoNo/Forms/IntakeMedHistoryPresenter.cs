@@ -4,8 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using PelraLix;
-using DallaLia.Util;
-using DallaLiaApi;
+using static DallaLia.Util;
 
 namespace LorvoNo.Forms
 {
