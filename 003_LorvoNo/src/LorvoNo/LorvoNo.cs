@@ -105,6 +105,7 @@ namespace LorvoNo
                 else if (string.Compare(formName, "DralanoConfig", true) == 0) dlg = new DralanoConfigForm(cx);
                 else if (string.Compare(formName, "EligibilityVerificationResults", true) == 0) dlg = new EligibilityVerificationResultsForm(cx);
                 else if (string.Compare(formName, "ICD10Lookup", true) == 0) dlg = new ICD10LookupForm(cx);
+                else if (string.Compare(formName, "IntakeMedHistory", true) == 0) dlg = new IntakeMedHistoryForm(cx);
                 else throw new NotImplementedException($"LorvoNo:ShowUI2 - unhandled form '{formName}'");
 
                 if (createdHook != null) createdHook(dlg);
