@@ -1,4 +1,3 @@
-using Advantage.Data.Provider;
 using PelraLix;
 using LorvoNo.Forms;
 using LorvoNo.GuiUtils;
@@ -106,6 +105,7 @@ namespace LorvoNo
                 else if (string.Compare(formName, "DralanoConfig", true) == 0) dlg = new DralanoConfigForm(cx);
                 else if (string.Compare(formName, "EligibilityVerificationResults", true) == 0) dlg = new EligibilityVerificationResultsForm(cx);
                 else if (string.Compare(formName, "ICD10Lookup", true) == 0) dlg = new ICD10LookupForm(cx);
+                else if (string.Compare(formName, "IntakeMedHistory", true) == 0) dlg = new IntakeMedHistoryForm(cx);
                 else throw new NotImplementedException($"LorvoNo:ShowUI2 - unhandled form '{formName}'");
 
                 if (createdHook != null) createdHook(dlg);
@@ -293,7 +293,7 @@ namespace LorvoNo
             return (rsp.Type == "OK");
         }
 
-        internal static FhMessage SendReceiveRPC(string server, FhMessage request, Action waitAction)
+        internal static FhMessage SendReceiveRPC(string server, FhMessage request, Action waitAction = null)
         {
             return SendReceiveRPC_Internal(server, request, waitAction, false).Msg;
         }
