@@ -1,5 +1,6 @@
 // Stands in for the Advantage database provider (Advantage.Data.Provider): AdsCommand, AdsExtendedReader and
-// the rewriting of the Advantage SQL the service and the plug-in send into SQLite SQL.
+// the rewriting of the Advantage SQL the service and the plug-in send (and the practice scripts: IF NOT EXISTS,
+// triggers, stored procedures) into SQLite SQL.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -37,7 +38,62 @@ namespace Advantage.Data.Provider {
 		}
 
 		public override int ExecuteNonQuery() {
-			return Wrap(() => { var c = Build(); return lockedRows ?? c.ExecuteNonQuery(); });
+			return Wrap(() => {
+				string text = AdsSql.SkipComments(CommandText);
+				Match m = Regex.Match(text, @"^\s*if\s+not\s+exists\s*\((?<test>.*?)\)\s*then\b(?<body>.*)\bend\s+if\s*;?\s*$", AdsSql.IS);
+				if (CommandType == CommandType.Text && m.Success)
+					return RunIfNotExists(m.Groups["test"].Value, m.Groups["body"].Value);
+				m = Regex.Match(text, @"^\s*create\s+procedure\s+(?<name>\w+)\s*\((?<params>.*?)\)\s*begin\b(?<body>.*)\bend\s*;?\s*$", AdsSql.IS);
+				if (CommandType == CommandType.Text && m.Success)
+					return KeepProcedure(m.Groups["name"].Value, m.Groups["params"].Value, m.Groups["body"].Value);
+				var c = Build();
+				return lockedRows ?? c.ExecuteNonQuery();
+			});
+		}
+
+		// "IF NOT EXISTS (select) THEN statement; ... END IF": the statements run one by one when the select gives no row.
+		private int RunIfNotExists(string test, string body) {
+			using (var exists = new AdsCommand { Connection = con, CommandText = "select count(*) from (" + test + ")" })
+				if (Convert.ToInt64(exists.ExecuteScalar()) > 0)
+					return 0;
+			int rows = 0;
+			foreach (string statement in AdsSql.Statements(body))
+				using (var inner = new AdsCommand { Connection = con, CommandText = statement })
+					rows += Math.Max(0, inner.ExecuteNonQuery());
+			return rows;
+		}
+
+		// "CREATE PROCEDURE name (parameter Type, ...) BEGIN body END" is kept, as written, in the table
+		// [system.storedprocedures] of the database; CommandType.StoredProcedure runs it.
+		private int KeepProcedure(string name, string parameters, string body) {
+			if (con.Tran != null)
+				con.Tran.BeginWrite();
+			using (var c = new SQLiteCommand("create table if not exists [system.storedprocedures] ([Name] text primary key collate nocase, [Params] text, [Body] text); "
+				+ "insert or replace into [system.storedprocedures] values (:name, :params, :body)", con.Inner)) {
+				c.Parameters.AddWithValue(":name", name);
+				c.Parameters.AddWithValue(":params", parameters);
+				c.Parameters.AddWithValue(":body", body);
+				return c.ExecuteNonQuery();
+			}
+		}
+
+		// The body of the stored procedure CommandText, its "__input" made a row of the bound parameters; the
+		// declared type of each parameter comes back too.
+		private string ProcedureBody(out Dictionary<string, string> declared) {
+			string parameters, body;
+			using (var q = new SQLiteCommand("select [Params], [Body] from [system.storedprocedures] where [Name] = :name", con.Inner)) {
+				q.Parameters.AddWithValue(":name", CommandText.Trim());
+				using (var r = q.ExecuteReader()) {
+					if (!r.Read())
+						throw new AdsException(1, "AdsCommand: no stored procedure " + CommandText);
+					parameters = r.GetString(0);
+					body = r.GetString(1);
+				}
+			}
+			declared = Regex.Matches(parameters, @"(\w+)\s+(\w+)\s*(?:\(\s*\d+\s*\))?\s*(?:,|$)").Cast<Match>()
+				.ToDictionary(p => p.Groups[1].Value, p => p.Groups[2].Value, StringComparer.OrdinalIgnoreCase);
+			string input = "(select " + string.Join(", ", declared.Keys.Select(p => ":" + p + " as [" + p + "]")) + ")";
+			return Regex.Replace(body, @"\b__input\b", input, AdsSql.IS);
 		}
 
 		public override object ExecuteScalar() {
@@ -79,11 +135,9 @@ namespace Advantage.Data.Provider {
 
 		// The SQLite command for CommandText: translated, with the parameters it names, after the lock checks.
 		private SQLiteCommand Build() {
-			// The stored procedures of the Medisoft practice scripts (MSLSVC_sp_ImportTransaction) are not made yet.
-			if (CommandType == CommandType.StoredProcedure)
-				throw new NotSupportedException("AdsCommand: no stored procedure " + CommandText);
 			List<string> names;
-			string sql = AdsSql.Translate(CommandText, out names);
+			Dictionary<string, string> declared = null;
+			string sql = AdsSql.Translate(CommandType == CommandType.StoredProcedure ? ProcedureBody(out declared) : CommandText, out names);
 			if (run != null)
 				run.Dispose();
 			run = new SQLiteCommand(sql, con.Inner);
@@ -93,7 +147,9 @@ namespace Advantage.Data.Provider {
 			foreach (string name in names.Distinct(StringComparer.OrdinalIgnoreCase)) {
 				var par = holder.Parameters.Cast<DbParameter>().LastOrDefault(p => p.ParameterName.TrimStart(':', '@').Equals(name, StringComparison.OrdinalIgnoreCase));
 				string column, type = null;
-				if (columns.TryGetValue(name, out column) && !types.TryGetValue(column, out type))
+				if (declared != null)
+					declared.TryGetValue(name, out type);
+				else if (columns.TryGetValue(name, out column) && !types.TryGetValue(column, out type))
 					type = "";
 				if (par != null)
 					run.Parameters.Add(new SQLiteParameter(":" + name, AdsSql.Value(par.Value, type)));
@@ -177,14 +233,13 @@ namespace Advantage.Data.Provider {
 	}
 
 	internal static class AdsSql {
-		private const RegexOptions IS = RegexOptions.IgnoreCase | RegexOptions.Singleline;
+		internal const RegexOptions IS = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
 		// Advantage SQL, in the forms the callers send, made into SQLite SQL; the names of the :parameters it uses
 		// come back too. String literals and [names] are set aside first, so nothing inside them changes.
-		// The forms of the Medisoft practice scripts (create trigger, create procedure) are not handled yet.
 		internal static string Translate(string sql, out List<string> parameterNames) {
 			var kept = new List<string>();
-			string s = Regex.Replace(sql, @"'(?:[^']|'')*'|\[[^\]]*\]", m => {
+			string s = Regex.Replace(SkipComments(sql), @"'(?:[^']|'')*'|\[[^\]]*\]", m => {
 				kept.Add(m.Value);
 				return (m.Value[0] == '\'' ? "\u0001" : "\u0003") + (kept.Count - 1) + "\u0002";
 			});
@@ -200,7 +255,20 @@ namespace Advantage.Data.Provider {
 			s = Regex.Replace(s, @"\bsystem\.dictionary\b", "[system.dictionary]", IS);
 			s = Regex.Replace(s, @"\bsystem\.tables\b", "(select name as Name from sqlite_master where type = 'table')", IS);
 			s = Regex.Replace(s, @"\bas\s+sql_varchar\s*\(\s*\d+\s*\)", "as text", IS);
-			s = Regex.Replace(s, @"(?<=\u0001\d+\u0002\s*)\+|\+(?=\s*\u0001)", "||");	// + beside a string joins strings
+			s = Regex.Replace(s, @"(?<=(\u0001\d+\u0002|\bchar\s*\(\s*\d+\s*\))\s*)\+|\+(?=\s*(\u0001|char\s*\())", "||", IS);	// + beside a string or CHAR(n) joins strings
+			s = Regex.Replace(s, @"\bnow\s*\(\s*\)", "datetime('now', 'localtime')", IS);
+			if (Regex.IsMatch(s, @"^\s*create\s+table\b", IS)) {
+				s = Regex.Replace(s, @"\bautoinc\b", "integer primary key autoincrement", IS);
+				s = Regex.Replace(s, @"\bmemo\b", "text", IS);
+			}
+			// "CREATE TRIGGER n ON T AFTER INSERT BEGIN ... FROM __new n ... END": the rows are SQLite's NEW and OLD.
+			Match trigger = Regex.Match(s, @"^\s*create\s+trigger\s+(\w+)\s+on\s+(\w+)\s+after\s+(\w+)\s+begin\b", IS);
+			if (trigger.Success) {
+				s = "create trigger " + trigger.Groups[1].Value + " after " + trigger.Groups[3].Value + " on " + trigger.Groups[2].Value + " for each row begin" + s.Substring(trigger.Length);
+				foreach (Match row in Regex.Matches(s, @"\b__(new|old)\s+(\w+)", IS))
+					s = Regex.Replace(s, @"\b" + row.Groups[2].Value + @"\.", row.Groups[1].Value + ".");
+				s = Regex.Replace(s, @"\s+from\s+__\w+\s+\w+(\s*,\s*__\w+\s+\w+)*", "", IS);
+			}
 			// "select top n": "limit n" at the end of that select, which is the statement's or its parenthesis' end
 			Match top;
 			while ((top = Regex.Match(s, @"\bselect\s+top\s+(\d+)\s+", IS)).Success) {
@@ -215,6 +283,16 @@ namespace Advantage.Data.Provider {
 			}
 			parameterNames.AddRange(Regex.Matches(s, @"(?<![:\w]):(\w+)").Cast<Match>().Select(m => m.Groups[1].Value));
 			return Regex.Replace(s, "[\u0001\u0003](\\d+)\u0002", m => kept[int.Parse(m.Groups[1].Value)]);
+		}
+
+		// The statement without the "-- ..." comment lines before it.
+		internal static string SkipComments(string sql) {
+			return Regex.Replace(sql, @"^(\s*--[^\n]*\n)+", "");
+		}
+
+		// The statements of a body separated by ";" outside string literals.
+		internal static IEnumerable<string> Statements(string body) {
+			return Regex.Matches(body, @"(?:'(?:[^']|'')*'|[^;'])+").Cast<Match>().Select(m => m.Value).Where(m => m.Trim() != "");
 		}
 
 		// The column each parameter of "insert into T (columns) values (...)" or "update T set [c]=:p, ..." is bound to.
@@ -240,10 +318,13 @@ namespace Advantage.Data.Provider {
 		}
 
 		// Dates are kept as 'yyyy-MM-dd' text, times as 'HH:mm:ss' and timestamps as 'yyyy-MM-dd HH:mm:ss', so they
-		// compare as text. A value bound to a column (columnType not null) takes that column's kind; another takes
-		// it from its form: 'MM/dd/yyyy' text and DateTimes at midnight are dates, 'hh:mm:ss tt' text is a time.
+		// compare as text. A value bound to a column or to a stored procedure's parameter (columnType not null: the
+		// column's or the declared type) takes that kind; another takes it from its form: 'MM/dd/yyyy' text and
+		// DateTimes at midnight are dates, 'hh:mm:ss tt' text is a time. A decimal for a Double is a double.
 		internal static object Value(object value, string columnType) {
 			string kind = columnType == null ? null : new[] { "TIMESTAMP", "DATE", "TIME" }.FirstOrDefault(k => columnType.ToUpperInvariant().StartsWith(k));
+			if (value is decimal && columnType != null && columnType.ToUpperInvariant() == "DOUBLE")
+				return Convert.ToDouble(value);
 			if (columnType != null && kind == null)
 				return value;
 			DateTime d;

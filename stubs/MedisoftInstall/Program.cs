@@ -39,7 +39,8 @@ namespace MedisoftInstall {
 			"create table MWCAS ([Case Number] integer primary key, [Chart Number] char, [Description] char, [Case Closed] boolean, [Guarantor] char, [Marital Status] char, [Assigned Provider] char, [Referring Provider] char, [Referral Source] char, [Employer] char, [Employment Status] char, [Copayment Amount] money, [Date Modified] timestamp, "
 				+ ThreeOf("[Insurance Carrier #{0}] char, [Policy Number #{0}] char, [Group Number #{0}] char, [Group Name {0}] char, [Insured #{0}] char, [Insured Relationship #{0}] char, [Insured Relationship Code #{0}] char, [Policy #{0} Start Date] date, [Policy #{0} End Date] date") + ", "
 				+ string.Join(", ", Enumerable.Range(1, 12).Select(n => string.Format(n <= 4 ? "[Diagnosis {0}] char" : "[Diagnosis_Code{0}] char", n))) + ")",
-			"create table MWTRN ([Chart Number] char, [Case Number] integer, [Transaction Type] char, [Date From] date, [Date Modified] timestamp, [Amount] money, "
+			"create table MWTRN ([Chart Number] char, [Case Number] integer, [Transaction Type] char, [Date From] date, [Procedure Code] char, [Modifier 1] char, [Modifier 2] char, [Modifier 3] char, [Modifier 4] char, [Units] double, [Attending Provider] char, [Facility] char, "
+				+ "[Diagnosis 1] char, [Diagnosis 2] char, [Diagnosis 3] char, [Diagnosis 4] char, [Note] text, [Date Created] timestamp, [Date Modified] timestamp, [Amount] money, "
 				+ ThreeOf("[Insurance {0} Amount Paid] money, [Insurance {0} Paid] boolean") + ", [Guarantor Amount Paid] money, [Attorney Amount Paid] money, [Adjustment Amount] money, [Copayment_Expected_Amount] money, [Copayment_Amount_Paid] money)",
 			"create table MWINS ([Code] char, [Name] char, " + Address + ", [Phone] char)",
 			"create table MWPHY ([Code] char, " + Person + ", [Credentials] char, " + Address + ", [Phone] char, [Cell] char, [Email] char, [Inactive] boolean)",
