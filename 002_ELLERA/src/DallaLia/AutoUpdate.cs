@@ -237,8 +237,8 @@ namespace DallaLia
 			    string baseurl = Configuration.DOWNLOAD_MINISETUP_URL.Substring(0, n + 1);
 
 			    // Get app path
-			    string appPath = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-			    n = appPath.LastIndexOf('\\');
+			    string appPath = System.Reflection.Assembly.GetEntryAssembly().Location;	// the main module is Mono itself under Mono
+			    n = appPath.LastIndexOfAny(new[] { '\\', '/' });
 			    appPath = appPath.Substring(0, n + 1);
 
 			    using (System.Net.WebClient webc = new System.Net.WebClient())

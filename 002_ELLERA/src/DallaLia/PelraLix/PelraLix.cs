@@ -1108,8 +1108,8 @@ namespace DallaLia.PelraLix
 		//
 		static string GetOurProcessDirectory()
 		{
-			var fname = Process.GetCurrentProcess().MainModule.FileName;
-			var dirSep = fname.LastIndexOf('\\');
+			var fname = Assembly.GetEntryAssembly().Location;		// the main module is Mono itself under Mono
+			var dirSep = fname.LastIndexOfAny(new[] { '\\', '/' });
 			fname = fname.Substring(0, dirSep);
 			return fname;
 		}
