@@ -216,6 +216,7 @@ namespace Tests
 				@"[]",
 			});
 			var form = new FakeForm();
+			LorvoNo.SetGlobal("config.ICD10SelectorUrl", "https://icd10.codelookup.example");
 			var presenter = new ICD10LookupPresenter(form, Ctx());
 			using (new FakeHttp("https://icd10.codelookup.example", req => bodies.Dequeue()))
 			{

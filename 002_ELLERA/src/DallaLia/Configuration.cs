@@ -112,6 +112,9 @@ namespace DallaLia
     private const string DEFAULT_DOWNLOAD_MINISETUP_URL = "http://updates.example/mobile3/SetupMini.exe";
     public static string DOWNLOAD_MINISETUP_URL { get { if (IsValidSetting("DOWNLOAD_MINISETUP_URL")) return RetrieveSetting("DOWNLOAD_MINISETUP_URL"); return DEFAULT_DOWNLOAD_MINISETUP_URL; } }
 
+    private const string DEFAULT_ICD10_SELECTOR_URL = "https://icd10.codelookup.example";
+    public static string ICD10SelectorUrl { get { if (IsValidSetting("ICD10SelectorUrl")) return RetrieveSetting("ICD10SelectorUrl"); return DEFAULT_ICD10_SELECTOR_URL; } }
+
     private const string DEFAULT_FH_CLOUD_URL = "wss://connect.example/calveza";
     private const int DEFAULT_FH_PING_INTERVAL_SECS = 60;
     private const int DEFAULT_FH_TRIGGER_POLL_SECS = 60;

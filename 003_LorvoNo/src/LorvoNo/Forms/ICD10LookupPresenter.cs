@@ -23,7 +23,8 @@ internal class ICD10LookupPresenter
 
 	private string Token;
 
-	private const string	UrlBase		= "https://icd10.codelookup.example";
+	// The selector's address comes from the service's settings (ICD10SelectorUrl).
+	private string			UrlBase		{ get { return LorvoNo.GetSetting (Ctx.Server, "ICD10SelectorUrl"); } }
 	private const string	AppKey		= "YOUR-APPLICATION-KEY";
 
 	internal ICD10LookupPresenter (IICD10LookupForm form, FormContext ctx)
