@@ -86,10 +86,10 @@ namespace Tests
          };
          int id = core.CreateAppointmentMobile(fhCon, ses, appt, "first");
 
-         var found = core.QueryAppointments(fhCon, new[] { "DR1" }, null, new DateTime(2025, 3, 4), new DateTime(2025, 3, 4, 23, 59, 0));
+         var found = core.QueryAppointmentsMobile(fhCon, new[] { "DR1" }, null, new DateTime(2025, 3, 4, 8, 0, 0), new DateTime(2025, 3, 4, 17, 0, 0));
          Assert.Equal(new[] { id }, found.Select(a => a.Id));
          Assert.Equal("SMIJO000", found[0].Patient.ChartId);
-         Assert.Empty(core.QueryAppointments(fhCon, null, null, new DateTime(2025, 3, 5), new DateTime(2025, 3, 5, 23, 59, 0)));
+         Assert.Empty(core.QueryAppointmentsMobile(fhCon, null, null, new DateTime(2025, 3, 4, 10, 0, 0), new DateTime(2025, 3, 5, 17, 0, 0)));
 
          var locked = core.MobileLockAppointment(fhCon, "S1", id);
          Assert.Equal("first", locked.Item2);
