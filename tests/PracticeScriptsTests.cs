@@ -11,7 +11,8 @@ namespace Tests
    {
       // The scripts RunPracticeDbScripts runs for each product: found, in the order of their leading number, each tagged
       // $MSLSVC_VERSION|app|tables|version|. The first creates MSLSVC_GT at version 0 (run every time) in one statement,
-      // as local-Advantage clients run it whole; the others carry a version above 0.
+      // as local-Advantage clients run it whole; the others carry a version above 0. Each app name is its own
+      // version key "ver.<app>" in MSLSVC_GT.
       [Theory]
       [InlineData(typeof(FhCoreMedisoft))]
       [InlineData(typeof(FhCoreLytec))]
@@ -20,6 +21,7 @@ namespace Tests
          var core = (FhCoreBase)FormatterServices.GetUninitializedObject(coreType);
          var scripts = core.EnumPracticeDbScripts("").ToArray();
          Assert.Equal(new[] { "1.MSLSVC_GT.sql", "2.MSLSVC_Trigger.sql", "3.MSLSVC_sp_ImportTransaction.sql" }, scripts.Select(s => s.Item1));
+         var apps = new string[scripts.Length];
          for (int i = 0; i < scripts.Length; i++)
          {
             string sql;
@@ -28,6 +30,7 @@ namespace Tests
             int ix = sql.IndexOf("$MSLSVC_VERSION|");
             Assert.True(ix >= 0, scripts[i].Item1);
             string version = sql.Substring(ix).Split('|')[3];
+            apps[i] = sql.Substring(ix).Split('|')[1].Trim();
             if (i == 0)
             {
                Assert.Equal("0", version);
@@ -37,6 +40,7 @@ namespace Tests
             else
                Assert.True(FhCoreBase.Atoi(version) > 0, scripts[i].Item1);
          }
+         Assert.Equal(scripts.Length, apps.Where(a => a != "").Distinct().Count());
       }
    }
 }
