@@ -240,7 +240,7 @@ where e.[EDITransactionID] = :ediTransactionId");
       
       if (serverType == null) {
         serverType = "Local";
-        string emdPath = Path.GetDirectoryName(Type.GetType("Mono.Runtime") == null ? System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName : System.Reflection.Assembly.GetEntryAssembly().Location); // under Mono the main module is Mono itself
+        string emdPath = Path.GetDirectoryName(Type.GetType("Mono.Runtime") == null ? System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName : Environment.GetCommandLineArgs()[0]); // under Mono the main module is Mono itself
 
         foreach (var st in File.ReadAllLines(string.Format(@"{0}\LastCon.cfg", emdPath))) {
           if (st.StartsWith("Type=", StringComparison.OrdinalIgnoreCase)) {

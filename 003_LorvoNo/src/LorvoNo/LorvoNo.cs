@@ -540,14 +540,14 @@ namespace LorvoNo
         }
         private static string GetCefPath()
         {
-            string prodname = ((Type.GetType("Mono.Runtime") == null ? System.Diagnostics.Process.GetCurrentProcess().MainModule.ModuleName : Path.GetFileName(Assembly.GetEntryAssembly().Location)).ToLower() == "lytec.exe" ? "Lytec" : "Medisoft");
+            string prodname = ((Type.GetType("Mono.Runtime") == null ? System.Diagnostics.Process.GetCurrentProcess().MainModule.ModuleName : Path.GetFileName(Environment.GetCommandLineArgs()[0])).ToLower() == "lytec.exe" ? "Lytec" : "Medisoft");
             var myVer = new Version(GetClientProductVersion());
             return System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\" + prodname + @"\" + myVer.Major.ToString() + @"\CEF";
         }
         private static string GetClientProductVersion()
         {
-            // Under Mono the main module is Mono itself: there the host program is the entry assembly.
-            return Type.GetType("Mono.Runtime") == null ? Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion : FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion;
+            // Under Mono the main module is Mono itself: there the host program is the first command line argument.
+            return Type.GetType("Mono.Runtime") == null ? Process.GetCurrentProcess().MainModule.FileVersionInfo.FileVersion : FileVersionInfo.GetVersionInfo(Environment.GetCommandLineArgs()[0]).FileVersion;
         }
     }
 }
