@@ -6,6 +6,9 @@ using PelraLix;
 using Xunit;
 using GuiBinder = plugin::LibCLR.GuiBinder;
 
+// The service and the plug-in keep process-wide state (core, settings, RPC pipe, parameter marker): no test runs beside another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class FhMessageTests
 {
 	[Fact]
