@@ -4,11 +4,11 @@ namespace DallaLia.Model
 {
 	/// <summary>
 	/// An appointment as the HL7 messages and the scheduler report it. StatusCode is the practice
-	/// database's status code as text.
+	/// database's status code as text. A new appointment has Id -1 (CreateAppointmentSched requires it).
 	/// </summary>
 	public class AppointmentInfo
 	{
-		public int Id { get; set; }
+		public int Id { get; set; } = -1;
 		public ContactInfo Provider { get; set; }
 		public DateTime StartDateTime { get; set; }
 		public int LengthMinutes { get; set; }
