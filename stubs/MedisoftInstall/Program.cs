@@ -8,6 +8,7 @@
 // - <folder>/Data/<practice>/MWDDF.ADD: the Medisoft tables and columns the code reads and writes, empty.
 // The files are SQLite databases as the Advantage stand-in (stubs/Advantage) opens them; existing ones are made anew.
 // Run: mono MedisoftInstall.exe <folder> <practice>...
+// The tests lay out their own practices in a temp folder with PracticeTables and Create.
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -29,7 +30,7 @@ namespace MedisoftInstall {
 			return string.Join(", ", new[] { 1, 2, 3 }.Select(n => string.Format(columns, n)));
 		}
 
-		private static readonly string[] PracticeTables = {
+		internal static readonly string[] PracticeTables = {
 			"create table [system.dictionary] ([version_major] integer, [version_minor] integer)",
 			"insert into [system.dictionary] values (" + MajorVersion + ", 0)",
 			"create table MWSEC ([Code] char, [Name] char, [Password] char, [Access Level] integer, [Inactive] boolean, [MobilePIN] char)",
@@ -92,7 +93,7 @@ namespace MedisoftInstall {
 		}
 
 		// A new SQLite file made by the statements; each of dataPaths (if given) becomes a row of MWDBList.
-		private static void Create(string file, string[] statements, IEnumerable<string> dataPaths = null) {
+		internal static void Create(string file, string[] statements, IEnumerable<string> dataPaths = null) {
 			foreach (string old in new[] { file, file + "-wal", file + "-shm" })
 				File.Delete(old);
 			using (var con = new SQLiteConnection("Data Source=" + file)) {

@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using Advantage.Data.Provider;
+using DallaLia;
+using DallaLia.PelraLix;
+using WebSocketSharp;
+using WebSocketSharp.Server;
+using Xunit;
+using FhMessage = global::PelraLix.FhMessage;
+
+namespace Tests
+{
+   // The cloud connection end to end: FhConnection's event thread on a practice laid out in a temp folder (as
+   // stubs/MedisoftInstall lays it out), against a small wss peer on 127.0.0.1 standing in for the cloud service.
+   // The settings (FhCloudUrl) and PelraLix's core are statics, so these tests share the service statics' collection.
+   [CollectionDefinition("Service statics", DisableParallelization = true)]
+   public class ServiceStaticsCollection { }
+
+   [Collection("Service statics")]
+   public class CloudTests : IDisposable
+   {
+      static readonly FieldInfo ConfigurationField = typeof(Configuration).GetField("_Configuration", BindingFlags.NonPublic | BindingFlags.Static);
+      static readonly FieldInfo ImplField = typeof(DallaLia.PelraLix.PelraLix).GetField("_Impl", BindingFlags.NonPublic | BindingFlags.Static);
+      readonly object savedConfiguration = ConfigurationField.GetValue(null), savedImpl = ImplField.GetValue(null);
+      readonly string root = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+      readonly string practiceDb;
+      readonly WebSocketServer server;
+      readonly FhConnection fhCon;
+
+      public CloudTests()
+      {
+         string dataDir = Path.Combine(root, "Data"), dbPath = dataDir + @"\PRACTICE1";
+         practiceDb = Path.Combine(dataDir, "PRACTICE1", "MWDDF.ADD");
+         Directory.CreateDirectory(Path.GetDirectoryName(practiceDb));
+         MedisoftInstall.Program.Create(Path.Combine(dataDir, AdsConnection.FreeTablesFile), new[] { "create table MWDBList ([Data Path] char)" }, new[] { dbPath });
+         MedisoftInstall.Program.Create(practiceDb, MedisoftInstall.Program.PracticeTables);
+         Sql("insert into MWPRA ([Practice Name], [Phone], [Email]) values ('Lake Clinic', '5550100', 'a@b.org')",
+            "insert into OHOPT values (15, '08:00:00', '17:00:00')",
+            "insert into MWSEC values ('JDOE', 'Jane Doe', 'secret', 1, 0, '')",
+            "insert into MWPHY ([Code], [Last Name], [First Name], [Inactive]) values ('DR1', 'Hale', 'Ann', 0)");
+         var core = (FhCoreMedisoft)Activator.CreateInstance(typeof(FhCoreMedisoft), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { dataDir, Path.Combine(root, "Bin"), "24.0.0.0", "REMOTE" }, null);
+         ImplField.SetValue(null, core);
+
+         // The peer's certificate: FhConnection's websocket takes any server certificate, so it need not be trusted.
+         Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=127.0.0.1 -keyout key.pem -out cert.pem");
+         Run("openssl", "pkcs12 -export -legacy -passout pass: -out cert.pfx -inkey key.pem -in cert.pem");
+         var listener = new TcpListener(IPAddress.Loopback, 0);
+         listener.Start();
+         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+         listener.Stop();
+         server = new WebSocketServer(IPAddress.Loopback, port, true);
+         server.SslConfiguration.ServerCertificate = new X509Certificate2(Path.Combine(root, "cert.pfx"), "");
+         server.SslConfiguration.EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12;
+         server.AddWebSocketService<CloudPeer>("/calveza");
+         CloudPeer.Received = new BlockingCollection<FhMessage>();
+         CloudPeer.Replies = new BlockingCollection<FhMessage>();
+         server.Start();
+
+         string config = Path.Combine(root, "DallaLia.exe.config");
+         File.WriteAllText(config, "<configuration><appSettings><add key=\"FhCloudUrl\" value=\"wss://127.0.0.1:" + port + "/calveza\" /></appSettings></configuration>");
+         ConfigurationField.SetValue(null, System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = config }, System.Configuration.ConfigurationUserLevel.None));
+
+         fhCon = new FhConnection(core, new global::PelraLix.FhConfigRec(dbPath) { PracticeGuid = "G1", MobileApiKey = "MKEY", DralanoApiKey = "DKEY", HL7PollIntervalSecs = 1, HL7SendPatients = true });
+         fhCon.Thd = new Thread(() => fhCon.EventThread(true));
+         fhCon.Thd.Start();
+      }
+
+      public void Dispose()
+      {
+         fhCon.KillConnection(true);
+         fhCon.Dispose();
+         server.Stop();
+         ConfigurationField.SetValue(null, savedConfiguration);
+         ImplField.SetValue(null, savedImpl);
+         SQLiteConnection.ClearAllPools();
+         Directory.Delete(root, true);
+      }
+
+      void Run(string program, string args)
+      {
+         var p = Process.Start(new ProcessStartInfo(program, args) { WorkingDirectory = root, UseShellExecute = false, RedirectStandardError = true });
+         p.StandardError.ReadToEnd();
+         p.WaitForExit();
+         Assert.Equal(0, p.ExitCode);
+      }
+
+      void Sql(params string[] statements)
+      {
+         using (var con = new SQLiteConnection("Data Source=" + practiceDb))
+         {
+            con.Open();
+            foreach (string sql in statements)
+               using (var cmd = new SQLiteCommand(sql, con))
+                  cmd.ExecuteNonQuery();
+         }
+      }
+
+      // The next request the practice sent, skipping its pings
+      static FhMessage NextRequest()
+      {
+         FhMessage msg;
+         do
+            Assert.True(CloudPeer.Received.TryTake(out msg, 20000), "no request from the practice");
+         while (msg.Type == "PING");
+         return msg;
+      }
+
+      // Waits until the practice has connected all its APIs
+      static void Connected()
+      {
+         while (NextRequest().Type != "CALVEZA.MOBILE.CONNECT") { }
+      }
+
+      static FhMessage Request(FhMessage req)
+      {
+         req.SessionId = "S1";
+         CloudPeer.Session.Send(req.Serialize());
+         FhMessage res;
+         Assert.True(CloudPeer.Replies.TryTake(out res, 20000), "no reply from the practice");
+         Assert.Equal(req.Id, res.Id);
+         return res;
+      }
+
+      [Fact]
+      public void PracticeConnectsWithItsGuidThenItsKeysThenPings()
+      {
+         var connect = NextRequest();
+         Assert.Equal("CALVEZA.CONNECT", connect.Type);
+         Assert.Equal(new[] { "G1", Dns.GetHostName(), "Lake Clinic", "M", "24.0.0.0" }, connect.GetRawArgs().Take(5));
+         var dralano = NextRequest();
+         Assert.Equal("CALVEZA.DRALANO.CONNECT", dralano.Type);
+         Assert.Equal("DKEY", dralano.GetArg<string>(0));
+         var mobile = NextRequest();
+         Assert.Equal(new[] { "CALVEZA.MOBILE.CONNECT", "MKEY" }, new[] { mobile.Type, mobile.GetArg<string>(0) });
+         Assert.True(CloudPeer.Received.TryTake(out var ping, 20000) && ping.Type == "PING");
+      }
+
+      [Fact]
+      public void MobileUserSignsInAndGetsThePracticeProviders()
+      {
+         Connected();
+         Assert.Equal("ERR", Request(FhMessage.MakeRequest("MOBILE.GET.PROVIDERS")).Type);
+         var auth = Request(FhMessage.MakeRequest("MOBILE.CALVEZA.AUTH").PushArg("MKEY").PushArg("jdoe").PushArg("secret").PushArg("{\"DeviceId\":\"D1\"}"));
+         Assert.Equal(new[] { "OK", "Jane Doe" }, new[] { auth.Type, auth.GetArg<string>(0) });
+         var providers = Request(FhMessage.MakeRequest("MOBILE.GET.PROVIDERS"));
+         Assert.Equal("OK", providers.Type);
+         Assert.Equal("DR1", providers.GetArg<ELLERA.Common.Models.ProviderInfo[]>(0).Single().UserId);
+      }
+
+      [Fact]
+      public void ChangedPatientIsPushedAsAdt()
+      {
+         Connected();
+         Sql("insert into MWPAT ([Chart Number], [Last Name], [First Name], [Inactive]) values ('SMIJO000', 'Smith', 'John', 0)");
+         var push = NextRequest();
+         Assert.Equal("CALVEZA.DRALANO.HL7.PUSH", push.Type);
+         Assert.Equal("ADT", push.GetArg<string>(0));
+         Assert.Contains("|SMIJO000|", push.GetArg<string>(1));
+      }
+
+      // The cloud service's side of the socket: answers the practice's requests, keeps them and the replies to its own.
+      class CloudPeer : WebSocketBehavior
+      {
+         internal static BlockingCollection<FhMessage> Received, Replies;
+         internal static CloudPeer Session;
+
+         internal new void Send(string data) => base.Send(data);
+
+         protected override void OnMessage(MessageEventArgs e)
+         {
+            var msg = FhMessage.Deserilize(e.Data);
+            if (msg.Dir == 'R')
+            {
+               Replies.Add(msg);
+               return;
+            }
+            Session = this;
+            var res = FhMessage.MakeResponse("OK", msg.Id);
+            if (msg.Type == "CALVEZA.CONNECT")
+               res.PushArg(msg.GetArg<string>(0)).PushArg(1);
+            else if (msg.Type.EndsWith(".CONNECT"))
+               res.PushArg(msg.GetArg<string>(0));
+            Send(res.Serialize());
+            Received.Add(msg);
+         }
+      }
+   }
+}
