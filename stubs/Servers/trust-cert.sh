@@ -11,4 +11,11 @@ if [ ! -f run/standin.pfx ]; then
 		-keyout run/standin.key.pem -out run/standin.pem
 	openssl pkcs12 -export -legacy -passout pass: -out run/standin.pfx -inkey run/standin.key.pem -in run/standin.pem
 fi
+# A stand-in certificate of another run/ (same CN) left in Mono's store makes the check of this one fail: drop it.
+for old in /usr/share/.mono/certs/Trust/* /usr/share/.mono/new-certs/Trust/*; do
+	pem=$(openssl x509 -inform DER -in "$old" 2>/dev/null || openssl x509 -in "$old" 2>/dev/null || true)
+	if [ -n "$pem" ] && [ "$pem" != "$(openssl x509 -in run/standin.pem)" ] && openssl x509 -noout -subject <<<"$pem" | grep -q 'CN *= *localhost$'; then
+		rm "$old"
+	fi
+done
 cert-sync run/standin.pem
