@@ -22,9 +22,6 @@ namespace Tests
    // The cloud connection end to end: FhConnection's event thread on a practice laid out in a temp folder (as
    // stubs/MedisoftInstall lays it out), against a small wss peer on 127.0.0.1 standing in for the cloud service.
    // The settings (FhCloudUrl) and PelraLix's core are statics, so these tests share the service statics' collection.
-   [CollectionDefinition("Service statics", DisableParallelization = true)]
-   public class ServiceStaticsCollection { }
-
    [Collection("Service statics")]
    public class CloudTests : IDisposable
    {

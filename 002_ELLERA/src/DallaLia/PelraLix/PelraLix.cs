@@ -366,6 +366,9 @@ namespace DallaLia.PelraLix
 				})).Start();
 
 				Log.Info(Log.NO_CON, "Entering RPC loop");
+				// Under Mono the pipe's socket lives only while an instance is open: one more instance keeps it between
+				// requests, so a client that connects while the last one is being closed is not dropped.
+				var keepPipe = Type.GetType("Mono.Runtime") == null ? null : new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1);
 				while (!DallaLia.Exiting)
 				{
 					Log.Debug(Log.NO_CON, "ThreadMain - waiting for RPC request");
@@ -491,6 +494,7 @@ namespace DallaLia.PelraLix
 						}
 					}
 				}
+				keepPipe?.Dispose();
 			}
 			catch(Exception ex)
 			{
