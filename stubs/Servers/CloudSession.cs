@@ -39,7 +39,9 @@ namespace StandInServers
 
 		static string NewKey (string kind)
 		{
-			string key = Guid.NewGuid ().ToString (kind == "PRACTICE" ? "D" : "N").ToUpper ();
+			// Mobile keys are handed out in the user form the service makes its PIN from (MobileApiKeyUtil).
+			string key = kind == "MOBILE" ? DallaLia.MobileApiKeyUtil.ConvertSystemToUserApiKey (DallaLia.MobileApiKeyUtil.GenerateNewSystemApiKey (Guid.NewGuid ().ToString (), 'M', true))
+				: Guid.NewGuid ().ToString (kind == "PRACTICE" ? "D" : "N").ToUpper ();
 			lock (Practices)
 				File.AppendAllText (KeysPath, kind + " " + key + "\n");
 			return key;
