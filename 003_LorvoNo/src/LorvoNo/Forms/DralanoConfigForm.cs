@@ -177,6 +177,7 @@ namespace LorvoNo.Forms
                     // Both records are sent to the save call. The dialog closes only when the save
                     // does not throw; otherwise it stays open with the edits kept.
                     LorvoNo.SaveFhConfig(Ctx.Server, Ctx.DbPath, this.CntConfig, this.OrigConfig);
+                    this.EnableUI(true); // Mono does not close a disabled form
                     this.Close();
                 }
                 catch (Exception e)

@@ -95,6 +95,7 @@ namespace LorvoNo.Forms
 		        try
 		        {
                     SaveFhConfig(Ctx.Server, Ctx.DbPath, CntConfig, OrigConfig);
+			        EnableUI(true); // Mono does not close a disabled form
 			        Close();
 		        }
 		        catch (Exception e)
