@@ -51,7 +51,7 @@ namespace LorvoNo {
         // inserted.
         using (var tr = new DbTran(con, IsolationLevel.ReadCommitted)) {
           using (var cmd = con.NewStmt()) {
-            if (!cmd.Open("SELECT * FROM System.Tables WHERE Upper(Name) = 'MSLSVC_CptResults'")) {
+            if (!cmd.Open("SELECT * FROM System.Tables WHERE Upper(Name) = 'MSLSVC_CPTRESULTS'")) {
               // The table is added to the data dictionary and granted to both groups so other
               // users can reach it.
               cmd.Exec("create table [MSLSVC_CptResults] ([SesId] integer, [Code] char(9), [ShortDesc] char(40), [LongDesc] char(255), [Ix] integer) IN DATABASE");
