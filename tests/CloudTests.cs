@@ -25,8 +25,7 @@ namespace Tests
    [Collection("Service statics")]
    public class CloudTests : IDisposable
    {
-      static readonly FieldInfo ConfigurationField = typeof(Configuration).GetField("_Configuration", BindingFlags.NonPublic | BindingFlags.Static);
-      static readonly FieldInfo ImplField = typeof(DallaLia.PelraLix.PelraLix).GetField("_Impl", BindingFlags.NonPublic | BindingFlags.Static);
+      static readonly FieldInfo ConfigurationField = ConfigurationTests.ConfigurationField, ImplField = LocalDatabaseTests.ImplField;
       readonly object savedConfiguration = ConfigurationField.GetValue(null), savedImpl = ImplField.GetValue(null);
       readonly string root = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
       readonly string practiceDb;
@@ -64,7 +63,7 @@ namespace Tests
 
          string config = Path.Combine(root, "DallaLia.exe.config");
          File.WriteAllText(config, "<configuration><appSettings><add key=\"FhCloudUrl\" value=\"wss://127.0.0.1:" + port + "/calveza\" /></appSettings></configuration>");
-         ConfigurationField.SetValue(null, System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = config }, System.Configuration.ConfigurationUserLevel.None));
+         ConfigurationField.SetValue(null, ConfigurationTests.OpenSettings(config));
 
          fhCon = new FhConnection(core, new global::PelraLix.FhConfigRec(dbPath) { PracticeGuid = "G1", MobileApiKey = "MKEY", DralanoApiKey = "DKEY", HL7PollIntervalSecs = 1, HL7SendPatients = true });
          fhCon.Thd = new Thread(() => fhCon.EventThread(true));

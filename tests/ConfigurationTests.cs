@@ -18,7 +18,11 @@ namespace Tests
 	[Collection("Service statics")]
 	public class ConfigurationTests : IDisposable
 	{
-		static readonly FieldInfo ConfigurationField = typeof(Configuration).GetField("_Configuration", BindingFlags.NonPublic | BindingFlags.Static);
+		internal static readonly FieldInfo ConfigurationField = typeof(Configuration).GetField("_Configuration", BindingFlags.NonPublic | BindingFlags.Static);
+
+		// The settings of a file, in the form Configuration holds the service's own.
+		internal static object OpenSettings(string file) =>
+			System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = file }, System.Configuration.ConfigurationUserLevel.None);
 		readonly object savedConfiguration = ConfigurationField.GetValue(null);
 		readonly string file = Path.GetTempFileName();
 
@@ -28,8 +32,7 @@ namespace Tests
 			for (int i = 0; i < keysAndValues.Length; i += 2)
 				xml.AppendFormat("<add key=\"{0}\" value=\"{1}\" />", keysAndValues[i], keysAndValues[i + 1]);
 			File.WriteAllText(file, xml + "</appSettings></configuration>");
-			var map = new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = file };
-			ConfigurationField.SetValue(null, System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(map, System.Configuration.ConfigurationUserLevel.None));
+			ConfigurationField.SetValue(null, OpenSettings(file));
 		}
 
 		public void Dispose()

@@ -16,7 +16,7 @@ namespace Tests
 	[Collection("Service statics")]
 	public class LocalDatabaseTests : IDisposable
 	{
-		static readonly FieldInfo ImplField = typeof(DallaLia.PelraLix.PelraLix).GetField("_Impl", BindingFlags.NonPublic | BindingFlags.Static);
+		internal static readonly FieldInfo ImplField = typeof(DallaLia.PelraLix.PelraLix).GetField("_Impl", BindingFlags.NonPublic | BindingFlags.Static);
 		static readonly FieldInfo DbVerCheckedField = typeof(LocalDatabase).GetField("DbVerChecked", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly object savedImpl = ImplField.GetValue(null);
 		readonly object savedDbVerChecked = DbVerCheckedField.GetValue(null);

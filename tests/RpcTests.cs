@@ -17,8 +17,7 @@ namespace Tests
 	[Collection("Medisoft practice")]
 	public class RpcTests
 	{
-		static readonly FieldInfo ImplField = typeof(global::DallaLia.PelraLix.PelraLix).GetField("_Impl", BindingFlags.NonPublic | BindingFlags.Static);
-		static readonly FieldInfo ConfigurationField = typeof(Configuration).GetField("_Configuration", BindingFlags.NonPublic | BindingFlags.Static);
+		static readonly FieldInfo ConfigurationField = ConfigurationTests.ConfigurationField, ImplField = LocalDatabaseTests.ImplField;
 
 		[Fact]
 		public void ServiceAnswersOverThePipe()
@@ -37,7 +36,7 @@ namespace Tests
 			File.WriteAllText(cfg, "<configuration><appSettings><add key=\"FhCloudUrl\" value=\"wss://127.0.0.1:1/calveza\" /><add key=\"CptKey\" value=\"K1\" /></appSettings></configuration>");
 			object savedImpl = ImplField.GetValue(null), savedCfg = ConfigurationField.GetValue(null);
 			ImplField.SetValue(null, Activator.CreateInstance(typeof(FhCoreMedisoft), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { dataDir, Path.Combine(root, "Bin"), "24.0.0.0", "REMOTE" }, null));
-			ConfigurationField.SetValue(null, System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = cfg }, System.Configuration.ConfigurationUserLevel.None));
+			ConfigurationField.SetValue(null, ConfigurationTests.OpenSettings(cfg));
 			var service = new Thread(global::DallaLia.PelraLix.PelraLix.ThreadMain) { IsBackground = true };
 			service.Start();
 			try
