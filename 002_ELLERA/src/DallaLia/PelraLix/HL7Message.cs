@@ -11,10 +11,9 @@ namespace DallaLia.PelraLix
    /// (escaped). Segments count from 0 (the MSH), fields, components and repetitions from 1. In the
    /// MSH, field 1 is the field separator and field 2 the encoding characters, as HL7 numbers them.
    /// Set escapes the separators in a value (\F\ \S\ \R\ \E\ \T\) and Get removes those escapes;
-   /// Get gives "" for anything absent, also for segment -1. The setters that take the EHR type are
-   /// in HL7Message_Ehr.cs.
+   /// Get gives "" for anything absent, also for segment -1.
    /// </summary>
-   public partial class HL7Message
+   public class HL7Message
    {
       /// <summary>
       /// Coded element: code, text and the name of the coding system. An empty CE leaves the field empty.
@@ -188,6 +187,45 @@ namespace DallaLia.PelraLix
       public void SetCE(int seg, int field, int rep, CE ce)
       {
          SetRep(seg, field, rep, Comps(ce.Code, ce.Text, ce.CodingSystem));
+      }
+
+      /// <summary>
+      /// XTN: the home field gets the home phone, mobile phone and e-mail as repetitions, the work
+      /// field the work phone.
+      /// </summary>
+      public void SetXTN(int seg, int homeField, int workField, ContactInfo ci, FhCoreBase.EhrType ehr)
+      {
+         var home = new List<string>();
+         string work = "";
+         if (ci != null)
+         {
+            if (!String.IsNullOrWhiteSpace(ci.HomePhone))
+               home.Add(Comps(ci.HomePhone, "PRN", "PH"));
+            if (!String.IsNullOrWhiteSpace(ci.MobilePhone))
+               home.Add(Comps(ci.MobilePhone, "PRN", "CP"));
+            if (!String.IsNullOrWhiteSpace(ci.Email))
+               home.Add(Comps("", "NET", "Internet", ci.Email));
+            if (!String.IsNullOrWhiteSpace(ci.WorkPhone))
+               work = Comps(ci.WorkPhone, "WPN", "PH");
+         }
+         SetField(seg, homeField, String.Join(RepSep.ToString(), home));
+         SetField(seg, workField, work);
+      }
+
+      /// <summary>
+      /// XCN: the practice's code for the person (assigning authority productName, identifier type
+      /// AN, which ImportDFT looks for when a DFT comes back), then the NPI when known.
+      /// </summary>
+      public void SetXCN(int seg, int field, ContactInfo ci, string productName, FhCoreBase.EhrType ehr)
+      {
+         var reps = new List<string>();
+         if (ci != null)
+         {
+            reps.Add(Comps(ci.Id, ci.LastName, ci.FirstName, ci.MiddleName, ci.Suffix, "", "", "", productName, "", "", "", "AN"));
+            if (!String.IsNullOrWhiteSpace(ci.NPI))
+               reps.Add(Comps(ci.NPI, ci.LastName, ci.FirstName, ci.MiddleName, ci.Suffix, "", "", "", "CMS", "", "", "", "NPI"));
+         }
+         SetField(seg, field, String.Join(RepSep.ToString(), reps));
       }
 
       #endregion
