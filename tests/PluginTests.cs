@@ -122,7 +122,7 @@ namespace Tests
 			Assert.Null(d2.Url);
 			Assert.Equal("Unknown", d2.Details["Verification Status"]);
 			Assert.Equal("Unknown", d2.Details["Transaction Status"]);
-			Assert.False(d2.Details.AllKeys.Contains("Case Number"));
+			Assert.DoesNotContain("Case Number", d2.Details.AllKeys);
 			Assert.Equal("ISA*00", d2.Details["Request"]);
 
 			Assert.Throws<Exception>(() => new EligibilityVerificationResultsPresenter(new FakeForm(), Ctx("3")) { CoreImpl = core }.GetRequestData(true));

@@ -16,7 +16,7 @@ namespace DallaLia
 		/// <summary>
 		/// A new chart number in Medisoft's form: three letters of the last name, two of the first
 		/// name, then the first free three-digit number ("SMIJO000"). Runs on the caller's statement
-		/// (and transaction) and leaves its parameter bound.
+		/// (and transaction).
 		/// </summary>
 		internal static string GeneratePatientChartNumber(DbStmt s, string lastName, string firstName)
 		{

@@ -93,7 +93,7 @@ namespace LorvoNo {
     internal override void EnumRevenueCodes(Action<string, string> func) {
       using (var con = NewPracticeCon()) {
         using (var cmd = con.NewStmt()) {
-          // Inactive revenue codes are skipped, as for the other Lytec code tables.
+          // Inactive revenue codes are skipped.
           cmd.Open("select [Code], [Description] from [Revenue Code] where [Inactive] = 0");
 
           while (cmd.Read()) {

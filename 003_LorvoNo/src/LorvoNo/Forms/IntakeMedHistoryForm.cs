@@ -13,7 +13,6 @@ namespace LorvoNo.Forms
 	{
 		private IntakeMedHistoryPresenter Presenter;
 
-		private IContainer components;
 		private Label label1;
 		private TextBox IntroTextCtl;
 		private Label label2;
@@ -96,13 +95,6 @@ namespace LorvoNo.Forms
 		{
 			DialogResult = ok ? DialogResult.OK : DialogResult.Cancel;
 			Close();
-		}
-
-		protected override void Dispose(bool disposing)
-		{
-			if (disposing && components != null)
-				components.Dispose();
-			base.Dispose(disposing);
 		}
 
 		private void InitializeComponent()
