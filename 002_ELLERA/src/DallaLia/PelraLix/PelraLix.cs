@@ -832,7 +832,7 @@ namespace DallaLia.PelraLix
 			var testUrl = String.Format("https://{0}/3368764EE4E047CC96A9EDA165AB40EA/msltest/{1}/{2}/{3}", cloudUrl.DnsSafeHost, practiceId, keyType.ToString(), cookie);
 			for (int ix = 0; ix < 100; ix++)					// Keep asking while the cloud service redirects us
 			{							
-				var webRes = Util.HttpCall(testUrl, null, null, null, null);
+				using (var webRes = Util.HttpCall(testUrl, null, null, null, null))
 				if (webRes.StatusCode != HttpStatusCode.Found)
 				{
 					if (webRes.StatusCode == HttpStatusCode.OK)
