@@ -1,8 +1,8 @@
 // Stands in for the cloud service that commands the service over its websocket (FhCloudUrl):
 // one CloudSession per connected practice. It answers the service's CALVEZA.* requests, keeps the
-// practice guids and API keys it hands out in <stateDir>/keys.txt and the HL7 messages it receives
-// in <stateDir>/received/<practiceGuid>/, and sends requests to a practice for msltest and the
-// send verb.
+// practice guids and API keys it hands out in <stateDir>/keys.txt (an API key with its practice guid) and
+// the HL7 messages it receives in <stateDir>/received/<practiceGuid>/, sends requests to a practice for
+// msltest and the send verb, and answers the online scheduler's administration page of a practice.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -24,26 +24,29 @@ namespace StandInServers
 		static readonly ConcurrentDictionary<string, CloudSession> Practices = new ConcurrentDictionary<string, CloudSession> (StringComparer.OrdinalIgnoreCase);
 		static int ReceivedCount;
 
-		string PracticeGuid;
+		string PracticeGuid, PracticeName;
 		readonly Dictionary<string, string> ApiKeys = new Dictionary<string, string> ();   // SCHED, EMDSPLUS, DRALANO, MOBILE -> key
 		readonly ConcurrentDictionary<long, TaskCompletionSource<FhMessage>> Pending = new ConcurrentDictionary<long, TaskCompletionSource<FhMessage>> ();
 
 		static string KeysPath => Path.Combine (Program.StateDir, "keys.txt");
 
-		/// <summary> A key (or practice guid) of that kind handed out before, by this run or an earlier one </summary>
-		static bool IsKnown (string kind, string key)
+		/// <summary> The line (kind, key[, practice guid]) of a key (or practice guid) of that kind handed out before, by this run or an earlier one; null for none </summary>
+		static string[] Given (string kind, string key)
 		{
 			lock (Practices)
-				return File.Exists (KeysPath) && File.ReadLines (KeysPath).Contains (kind + " " + key, StringComparer.OrdinalIgnoreCase);
+				return !File.Exists (KeysPath) ? null : File.ReadLines (KeysPath).Select (l => l.Split (' '))
+					.FirstOrDefault (f => f.Length > 1 && string.Equals (f[0] + " " + f[1], kind + " " + key, StringComparison.OrdinalIgnoreCase));
 		}
 
-		static string NewKey (string kind)
+		static bool IsKnown (string kind, string key) => Given (kind, key) != null;
+
+		static string NewKey (string kind, string practiceGuid = null)
 		{
 			// Mobile keys are handed out in the user form the service makes its PIN from (MobileApiKeyUtil).
 			string key = kind == "MOBILE" ? DallaLia.MobileApiKeyUtil.ConvertSystemToUserApiKey (DallaLia.MobileApiKeyUtil.GenerateNewSystemApiKey (Guid.NewGuid ().ToString (), 'M', true))
 				: Guid.NewGuid ().ToString (kind == "PRACTICE" ? "D" : "N").ToUpper ();
 			lock (Practices)
-				File.AppendAllText (KeysPath, kind + " " + key + "\n");
+				File.AppendAllText (KeysPath, kind + " " + key + (practiceGuid == null ? "" : " " + practiceGuid) + "\n");
 			return key;
 		}
 
@@ -86,6 +89,7 @@ namespace StandInServers
 				else if (!IsKnown ("PRACTICE", guid))
 					return FhMessage.MakeError (req.Id, "P", "BADKEY", "Unknown practice guid");
 				PracticeGuid = guid;
+				PracticeName = req.GetArg<string> (2);
 				Practices[guid] = this;
 				Console.WriteLine ("Practice {0} connected: host {1}, name '{2}', product {3} {4}, service {5}", guid,
 						req.GetArg<string> (1), req.GetArg<string> (2), req.GetArg<string> (3), req.GetArg<string> (4), req.GetArg<string> (5));
@@ -97,7 +101,7 @@ namespace StandInServers
 			case "CALVEZA.MOBILE.CONNECT":
 				string kind = req.Type.Split ('.')[1], key = req.GetArg<string> (0);
 				if (key.StartsWith ("*"))
-					key = NewKey (kind);
+					key = NewKey (kind, PracticeGuid);
 				else if (!IsKnown (kind, key))
 					return FhMessage.MakeError (req.Id, "P", "BADKEY", "Unknown {0} key", kind);
 				lock (ApiKeys)
@@ -110,6 +114,7 @@ namespace StandInServers
 				return FhMessage.MakeResponse ("OK", req.Id);
 
 			case "CALVEZA.UPDATE.PRACTICE.NAME":
+				PracticeName = req.GetArg<string> (0);
 				Console.WriteLine ("Practice {0} is now named '{1}'", PracticeGuid, req.GetArg<string> (0));
 				return FhMessage.MakeResponse ("OK", req.Id);
 
@@ -166,6 +171,20 @@ namespace StandInServers
 			if (res == null)
 				return (504, "No reply from the practice", "text/plain");
 			return res.Type == "OK" ? (200, "OK", "text/plain") : (403, res.ErrCode + ": " + res.ErrMessage, "text/plain");
+		}
+
+		/// <summary> GET /schedadmin/{scheduler key}?product=...: the online scheduler's administration page of the key's practice, 404 for a key never given </summary>
+		internal static (int, string, string) SchedAdmin (string key, string product)
+		{
+			var given = Given ("SCHED", key);
+			if (given == null)
+				return (404, "Unknown scheduler key " + key, "text/plain");
+			string guid = given.Length > 2 ? given[2] : "(unknown)";
+			CloudSession session;
+			string name = Practices.TryGetValue (guid, out session) ? session.PracticeName : null;
+			string Enc (string s) => System.Net.WebUtility.HtmlEncode (s);
+			return (200, "<html><body><h3>Online scheduling administration</h3><p>Practice: " + Enc (guid) + (string.IsNullOrEmpty (name) ? "" : " (" + Enc (name) + ")")
+					+ "</p><p>Product: " + Enc (product) + "</p><p>Scheduler key: " + Enc (key) + "</p></body></html>", "text/html");
 		}
 
 		/// <summary> POST /standin/send, body practiceGuid NUL type NUL session (NUL arg)...: the reply, serialized </summary>

@@ -1,5 +1,5 @@
 // Stands in for the outside servers of the service and the plug-in, all on https://localhost:443
-// (127.0.0.1 only): the cloud service (wss /calveza, /.../getip, /.../msltest/...), the CPT code
+// (127.0.0.1 only): the cloud service (wss /calveza, /.../getip, /.../msltest/..., /schedadmin/...), the CPT code
 // API, the enterprise registration API, the update server and the ICD-10 selector.
 // `mono StandInServers.exe [serve [stateDir]]` runs them; `send <practiceGuid> <TYPE> <session> args...`
 // asks the running server to send a request to a connected practice and prints the reply.
@@ -59,6 +59,8 @@ namespace StandInServers
 					(status, text) = (403, "{\"Message\":\"Registration refused: the stand-in registers no practice\"}");
 				else if (segs[0] == "updates")
 					(status, text, contentType) = WebApis.Update (segs.Last (), rsp);
+				else if (segs[0] == "schedadmin" && segs.Length == 2)
+					(status, text, contentType) = CloudSession.SchedAdmin (segs[1], req.QueryString["product"]);
 				else if (segs[0] == "icd10")
 					(status, text, contentType) = WebApis.Icd10 (segs, req.QueryString, body);
 				else

@@ -238,7 +238,7 @@ namespace LorvoNo
                 var scfg_url = rsp.GetArg<string>(0);
                 if (string.IsNullOrEmpty(scfg_url)) return "OnlineSchedAdminUrl not defined in service configuration";
                 scfg_url = scfg_url.Replace("$(ID)", schedApiKey).Replace("$(PRODUCT)", GetProductName(server));
-                Process.Start(scfg_url);
+                Process.Start(Type.GetType("Mono.Runtime") == null ? new ProcessStartInfo(scfg_url) : new ProcessStartInfo("xdg-open", "\"" + scfg_url + "\""));  // Mono's shell execute hands no URL to xdg-open
                 return "OK";
             }
             else return rsp.ErrMessage;
