@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
@@ -161,6 +162,26 @@ namespace Tests
          Assert.Equal("CALVEZA.DRALANO.HL7.PUSH", push.Type);
          Assert.Equal("ADT", push.GetArg<string>(0));
          Assert.Contains("|SMIJO000|", push.GetArg<string>(1));
+      }
+
+      [Fact]
+      public void ConnectionTestsInARowEachAnswer()
+      {
+         // TEST.1 asks the cloud's web side (msltest) about the connected practice; each answer must give its
+         // connection back, as only two per host are open at a time.
+         var connections = (List<FhConnection>)typeof(global::DallaLia.PelraLix.PelraLix).GetField("Connections", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+         var test1 = typeof(global::DallaLia.PelraLix.PelraLix).GetMethod("RpcTestPhase1", BindingFlags.NonPublic | BindingFlags.Static);
+         connections.Add(fhCon);
+         try
+         {
+            using (new FakeHttp("https://127.0.0.1", body => "OK"))
+               for (int i = 0; i < 3; i++)
+                  Assert.Equal("OK", ((FhMessage)test1.Invoke(null, new object[] { FhMessage.MakeRequest("TEST.1").PushArg(fhCon.Cfg.PracticeDbPath).PushArg("G1") })).Type);
+         }
+         finally
+         {
+            connections.Remove(fhCon);
+         }
       }
 
       // The cloud service's side of the socket: answers the practice's requests, keeps them and the replies to its own.
