@@ -34,11 +34,9 @@ namespace DallaLia.PelraLix
 			// A Length of zero means the appointment uses the resource's base interval.
 			if (len == 0)
 				len = s.I("ResourceInterval");
-			// Only the time part is shifted. If the length carries past midnight, the end time
-			// wraps onto the same date. For example, 23:30 plus 60 minutes gives an end of 00:30
-			// on the start date, which is earlier than the start.
-			apptTime = apptTime.AddMinutes(len);
-			appt.EndDateTime = DateTime.Parse(string.Format("{0} {1:D2}:{2:D2}:{3:D2}", apptDate.ToShortDateString(), apptTime.Hour, apptTime.Minute, apptTime.Second));
+			// The end is the start plus the length, so a length that carries past midnight ends on
+			// the next day.
+			appt.EndDateTime = appt.StartDateTime.AddMinutes(len);
 
 			// The appointment's home phone is preferred. The work phone is used only when the home
 			// phone is blank, and then any extension is appended after a comma.
@@ -142,10 +140,10 @@ namespace DallaLia.PelraLix
 					return;
 
 				s.AddPars("user", user, "location", location, "item", item, "chartNo", chartNo, "billing", billing, "desc", description);
-				// The new id is max+1, taken inside the insert. Two writers at the same moment can
-				// compute the same id, because no lock hint is used here.
+				// The new id is max+1, taken inside the insert. The lock hints hold the table's range
+				// until the insert ends, so two writers at the same moment can't compute the same id.
 				s.Exec(@"insert into [Audit Trail] ([Unique ID], [Audited User], [Audit Date], [Location], [Item], [Chart Number], [Billing], [Description], [Ranges])
-values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getdate(), @location, @item, @chartNo, @billing, @desc, '')");
+values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail] with(updlock, holdlock)), @user, getdate(), @location, @item, @chartNo, @billing, @desc, '')");
 			}
 		}
 
@@ -162,8 +160,8 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 		/// <summary>
 		/// Each pair is a mobile status and its database status code. Lookups run in both
 		/// directions with FirstOrDefault, so the first match wins. Database code 9 reads as
-		/// Unconfirmed_Pending, but writing Unconfirmed_Pending always stores 0, because the entry
-		/// for 0 comes first.
+		/// Unconfirmed_Pending; writing Unconfirmed_Pending stores 0, because the entry for 0 comes
+		/// first, except where an edit keeps the stored 9 that already reads as that status.
 		/// </summary>
 		static List<Tuple<ELLERA.Common.Models.AppointmentStatusEnum, int>> MobileApptStatusMap = new List<Tuple<ELLERA.Common.Models.AppointmentStatusEnum, int>>()
 		{
@@ -426,7 +424,9 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 		/// </summary>
 		public override int CreateAppointmentMobile(FhConnection fhCon, FhConnection.MobileSession ses, ELLERA.Common.Models.AppointmentInfo appt, string apptNote)
 		{
-			var pat = appt.Patient;
+			// A non-patient appointment, such as a block of time, has no patient: its title and phone
+			// stand in for the patient's name and phone.
+			var pat = appt.Patient ?? new ELLERA.Common.Models.PatientInfo() { FirstName = appt.AppointmentDescription ?? "", ChartId = "", HomePhone = appt.AppointmentPhone };
 
 			using (var con = NewPracticeCon(fhCon, true))
 			using(var tran = new DbTran(con, IsolationLevel.Serializable))
@@ -434,10 +434,11 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 			{
 				//! Attempt to create appt
 				ts.AddPar("apptDt", appt.StartDateTime);
-				// The next slot is counted across every resource at this exact time, while updates
-				// count per resource. The result is 0 when the time is empty. The update lock
+				ts.AddPar("resId", int.Parse(appt.ResourceId));
+				// The next slot is counted within the resource at this exact time, as updates and
+				// deletes count it. The result is 0 when the time is empty. The update lock
 				// stops another writer from taking the same slot until commit.
-				ts.Open("select isnull(max(Slot) + 1, 0) slot from Appointment with(updlock) where [Appt Date] + cast(cast([Appt Time] as time) as datetime) = @apptDt");
+				ts.Open("select isnull(max(Slot) + 1, 0) slot from Appointment with(updlock) where [Appt Date] + cast(cast([Appt Time] as time) as datetime) = @apptDt and [Resource] = @resId");
 				int slot = ts.I("slot");
 				// The id is max+1 under the same update lock. The first appointment in an empty
 				// table gets id 1.
@@ -467,7 +468,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 					"Slot", slot,
 					"Length", (int)(appt.EndDateTime - appt.StartDateTime).TotalMinutes,
 					"Appointment", name,
-					"Chart", appt.Patient.ChartId,
+					"Chart", pat.ChartId,
 					"Provider", appt.ProviderCode,
 					"Procedure Code", "",
 					"Home Phone", PhoneToDb(pat.HomePhone),
@@ -495,7 +496,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 				string desc = string.Format("{0}: Added ({1}; {2}; {3})", resName, name, appt.StartDateTime.ToString("MM/dd/yyyy"), appt.StartDateTime.ToString("h:mm tt").PadLeft(8, ' '));
 				// AuditLog opens its own connection while this serializable transaction still
 				// holds update locks on Appointment. The audit insert is committed separately.
-				AuditLog(fhCon, userId, appt.Patient.ChartId, 0, ATI_APPOINTMENT_ADD, AuditTrailLocation_Enum_20XX.ATL_SCHEDULE_APPOINTMENTS_20XX, desc);
+				AuditLog(fhCon, userId, pat.ChartId, 0, ATI_APPOINTMENT_ADD, AuditTrailLocation_Enum_20XX.ATL_SCHEDULE_APPOINTMENTS_20XX, desc);
 
 				ts.Close();
 				tran.End(true);
@@ -524,19 +525,20 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 			}
 			try
 			{
-				var pat = appt.Patient;
+				var pat = appt.Patient ?? new ELLERA.Common.Models.PatientInfo() { FirstName = appt.AppointmentDescription ?? "", ChartId = "", HomePhone = appt.AppointmentPhone };
 
 				//! We'll need the original values
 				lockRec.Stmt.AddPar("id", appt.Id);
 				// The old values are read inside the locked transaction. They drive the slot
 				// clean-up and the "Changed from" text in the audit entry.
-				if (!lockRec.Stmt.Open("select [Appt Date] + cast(cast([Appt Time] as time) as datetime) oldDt, [Slot] oldSlot, [Resource] oldResource, r.[Name] oldResourceName, [Appointment] oldName from Appointment a left join [Resource] r on r.[Resource Key] = a.[Resource] where [Unique ID] = @id"))
+				if (!lockRec.Stmt.Open("select [Appt Date] + cast(cast([Appt Time] as time) as datetime) oldDt, [Slot] oldSlot, [Resource] oldResource, r.[Name] oldResourceName, [Appointment] oldName, a.[Status] oldStatus from Appointment a left join [Resource] r on r.[Resource Key] = a.[Resource] where [Unique ID] = @id"))
 					throw new Exception("Appointment " + appt.Id + " not found");
 				int oldSlot = lockRec.Stmt.I("oldSlot");
 				int oldResource = lockRec.Stmt.I("oldResource");
 				string oldResourceName = lockRec.Stmt.S("oldResourceName");
 				DateTime oldDt = lockRec.Stmt.T("oldDt");
 				string oldName = lockRec.Stmt.S("oldName", "");
+				int oldStatus = lockRec.Stmt.I("oldStatus", 0);
 
 				//! If date / resource changed, get non-conflicting slot
 				//! Also fixup old resource's slots
@@ -590,7 +592,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 					Log.Error(fhCon.LogTag, "UpdateAppointmentMobile - no user!");
 				
 				//! Find Lytec status code
-				var statusPair = MobileApptStatusMap.FirstOrDefault(p => p.Item1 == appt.AppointmentStatus);
+				var statusPair = MobileApptStatusMap.FirstOrDefault(p => p.Item1 == appt.AppointmentStatus && p.Item2 == oldStatus) ?? MobileApptStatusMap.FirstOrDefault(p => p.Item1 == appt.AppointmentStatus);
 				int dbStatusCode = statusPair == null ? 0 : statusPair.Item2;
 
 				// Unlike the insert path, Procedure Code, Work Extension, Authorization and
@@ -603,7 +605,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 					"Slot", slot,
 					"Length", (int)(appt.EndDateTime - appt.StartDateTime).TotalMinutes,
 					"Appointment", name,
-					"Chart", appt.Patient.ChartId,
+					"Chart", pat.ChartId,
 					"Provider", appt.ProviderCode,
 					"Home Phone", PhoneToDb(pat.HomePhone),
 					"Work Phone", PhoneToDb(pat.WorkPhone),
@@ -617,7 +619,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail]), @user, getda
 
 				string desc = string.Format("{0}: Changed ({1}; {2}; {3}) to ({4}; {5}; {6})", oldResourceName, oldName,
 					oldDt.ToString("MM/dd/yyyy"), oldDt.ToString("h:mm tt").PadLeft(8, ' '), name, appt.StartDateTime.ToString("MM/dd/yyyy"), appt.StartDateTime.ToString("h:mm tt").PadLeft(8, ' '));
-				AuditLog(fhCon, userId, appt.Patient.ChartId, 0, ATI_APPOINTMENT_MODIFY, AuditTrailLocation_Enum_20XX.ATL_SCHEDULE_APPOINTMENTS_20XX, desc);
+				AuditLog(fhCon, userId, pat.ChartId, 0, ATI_APPOINTMENT_MODIFY, AuditTrailLocation_Enum_20XX.ATL_SCHEDULE_APPOINTMENTS_20XX, desc);
 
 				lockRec.Stmt.Close();
 				lockRec.Tran.End(true);
@@ -2437,7 +2439,7 @@ where p.[Chart Number] = @chartNo";
 					PatientName = s.S("Appointment"),
 					ReasonCode = s.S("Reason"),
 					Note = s.S("Appointment Note"),
-					Phone = DbToPhone(s.S("Home Phone")) != "" ? s.S("Home Phone") : s.S("Work Phone"),
+					Phone = DbToPhone(s.S("Home Phone")) != "" ? DbToPhone(s.S("Home Phone")) : DbToPhone(s.S("Work Phone")),
 					UserId = s.S("Modify User"),
 					StatusCode = s.I("Status").ToString(),
 					Id = appointmentId,
