@@ -169,8 +169,8 @@ namespace Setup
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + DallaLia.Constants.SERVICE_NAME, true))
             {
                 // This opens the key under SERVICE_NAME, not the display name used elsewhere; if
-                // the key is missing, key is null and this line throws.
-                key.SetValue("DelayedAutostart", (Int32)1, RegistryValueKind.DWord);
+                // the key is missing, key is null and the setting is skipped, so setup goes on.
+                key?.SetValue("DelayedAutostart", (Int32)1, RegistryValueKind.DWord);
             }
 
             // set installed date
@@ -240,7 +240,7 @@ namespace Setup
             startInfo.ErrorDialog = false;
             startInfo.UseShellExecute = false;
 
-            System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo);
+            using System.Diagnostics.Process process = System.Diagnostics.Process.Start(startInfo);
             if (!process.WaitForExit(seconds * 1000))
             {
                 log.Error("Timeout waiting for '{0}' to exit", fspec);
