@@ -511,9 +511,9 @@ namespace LibCLR {
 					foreach (MethodInfo minf in Data.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public)) {
 						if (minf.Name != mi.Name)
 							continue;
-						if (getter == null && (minf.ReturnType != typeof(void)) && (minf.GetParameters().Length == (minf.IsStatic ? 0 : 1)))
+						if (getter == null && (minf.ReturnType != typeof(void)) && (minf.GetParameters().Length == 0))
 							getter = minf;
-						if (setter == null && (minf.ReturnType == typeof(void)) && (minf.GetParameters().Length == (minf.IsStatic ? 1 : 2)))
+						if (setter == null && (minf.ReturnType == typeof(void)) && (minf.GetParameters().Length == 1))
 							setter = minf;
 						if (getter != null && setter != null)
 							break;

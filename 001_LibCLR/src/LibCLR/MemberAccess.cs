@@ -10,15 +10,13 @@ namespace LibCLR {
 	internal static class MemberAccess {
 		public static object Get (object obj, string memberName) {
 
-			// A getter method qualifies when it returns a value and takes no arguments if static,
-			// or exactly one if instance. The one-argument instance form is what gets matched
-			// here.
+			// A getter method qualifies when it returns a value and takes no arguments.
 			foreach (MemberInfo mi in obj.GetType().GetMember(memberName, MemberTypes.Field | MemberTypes.Property | MemberTypes.Method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public)) {
 				if (mi.MemberType == MemberTypes.Field)
 					return ((FieldInfo) mi).GetValue(obj);
 				else if (mi.MemberType == MemberTypes.Property && ((PropertyInfo) mi).CanRead)
 					return ((PropertyInfo) mi).GetValue(obj, null);
-				else if (mi.MemberType == MemberTypes.Method && ((MethodInfo) mi).GetParameters().Length == (((MethodInfo) mi).IsStatic ? 0 : 1) && (((MethodInfo) mi).ReturnType != typeof(void)))
+				else if (mi.MemberType == MemberTypes.Method && ((MethodInfo) mi).GetParameters().Length == 0 && (((MethodInfo) mi).ReturnType != typeof(void)))
 					return ((MethodInfo) mi).Invoke(obj, null);
 			}
 			// Reaching this point means no field, readable property or qualifying method of that
@@ -29,7 +27,7 @@ namespace LibCLR {
 		/// <summary>
 		/// Set takes the first member that fits. A property qualifies only when it is readable, so
 		/// a write-only property never matches. A setter method must return void and take one
-		/// argument if static, or two if instance.
+		/// argument.
 		/// </summary>
 		public static void Set (object obj, string memberName, object val) {
 			foreach (MemberInfo mi in obj.GetType().GetMember(memberName, MemberTypes.Field | MemberTypes.Property | MemberTypes.Method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public)) {
@@ -41,7 +39,7 @@ namespace LibCLR {
 					((PropertyInfo) mi).SetValue(obj, val, null);
 					return;
 				}
-				else if (mi.MemberType == MemberTypes.Method && ((MethodInfo) mi).GetParameters().Length ==  (((MethodInfo) mi).IsStatic ? 1 : 2) && (((MethodInfo) mi).ReturnType == typeof(void))) {
+				else if (mi.MemberType == MemberTypes.Method && ((MethodInfo) mi).GetParameters().Length == 1 && (((MethodInfo) mi).ReturnType == typeof(void))) {
 					((MethodInfo) mi).Invoke(obj, new object[] { val });
 					return;
 				}
@@ -59,7 +57,7 @@ namespace LibCLR {
 					return ((FieldInfo) mi).FieldType;
 				else if (mi.MemberType == MemberTypes.Property && ((PropertyInfo) mi).CanRead)
 					return ((PropertyInfo) mi).PropertyType;
-				else if (mi.MemberType == MemberTypes.Method && ((MethodInfo) mi).GetParameters().Length == (((MethodInfo) mi).IsStatic ? 0 : 1) && (((MethodInfo) mi).ReturnType != typeof(void)))
+				else if (mi.MemberType == MemberTypes.Method && ((MethodInfo) mi).GetParameters().Length == 0 && (((MethodInfo) mi).ReturnType != typeof(void)))
 					return ((MethodInfo) mi).ReturnType;
 			}
 			throw new KeyNotFoundException(String.Format("MemberAccess:GetMemberType - '{0}' not found in type '{1}'", memberName, obj.GetType().Name));

@@ -261,13 +261,13 @@ namespace LibCLR  {
             // Picks the first getter-shaped and the first setter-shaped overload of this name.
             // Either may stay null.
             if (getter == null && method.ReturnType != typeof(void)) {
-              if (method.GetParameters().Length == (method.IsStatic ? 0 : 1))
+              if (method.GetParameters().Length == 0)
                 getter = method;
               if (getter != null && setter != null)
                 break;
             }
             if (setter == null && method.ReturnType == typeof(void)) {
-              if (method.GetParameters().Length == (method.IsStatic ? 1 : 2))
+              if (method.GetParameters().Length == 1)
                 setter = method;
               if (getter != null && setter != null)
                 break;

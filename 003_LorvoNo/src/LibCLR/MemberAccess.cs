@@ -32,9 +32,9 @@ namespace LibCLR {
 
         if (mi.MemberType == MemberTypes.Method) {
           MethodInfo method = (MethodInfo)mi;
-          // A method counts as a getter only when its parameter count matches this rule and it
-          // returns a value. Void methods are passed over so a same-named setter is not picked.
-          if (method.GetParameters().Length == (method.IsStatic ? 0 : 1) && method.ReturnType != typeof(void))
+          // A method counts as a getter only when it takes no parameters and returns a value.
+          // Void methods are passed over so a same-named setter is not picked.
+          if (method.GetParameters().Length == 0 && method.ReturnType != typeof(void))
             return method.Invoke(obj, null);
         }
 
@@ -72,9 +72,9 @@ namespace LibCLR {
 
         if (mi.MemberType == MemberTypes.Method) {
           MethodInfo method = (MethodInfo)mi;
-          // A method counts as a setter only when it returns void and its parameter count matches
-          // this rule. It is invoked with the single value.
-          if (method.GetParameters().Length == (method.IsStatic ? 1 : 2) && method.ReturnType == typeof(void)) {
+          // A method counts as a setter only when it returns void and takes one parameter. It is
+          // invoked with the single value.
+          if (method.GetParameters().Length == 1 && method.ReturnType == typeof(void)) {
             method.Invoke(obj, new object[] { val });
             return;
           }
@@ -109,7 +109,7 @@ namespace LibCLR {
 
         if (mi.MemberType == MemberTypes.Method) {
           MethodInfo method = (MethodInfo)mi;
-          if (method.GetParameters().Length == (method.IsStatic ? 0 : 1) && method.ReturnType != typeof(void))
+          if (method.GetParameters().Length == 0 && method.ReturnType != typeof(void))
             return method.ReturnType;
         }
 
