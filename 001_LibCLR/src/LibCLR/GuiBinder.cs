@@ -108,7 +108,7 @@ namespace LibCLR {
 				else if (val is decimal)
 					val = ((decimal) val) == decimal.MinValue ? "" : val.ToString();
 				else
-					val = val.ToString();
+					val = (val ?? "").ToString();
 
 				Ctl.Text = (string) val;
 			}
@@ -163,12 +163,13 @@ namespace LibCLR {
 				get { return ((Label) base.Ctl); } }
 
 			public override void Load (object data) {
-				string val = GetVal(data, true).ToString();
+				string val = (GetVal(data, true) ?? "").ToString();
 				Ctl.Text = val;
 			}
 
 			public override void Save (object data) {
-				if (!(GetVal(data, false) is string))
+				object val = GetVal(data, false);
+				if (val != null && !(val is string))
 					throw new Exception(String.Format("LabelBinding - '{0}' is not a string type", Ctl.Name));
 				SetVal(data, Ctl.Text, true);
 			}

@@ -436,7 +436,7 @@ namespace LibCLR  {
           val = (decimal)val == decimal.MinValue ? "" : val.ToString();
         }
         else
-          val = val.ToString();
+          val = (val ?? "").ToString();
         Ctl.Text = (string)val;
       }
 
@@ -495,12 +495,12 @@ namespace LibCLR  {
       private Label Ctl { get { return (Label)base.Ctl; } }
 
       public override void Load(object data) {
-        string val = GetVal(data, true).ToString();
+        string val = (GetVal(data, true) ?? "").ToString();
         Ctl.Text = val;
       }
       public override void Save(object data) {
         object val = GetVal(data, false);
-        if (!(val is string))
+        if (val != null && !(val is string))
           throw new Exception(String.Format("LabelBinding - '{0}' is not a string type", Ctl.Name));
         SetVal(data, Ctl.Text, true);
       }
