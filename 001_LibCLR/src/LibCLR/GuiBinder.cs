@@ -188,14 +188,14 @@ namespace LibCLR {
 			public override void Load (object data) {
 				DateTime time = (DateTime) GetVal(data, true);
 				// DateTime.MinValue stands for "no date". With a checkbox shown it loads as
-				// unchecked, and the picker gets the current time because it cannot display
+				// unchecked. Either way the picker gets the current time because it cannot display
 				// MinValue.
 				if (Ctl.ShowCheckBox && time == DateTime.MinValue) {
 					Ctl.Value = DateTime.Now;
 					Ctl.Checked = false;
 				}
 				else {
-					Ctl.Value = time;
+					Ctl.Value = time == DateTime.MinValue ? DateTime.Now : time;
 					Ctl.Checked = true;
 				}
 			}

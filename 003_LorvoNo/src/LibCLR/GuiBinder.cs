@@ -526,7 +526,8 @@ namespace LibCLR  {
           Ctl.Checked = false;
         }
         else {
-          Ctl.Value = val;
+          // Without a checkbox, DateTime.MinValue (below the picker's range) shows the current time too.
+          Ctl.Value = val == DateTime.MinValue ? DateTime.Now : val;
           Ctl.Checked = true;
         }
       }
