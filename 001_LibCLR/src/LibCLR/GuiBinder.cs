@@ -145,7 +145,7 @@ namespace LibCLR {
 					decimal num;
 					if (decimal.TryParse(Ctl.Text.Trim(), out num))
 						return true;
-					return false;
+					return ValidationError(String.Format("'{0}' is not a number", Ctl.Text.Trim()));
 				}
 				return true;
 			}

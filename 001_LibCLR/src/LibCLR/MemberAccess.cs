@@ -25,8 +25,8 @@ namespace LibCLR {
 		}
 
 		/// <summary>
-		/// Set takes the first member that fits. A property qualifies only when it is readable, so
-		/// a write-only property never matches. A setter method must return void and take one
+		/// Set takes the first member that fits. A property qualifies only when it is writable, so
+		/// a read-only property never matches. A setter method must return void and take one
 		/// argument.
 		/// </summary>
 		public static void Set (object obj, string memberName, object val) {
@@ -35,7 +35,7 @@ namespace LibCLR {
 					((FieldInfo) mi).SetValue(obj, val);
 					return;
 				}
-				else if (mi.MemberType == MemberTypes.Property && ((PropertyInfo) mi).CanRead) {
+				else if (mi.MemberType == MemberTypes.Property && ((PropertyInfo) mi).CanWrite) {
 					((PropertyInfo) mi).SetValue(obj, val, null);
 					return;
 				}

@@ -473,9 +473,9 @@ namespace LibCLR  {
           if (Ctl.Text.Trim() == "")
             return true;
           decimal test;
-          // A decimal member with unparsable text fails validation without a message.
+          // A decimal member with unparsable text fails validation with a message.
           if (!decimal.TryParse(Ctl.Text.Trim(), out test))
-            return false;
+            return ValidationError(String.Format("'{0}' is not a number", Ctl.Text.Trim()));
         }
         return true;
       }

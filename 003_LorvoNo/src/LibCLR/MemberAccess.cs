@@ -65,7 +65,7 @@ namespace LibCLR {
           return;
         }
         
-        if (mi.MemberType == MemberTypes.Property && ((PropertyInfo)mi).CanRead) {
+        if (mi.MemberType == MemberTypes.Property && ((PropertyInfo)mi).CanWrite) {
           ((PropertyInfo)mi).SetValue(obj, val, null);
           return;
         }
