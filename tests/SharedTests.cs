@@ -5,6 +5,7 @@ using DallaLia;
 using PelraLix;
 using Xunit;
 using GuiBinder = plugin::LibCLR.GuiBinder;
+using MemberAccess = plugin::LibCLR.MemberAccess;
 
 // The service and the plug-in keep process-wide state (core, settings, RPC pipe, parameter marker): no test runs beside another.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -122,6 +123,11 @@ public class GuiBinderTests
 		public bool Active;
 		public int Count { get; set; }
 		public readonly string Fixed = "ro";
+		public string Note;
+		public DateTime Due;
+		int level = 5;
+		public int Level () { return level; }
+		public void Level (int val) { level = val; }
 	}
 
 	[Fact]
@@ -133,7 +139,10 @@ public class GuiBinderTests
 			var active = new CheckBox { Name = "Active" };
 			var count = new NumericUpDown { Name = "Count", Maximum = 100 };
 			var fixd = new TextBox { Name = "Fixed" };
-			panel.Controls.AddRange (new Control[] { name, active, count, fixd });
+			var note = new Label { Name = "Note" };
+			var due = new DateTimePicker { Name = "Due" };
+			var level = new NumericUpDown { Name = "Level", Maximum = 100 };
+			panel.Controls.AddRange (new Control[] { name, active, count, fixd, note, due, level });
 			form.Controls.Add (panel);
 			var rec = new Rec { Name = "Ann", Active = true, Count = 3 };
 			var binder = new GuiBinder (form, rec);
@@ -142,16 +151,27 @@ public class GuiBinderTests
 			Assert.True (active.Checked);
 			Assert.Equal (3, (int)count.Value);
 			Assert.Equal ("ro", fixd.Text);
+			// A null string, an unset date and a getter/setter method pair load too.
+			Assert.Equal ("", note.Text);
+			Assert.Equal (DateTime.Today, due.Value.Date);
+			Assert.Equal (5, (int)level.Value);
 
 			name.Text = "Bob";
 			active.Checked = false;
 			count.Value = 7;
 			fixd.Text = "changed";
+			level.Value = 8;
 			Assert.True (binder.SaveCtls ());
 			Assert.Equal ("Bob", rec.Name);
 			Assert.False (rec.Active);
 			Assert.Equal (7, rec.Count);
 			Assert.Equal ("ro", rec.Fixed);
+			Assert.Equal (8, rec.Level ());
+			MemberAccess.Set (rec, "Level", 9);
+			Assert.Equal (9, MemberAccess.Get (rec, "Level"));
+
+			binder.LoadCtls (new Rec { Name = null });
+			Assert.Equal ("", name.Text);
 		}
 	}
 
