@@ -108,7 +108,7 @@ namespace LibCLR {
 				else if (val is decimal)
 					val = ((decimal) val) == decimal.MinValue ? "" : val.ToString();
 				else
-					val = val.ToString();
+					val = (val ?? "").ToString();
 
 				Ctl.Text = (string) val;
 			}
@@ -145,7 +145,7 @@ namespace LibCLR {
 					decimal num;
 					if (decimal.TryParse(Ctl.Text.Trim(), out num))
 						return true;
-					return false;
+					return ValidationError(String.Format("'{0}' is not a number", Ctl.Text.Trim()));
 				}
 				return true;
 			}
@@ -163,12 +163,13 @@ namespace LibCLR {
 				get { return ((Label) base.Ctl); } }
 
 			public override void Load (object data) {
-				string val = GetVal(data, true).ToString();
+				string val = (GetVal(data, true) ?? "").ToString();
 				Ctl.Text = val;
 			}
 
 			public override void Save (object data) {
-				if (!(GetVal(data, false) is string))
+				object val = GetVal(data, false);
+				if (val != null && !(val is string))
 					throw new Exception(String.Format("LabelBinding - '{0}' is not a string type", Ctl.Name));
 				SetVal(data, Ctl.Text, true);
 			}
@@ -187,14 +188,14 @@ namespace LibCLR {
 			public override void Load (object data) {
 				DateTime time = (DateTime) GetVal(data, true);
 				// DateTime.MinValue stands for "no date". With a checkbox shown it loads as
-				// unchecked, and the picker gets the current time because it cannot display
+				// unchecked. Either way the picker gets the current time because it cannot display
 				// MinValue.
 				if (Ctl.ShowCheckBox && time == DateTime.MinValue) {
 					Ctl.Value = DateTime.Now;
 					Ctl.Checked = false;
 				}
 				else {
-					Ctl.Value = time;
+					Ctl.Value = time == DateTime.MinValue ? DateTime.Now : time;
 					Ctl.Checked = true;
 				}
 			}
@@ -511,9 +512,9 @@ namespace LibCLR {
 					foreach (MethodInfo minf in Data.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public)) {
 						if (minf.Name != mi.Name)
 							continue;
-						if (getter == null && (minf.ReturnType != typeof(void)) && (minf.GetParameters().Length == (minf.IsStatic ? 0 : 1)))
+						if (getter == null && (minf.ReturnType != typeof(void)) && (minf.GetParameters().Length == 0))
 							getter = minf;
-						if (setter == null && (minf.ReturnType == typeof(void)) && (minf.GetParameters().Length == (minf.IsStatic ? 1 : 2)))
+						if (setter == null && (minf.ReturnType == typeof(void)) && (minf.GetParameters().Length == 1))
 							setter = minf;
 						if (getter != null && setter != null)
 							break;

@@ -261,13 +261,13 @@ namespace LibCLR  {
             // Picks the first getter-shaped and the first setter-shaped overload of this name.
             // Either may stay null.
             if (getter == null && method.ReturnType != typeof(void)) {
-              if (method.GetParameters().Length == (method.IsStatic ? 0 : 1))
+              if (method.GetParameters().Length == 0)
                 getter = method;
               if (getter != null && setter != null)
                 break;
             }
             if (setter == null && method.ReturnType == typeof(void)) {
-              if (method.GetParameters().Length == (method.IsStatic ? 1 : 2))
+              if (method.GetParameters().Length == 1)
                 setter = method;
               if (getter != null && setter != null)
                 break;
@@ -436,7 +436,7 @@ namespace LibCLR  {
           val = (decimal)val == decimal.MinValue ? "" : val.ToString();
         }
         else
-          val = val.ToString();
+          val = (val ?? "").ToString();
         Ctl.Text = (string)val;
       }
 
@@ -473,9 +473,9 @@ namespace LibCLR  {
           if (Ctl.Text.Trim() == "")
             return true;
           decimal test;
-          // A decimal member with unparsable text fails validation without a message.
+          // A decimal member with unparsable text fails validation with a message.
           if (!decimal.TryParse(Ctl.Text.Trim(), out test))
-            return false;
+            return ValidationError(String.Format("'{0}' is not a number", Ctl.Text.Trim()));
         }
         return true;
       }
@@ -495,12 +495,12 @@ namespace LibCLR  {
       private Label Ctl { get { return (Label)base.Ctl; } }
 
       public override void Load(object data) {
-        string val = GetVal(data, true).ToString();
+        string val = (GetVal(data, true) ?? "").ToString();
         Ctl.Text = val;
       }
       public override void Save(object data) {
         object val = GetVal(data, false);
-        if (!(val is string))
+        if (val != null && !(val is string))
           throw new Exception(String.Format("LabelBinding - '{0}' is not a string type", Ctl.Name));
         SetVal(data, Ctl.Text, true);
       }
@@ -526,7 +526,8 @@ namespace LibCLR  {
           Ctl.Checked = false;
         }
         else {
-          Ctl.Value = val;
+          // Without a checkbox, DateTime.MinValue (below the picker's range) shows the current time too.
+          Ctl.Value = val == DateTime.MinValue ? DateTime.Now : val;
           Ctl.Checked = true;
         }
       }
