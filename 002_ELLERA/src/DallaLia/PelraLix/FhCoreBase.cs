@@ -386,7 +386,7 @@ namespace DallaLia.PelraLix
       {
          var item = req.GetArg<string>(0).ToLower();
          string result;
-         if (item == "log" || item.StartsWith("log."))
+         if (item == "log" || (item.StartsWith("log.") && item.Substring(4).All(char.IsDigit)))    // the log or a numbered backup of it
          {
             string fileSuffix = item.StartsWith("log.") ? item.Substring(3) : "";
             result = File.ReadAllText(Log.GetLogFnam() + fileSuffix);
