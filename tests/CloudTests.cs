@@ -117,9 +117,9 @@ namespace Tests
          while (NextRequest().Type != "CALVEZA.MOBILE.CONNECT") { }
       }
 
-      static FhMessage Request(FhMessage req)
+      static FhMessage Request(FhMessage req, string session = "S1")
       {
-         req.SessionId = "S1";
+         req.SessionId = session;
          CloudPeer.Session.Send(req.Serialize());
          FhMessage res;
          Assert.True(CloudPeer.Replies.TryTake(out res, 20000), "no reply from the practice");
@@ -151,6 +151,8 @@ namespace Tests
          var providers = Request(FhMessage.MakeRequest("MOBILE.GET.PROVIDERS"));
          Assert.Equal("OK", providers.Type);
          Assert.Equal("DR1", providers.GetArg<ELLERA.Common.Models.ProviderInfo[]>(0).Single().UserId);
+         // Another session on the same connection has not signed in.
+         Assert.Equal("ERR", Request(FhMessage.MakeRequest("MOBILE.GET.PROVIDERS"), "S2").Type);
       }
 
       [Fact]

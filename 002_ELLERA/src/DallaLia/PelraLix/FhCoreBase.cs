@@ -1003,6 +1003,7 @@ namespace DallaLia.PelraLix
       public FhMessage DispatchMessage(FhConnection fhCon, FhMessage req)
       {
          Log.Info(fhCon.LogTag, "DispatchMessage ({0})", req.Type);
+         Authenticated = fhCon.GetMobileSession(req.SessionId) != null;
          return FhMethodAttribute.Call(this, fhCon, req);
       }
 
@@ -1188,7 +1189,8 @@ namespace DallaLia.PelraLix
 
       static object FileXferLock = new object();        // lock on this during file read/write
 
-      internal bool Authenticated;
+      [ThreadStatic]
+      internal static bool Authenticated;    // the request being dispatched on this thread comes from a signed-in mobile session
 
       internal class LockoutRec
       {
