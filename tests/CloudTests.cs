@@ -153,6 +153,9 @@ namespace Tests
          Assert.Equal("DR1", providers.GetArg<ELLERA.Common.Models.ProviderInfo[]>(0).Single().UserId);
          // Another session on the same connection has not signed in.
          Assert.Equal("ERR", Request(FhMessage.MakeRequest("MOBILE.GET.PROVIDERS"), "S2").Type);
+         // Host info while the product's version is unknown (an OHP.EXE without a file version).
+         typeof(FhCoreMedisoft).GetField("ProductVersion", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ImplField.GetValue(null), null);
+         Assert.Equal("OK", Request(FhMessage.MakeRequest("MOBILE.GET.HOST.INFO")).Type);
       }
 
       [Fact]

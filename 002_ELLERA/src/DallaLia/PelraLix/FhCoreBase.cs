@@ -2212,10 +2212,11 @@ namespace DallaLia.PelraLix
       private HostInfo GetMobileHostInfo()
       {
          var core = PelraLix.GetCoreImpl(throwOnFailure: true);
+         Version coreVersion;
          return new HostInfo()
          {
             CoreApplication = core.GetProductEnum(),
-            CoreVersion = Version.Parse(core.GetProductVersion()),
+            CoreVersion = Version.TryParse(core.GetProductVersion(), out coreVersion) ? coreVersion : null,     // null while the version is unknown ("?")
             ServiceVersion = Assembly.GetEntryAssembly().GetName().Version,
          };
       }
