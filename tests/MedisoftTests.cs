@@ -183,6 +183,9 @@ namespace Tests
          Sql("drop table MSLSVC_Trigger");
          Assert.True(core.RunPracticeDbScripts(fhCon.LogTag, dbPath));
          Assert.Equal(0L, Sql("select count(*) from sqlite_master where name = 'MSLSVC_Trigger'"));
+         // A failing statement fails the run: set back to version 0, the trigger script meets its own triggers.
+         Sql("update MSLSVC_GT set [Val] = '0' where [Key] = 'ver.Triggers'");
+         Assert.False(core.RunPracticeDbScripts(fhCon.LogTag, dbPath));
       }
    }
 }

@@ -151,7 +151,7 @@ namespace DallaLia.PelraLix
                         tablesBeingCreated = tagParts[2].Trim().Split(new char[] { ',' });
                      if (tagParts.Length > 3)
                         scriptVersion = Atoi(tagParts[3].Trim());
-                     if (scriptVersion <= 0 && !tagParts[3].Trim().StartsWith("0"))
+                     if (scriptVersion <= 0 && (tagParts.Length <= 3 || !tagParts[3].Trim().StartsWith("0")))
                      {
                         Log.Error(logTag, "Malformed MSLSVC_VERSION in script '{0}'", scriptName);
                         scriptVersion = -1;          // run unconditionally
@@ -201,6 +201,7 @@ namespace DallaLia.PelraLix
                catch (Exception e)
                {
                   Log.Exception(logTag, e, "FhCoreBase:RunPracticeDbScripts - Exception while running script '{0}'", scriptName);
+                  allScriptsOk = false;
                }
             }
          }
