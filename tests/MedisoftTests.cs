@@ -187,5 +187,19 @@ namespace Tests
          Sql("update MSLSVC_GT set [Val] = '0' where [Key] = 'ver.Triggers'");
          Assert.False(core.RunPracticeDbScripts(fhCon.LogTag, dbPath));
       }
+
+      [Fact]
+      public void SchedulerOffersSlotsThatEndWithinTheDay()
+      {
+         // Hours 08:00-17:00 in 15-minute slots; on the first day DR1 is booked until 16:50.
+         fhCon.Cfg.SchedApiKey = "SKEY";
+         fhCon.RegisterSchedToken("T1", DateTime.Now.AddMinutes(5), "ADMIN");
+         Sql("insert into OHAPP ([ID], [Date], [Start Time], [Length], [Status], [Provider]) values (5, '2025-03-04', '08:00:00', 530, '0', 'DR1')");
+         var res = core.DispatchMessage(fhCon, global::PelraLix.FhMessage.MakeRequest("SCHED.GetAvailableAppointment")
+            .PushArg("{\"strGUID\":\"SKEY\",\"strDate1\":\"2025-03-04\",\"strDate2\":\"2025-03-05\",\"strProvider\":\"DR1\",\"strReason\":\"\"}").PushArg("T1"));
+         var day = Newtonsoft.Json.Linq.JObject.Parse(res.GetArg<string>(0))["strAvailability"].Single();
+         Assert.Equal("2025-03-05", (string)day["strDate"]);
+         Assert.Equal("16:45", (string)day["strTime"].Last());
+      }
    }
 }

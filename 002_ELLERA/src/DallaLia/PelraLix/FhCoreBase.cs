@@ -913,9 +913,9 @@ namespace DallaLia.PelraLix
                Log.Debug(fhCon.LogTag, "=> collision - restart at {0}", slotStartDt);
             }
 
-            // If after end of day in schedule, go to next day
+            // If the slot would end after end of day in schedule, go to next day
             var ts = slotStartDt.TimeOfDay;
-            if (ts.TotalMinutes >= endMinutes)
+            if (ts.TotalMinutes + intervalMinutes > endMinutes)
             {
                slotStartDt = slotStartDt.Date.AddDays(1).AddMinutes(startMinutes);
                Log.Debug(fhCon.LogTag, "=> Moved to next day: {0}", slotStartDt.ToString());
