@@ -151,7 +151,7 @@ namespace DallaLia.PelraLix
                         tablesBeingCreated = tagParts[2].Trim().Split(new char[] { ',' });
                      if (tagParts.Length > 3)
                         scriptVersion = Atoi(tagParts[3].Trim());
-                     if (scriptVersion <= 0 && !tagParts[3].Trim().StartsWith("0"))
+                     if (scriptVersion <= 0 && (tagParts.Length <= 3 || !tagParts[3].Trim().StartsWith("0")))
                      {
                         Log.Error(logTag, "Malformed MSLSVC_VERSION in script '{0}'", scriptName);
                         scriptVersion = -1;          // run unconditionally
@@ -201,6 +201,7 @@ namespace DallaLia.PelraLix
                catch (Exception e)
                {
                   Log.Exception(logTag, e, "FhCoreBase:RunPracticeDbScripts - Exception while running script '{0}'", scriptName);
+                  allScriptsOk = false;
                }
             }
          }
@@ -386,7 +387,7 @@ namespace DallaLia.PelraLix
       {
          var item = req.GetArg<string>(0).ToLower();
          string result;
-         if (item == "log" || item.StartsWith("log."))
+         if (item == "log" || (item.StartsWith("log.") && item.Substring(4).All(char.IsDigit)))    // the log or a numbered backup of it
          {
             string fileSuffix = item.StartsWith("log.") ? item.Substring(3) : "";
             result = File.ReadAllText(Log.GetLogFnam() + fileSuffix);
@@ -912,9 +913,9 @@ namespace DallaLia.PelraLix
                Log.Debug(fhCon.LogTag, "=> collision - restart at {0}", slotStartDt);
             }
 
-            // If after end of day in schedule, go to next day
+            // If the slot would end after end of day in schedule, go to next day
             var ts = slotStartDt.TimeOfDay;
-            if (ts.TotalMinutes >= endMinutes)
+            if (ts.TotalMinutes + intervalMinutes > endMinutes)
             {
                slotStartDt = slotStartDt.Date.AddDays(1).AddMinutes(startMinutes);
                Log.Debug(fhCon.LogTag, "=> Moved to next day: {0}", slotStartDt.ToString());
@@ -1003,6 +1004,7 @@ namespace DallaLia.PelraLix
       public FhMessage DispatchMessage(FhConnection fhCon, FhMessage req)
       {
          Log.Info(fhCon.LogTag, "DispatchMessage ({0})", req.Type);
+         Authenticated = fhCon.GetMobileSession(req.SessionId) != null;
          return FhMethodAttribute.Call(this, fhCon, req);
       }
 
@@ -1188,7 +1190,8 @@ namespace DallaLia.PelraLix
 
       static object FileXferLock = new object();        // lock on this during file read/write
 
-      internal bool Authenticated;
+      [ThreadStatic]
+      internal static bool Authenticated;    // the request being dispatched on this thread comes from a signed-in mobile session
 
       internal class LockoutRec
       {
@@ -2210,10 +2213,11 @@ namespace DallaLia.PelraLix
       private HostInfo GetMobileHostInfo()
       {
          var core = PelraLix.GetCoreImpl(throwOnFailure: true);
+         Version coreVersion;
          return new HostInfo()
          {
             CoreApplication = core.GetProductEnum(),
-            CoreVersion = Version.Parse(core.GetProductVersion()),
+            CoreVersion = Version.TryParse(core.GetProductVersion(), out coreVersion) ? coreVersion : null,     // null while the version is unknown ("?")
             ServiceVersion = Assembly.GetEntryAssembly().GetName().Version,
          };
       }
