@@ -44,10 +44,11 @@ namespace Tests
 		[Fact]
 		public void IntervalsFallBackToTheirDefaultWhenMissingNotANumberOrNotPositive()
 		{
-			Load("FhPingIntervalSecs", "15", "FhTriggerPollSecs", "0", "FhConnectionRetrySecs", "soon");
+			Load("FhPingIntervalSecs", "15", "FhTriggerPollSecs", "0", "FhConnectionRetrySecs", "soon", "FhTriggerResponseTimeoutSecs", "5");
 			Assert.Equal(15, Configuration.FhPingIntervalSecs);
 			Assert.Equal(60, Configuration.FhTriggerPollSecs);
 			Assert.Equal(60, Configuration.FhConnectionRetrySecs);
+			Assert.Equal(5, Configuration.FhTriggerResponseTimeoutSecs);
 			Load("FhPingIntervalSecs", "-5", "FhTriggerPollSecs", "20");
 			Assert.Equal(60, Configuration.FhPingIntervalSecs);
 			Assert.Equal(20, Configuration.FhTriggerPollSecs);

@@ -149,7 +149,7 @@ namespace DallaLia
       get
       {
         int iTriggerResponseTimeoutSecs;
-        if (Int32.TryParse(RetrieveSetting("FhTriggerResponseTimeoutSecs"), out iTriggerResponseTimeoutSecs) && iTriggerResponseTimeoutSecs > 0 && iTriggerResponseTimeoutSecs >= DEFAULT_LOG_BACKUP_COUNT)
+        if (Int32.TryParse(RetrieveSetting("FhTriggerResponseTimeoutSecs"), out iTriggerResponseTimeoutSecs) && iTriggerResponseTimeoutSecs > 0)
           return iTriggerResponseTimeoutSecs;
 
         return DEFAULT_FH_TRIGGER_RESPONSE_TIMEOUT_SECS;
