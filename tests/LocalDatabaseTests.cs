@@ -32,7 +32,7 @@ namespace Tests
 			if (File.Exists(file))
 				File.Move(file, file + ".saved");
 			ImplField.SetValue(null, FormatterServices.GetUninitializedObject(typeof(FhCoreLytec)));
-			DbVerCheckedField.SetValue(null, false);
+			DbVerCheckedField.SetValue(null, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
 		}
 
 		public void Dispose()
@@ -64,6 +64,15 @@ namespace Tests
 			Assert.Equal("1", LocalDatabase.GetGT("some.KEY"));
 			Assert.Equal("5", LocalDatabase.GetGT("db.ver"));
 			Assert.Equal(2, Count("select count(*) n from sqlite_master where name in ('CPTCode', 'CPTCat')"));
+			// a second product's file in the same process, as the Medisoft core reads its data folder
+			string other = "Tests" + Guid.NewGuid().ToString("N"), otherDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), other);
+			Directory.CreateDirectory(otherDir);
+			try {
+				Assert.Equal("5", LocalDatabase.GetGT(other, "db.ver"));
+			} finally {
+				SQLiteConnection.ClearAllPools();
+				Directory.Delete(otherDir, true);
+			}
 		}
 
 		[Fact]

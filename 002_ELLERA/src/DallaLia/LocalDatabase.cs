@@ -26,7 +26,7 @@ namespace DallaLia {
     /// </summary>
     private const int LatestDbVer = 5;
     private const string DbVerKey = "db.ver";
-    private static bool DbVerChecked = false;
+    private static HashSet<string> DbVerChecked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
     private const string CptVersionKey = "cpt.ver";
     private static object CptUpdateLock = new object();
     private const string IntakeKeyPrefix = "intake.";
@@ -77,7 +77,7 @@ namespace DallaLia {
 
     /// <summary>
     /// Every call opens a new connection. The version check and conversion run only on the first
-    /// call in the process.
+    /// call for each product in the process.
     /// </summary>
     private static DbCon OpenConForProd(string prodName) {
       string sDbPath = GetDbFile(prodName).Replace('\\', Path.DirectorySeparatorChar); // native SQLite takes the path as written
@@ -87,7 +87,7 @@ namespace DallaLia {
       // Holding this lock blocks other threads until the conversion is done, so none of them can
       // use a half-converted file.
       lock (typeof(LocalDatabase)) { // lock the type so only one thread converts the db
-        if (!DbVerChecked) { // don't do the db version check more than once per process
+        if (!DbVerChecked.Contains(prodName)) { // don't do the db version check more than once per product and process
           using (DbStmt s = ret.NewStmt()) {
             int ver = 0;
             // A file without GT reads as version 0. That is a fresh database, so the later steps
@@ -153,7 +153,7 @@ namespace DallaLia {
               s.Exec("insert or replace into GT(key,val) values('" + DbVerKey + "', @ver)");
             }
           }
-          DbVerChecked = true;
+          DbVerChecked.Add(prodName);
         }
       }
       return ret;
@@ -214,7 +214,7 @@ namespace DallaLia {
 
             Log.Info(0, "Downloading CPT codes, version {0}", verDate);
             HttpWebResponse rsp = Util.HttpCall(url, null, new[] { "Authorization", "dralerex-auth " + key });
-            if (rsp.StatusCode != HttpStatusCode.OK) throw new Exception($"CPT API (codes) returned {(int)rsp.StatusCode} {rsp.StatusDescription}");
+            if (rsp.StatusCode != HttpStatusCode.OK) using (rsp) throw new Exception($"CPT API (codes) returned {(int)rsp.StatusCode} {rsp.StatusDescription}");
             var codesArr = Newtonsoft.Json.Linq.JArray.Parse(Util.GetWebResponseBody(rsp));
             foreach (var codeObj in codesArr) {
               DateTime verInDt;
@@ -239,7 +239,7 @@ namespace DallaLia {
 
             Log.Info(0, "Downloading CPT categories");
             rsp = Util.HttpCall(url + "/categories", null, new[] { "Authorization", "dralerex-auth " + key });
-            if (rsp.StatusCode != HttpStatusCode.OK) throw new Exception($"CPT API (categories) returned {(int)rsp.StatusCode} {rsp.StatusDescription}");
+            if (rsp.StatusCode != HttpStatusCode.OK) using (rsp) throw new Exception($"CPT API (categories) returned {(int)rsp.StatusCode} {rsp.StatusDescription}");
             var catsArr = Newtonsoft.Json.Linq.JArray.Parse(Util.GetWebResponseBody(rsp));
             foreach (var catObj in catsArr) {
               bool isHcpcs = (bool)catObj["IsHcpcsCategory"];
