@@ -51,6 +51,13 @@ namespace Tests
 				Assert.Equal("K1", Client.SendReceiveRPC(".", FhMessage.MakeRequest("GET.SETTING").PushArg("CptKey")).GetArg<string>(0));
 				var cfgRec = Client.SendReceiveRPC(".", FhMessage.MakeRequest("FHCONFIG.LOAD").PushArg(dbPath)).GetArg<plugin::PelraLix.FhConfigRec>(0);
 				Assert.Equal(dbPath, cfgRec.PracticeDbPath);
+				// the form's record as it began holds an unset string
+				var edited = cfgRec.Clone();
+				var started = cfgRec.Clone();
+				edited.HL7PollIntervalSecs = 45;
+				started.TemplatePath = null;
+				Assert.Equal("OK", Client.SendReceiveRPC(".", FhMessage.MakeRequest("FHCONFIG.SAVE").PushArg(dbPath).PushArg(edited).PushArg(started)).Type);
+				Assert.Equal(45, Client.SendReceiveRPC(".", FhMessage.MakeRequest("FHCONFIG.LOAD").PushArg(dbPath)).GetArg<plugin::PelraLix.FhConfigRec>(0).HL7PollIntervalSecs);
 
 				var err = Client.SendReceiveRPC(".", FhMessage.MakeRequest("GET.SETTING").PushArg("NoSuchSetting"));
 				Assert.Equal(new[] { "ERR", "P", "Exception" }, new[] { err.Type, err.ErrType, err.ErrCode });

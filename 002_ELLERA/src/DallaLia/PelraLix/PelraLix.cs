@@ -418,8 +418,8 @@ namespace DallaLia.PelraLix
 									{
 										Log.Error(Log.NO_CON, "Unhandled directive in RPC request: {0}", msg);
 									}
-									protoVersion = 2;
 								}
+								protoVersion = 2;
 							}
 							if (clientAppVersion == null) clientAppVersion = new Version(0, 0, 0, 0);
 							if (apiVersion == null) apiVersion = new Version(0, 0, 0, 0);
@@ -923,7 +923,7 @@ namespace DallaLia.PelraLix
 
 					foreach (var kvp in newRecDict)
 					{
-						if (!oldRecDict.ContainsKey(kvp.Key) || !oldRecDict[kvp.Key].Equals(kvp.Value))
+						if (!oldRecDict.ContainsKey(kvp.Key) || !Equals(oldRecDict[kvp.Key], kvp.Value))
 						{
 							// field changed on client (user editing), so copy it unconditionally
 							if (curRecDict.ContainsKey(kvp.Key))
