@@ -375,7 +375,8 @@ namespace DallaLia.PelraLix
 					try
 					{
 						var sec = new PipeSecurity();
-						sec.SetAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.FullControl, AccessControlType.Allow));
+						sec.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+						sec.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
 
 						// Mono has neither message mode nor pipe security: there the pipe is a plain byte pipe.
 						using (var pipe = Type.GetType("Mono.Runtime") == null ? new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.None, 65535, 65535, sec) : new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1))
