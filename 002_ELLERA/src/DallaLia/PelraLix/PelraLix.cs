@@ -375,7 +375,8 @@ namespace DallaLia.PelraLix
 					try
 					{
 						var sec = new PipeSecurity();
-						sec.SetAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.FullControl, AccessControlType.Allow));
+						sec.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+						sec.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
 
 						// Mono has neither message mode nor pipe security: there the pipe is a plain byte pipe.
 						using (var pipe = Type.GetType("Mono.Runtime") == null ? new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1, PipeTransmissionMode.Message, PipeOptions.None, 65535, 65535, sec) : new NamedPipeServerStream("DallaLia.RPC", PipeDirection.InOut, -1))
@@ -418,8 +419,8 @@ namespace DallaLia.PelraLix
 									{
 										Log.Error(Log.NO_CON, "Unhandled directive in RPC request: {0}", msg);
 									}
-									protoVersion = 2;
 								}
+								protoVersion = 2;
 							}
 							if (clientAppVersion == null) clientAppVersion = new Version(0, 0, 0, 0);
 							if (apiVersion == null) apiVersion = new Version(0, 0, 0, 0);
@@ -923,7 +924,7 @@ namespace DallaLia.PelraLix
 
 					foreach (var kvp in newRecDict)
 					{
-						if (!oldRecDict.ContainsKey(kvp.Key) || !oldRecDict[kvp.Key].Equals(kvp.Value))
+						if (!oldRecDict.ContainsKey(kvp.Key) || !Equals(oldRecDict[kvp.Key], kvp.Value))
 						{
 							// field changed on client (user editing), so copy it unconditionally
 							if (curRecDict.ContainsKey(kvp.Key))
