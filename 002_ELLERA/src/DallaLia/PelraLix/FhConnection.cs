@@ -136,7 +136,11 @@ namespace DallaLia.PelraLix
     internal void DeregisterMobileSession(string sessionId)
       {
       lock (MobileSessions)
-        if (MobileSessions.ContainsKey(sessionId)) MobileSessions.Remove(sessionId);
+        if (MobileSessions.ContainsKey(sessionId))
+          {
+          MobileSessions[sessionId].Dispose();
+          MobileSessions.Remove(sessionId);
+          }
       }
 
     /// <summary> Finds a MobileSession instance by session id </summary>
@@ -1011,7 +1015,11 @@ namespace DallaLia.PelraLix
 
       // Close all sessions that were established while we were connected
       lock (MobileSessions)
+        {
+        foreach (var kv in MobileSessions)
+          kv.Value.Dispose();
         MobileSessions.Clear();
+        }
 
       // Send CLOSED error to anyone waiting for a response
       KeyValuePair<long, Action<FhMessage>>[] pending = null;
