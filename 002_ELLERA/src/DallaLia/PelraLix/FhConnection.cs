@@ -1407,6 +1407,9 @@ namespace DallaLia.PelraLix
       // connected.
       NotifyConnection(LogTag, Cfg.PracticeDbPath);
 
+      // An API that failed for another reason than a bad key is tried again after the retry time
+      if (hardError)
+        LoopState.Raise_TryConnectionsTime(DateTime.Now.AddSeconds(Configuration.FhConnectionRetrySecs));
       }
 
     /// <summary> Called when a sock message is received </summary>
