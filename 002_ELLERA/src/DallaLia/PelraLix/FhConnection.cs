@@ -27,6 +27,7 @@ namespace DallaLia.PelraLix
     internal FhCoreBase Impl;
     private LoopStateMgr LoopState = new LoopStateMgr();     // Encapsulates state of event loop
     private WebSocket Sock;                                  // Our current websocket, if any
+    private string[] Proxy;                                  // Proxy url, user and password for every new socket, if any
     private System.Timers.Timer PingTimer;                   // Timer to generate next ping
     private System.Timers.Timer ConnectTimer;                // Timer to terminate connection process if it's taking too long
     private bool MessageReceived;                            // True if a message has been received since the last connection attempt
@@ -518,10 +519,19 @@ namespace DallaLia.PelraLix
       // Only TLS 1.2 is enabled, because .NET Framework 4.5.2 does not enable it by default.
       Sock.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
       Sock.WaitTime = TimeSpan.FromSeconds(CLOUD_TIMEOUT_SECS);
+      if (Proxy != null)
+        Sock.SetProxy(Proxy[0], Proxy[1], Proxy[2]);
       Sock.OnOpen += new EventHandler(Sock_Opened);
       Sock.OnClose += new EventHandler<CloseEventArgs>(Sock_Closed);
       Sock.OnError += new EventHandler<WebSocketSharp.ErrorEventArgs>(Sock_Error);
       Sock.OnMessage += new EventHandler<MessageEventArgs>(Sock_MessageReceived);
+      }
+
+    /// <summary> Sets the proxy on the socket and keeps it for the sockets created later </summary>
+    private void SetProxy(string url, string user, string password)
+      {
+      Proxy = new[] { url, user, password };
+      Sock.SetProxy(url, user, password);
       }
 
     /// <summary> Connection thread body </summary>
@@ -552,7 +562,7 @@ namespace DallaLia.PelraLix
         if (Configuration.FhProxyUrl.ToLower() != "none")
           {
           Log.Info(LogTag, "Using proxy override '{0}'", Configuration.FhProxyUrl);
-          Sock.SetProxy(Configuration.FhProxyUrl, Configuration.FhProxyUser, Configuration.FhProxyPassword);
+          SetProxy(Configuration.FhProxyUrl, Configuration.FhProxyUser, Configuration.FhProxyPassword);
           }
         // else, explicitly not using a proxy, so nothing to do
         }
@@ -572,7 +582,7 @@ namespace DallaLia.PelraLix
             {
             var creds = CredentialCache.DefaultNetworkCredentials;  // May or may not really do anything
             Log.Info(LogTag, "Using system proxy '{0}'{1}", purl.AbsoluteUri, creds == null || String.IsNullOrEmpty(creds.UserName) ? "" : " (with credentials)");
-            Sock.SetProxy(purl.AbsoluteUri, creds != null ? creds.UserName : "", creds != null ? creds.Password : "");
+            SetProxy(purl.AbsoluteUri, creds != null ? creds.UserName : "", creds != null ? creds.Password : "");
             }
           else
             Log.Debug(LogTag, "Default proxy returned '{0}', not using proxy", purl.ToString());
