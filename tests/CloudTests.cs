@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using Advantage.Data.Provider;
 using DallaLia;
@@ -21,7 +22,8 @@ using FhMessage = global::PelraLix.FhMessage;
 namespace Tests
 {
    // The cloud connection end to end: FhConnection's event thread on a practice laid out in a temp folder (as
-   // stubs/MedisoftInstall lays it out), against a small wss peer on 127.0.0.1 standing in for the cloud service.
+   // stubs/MedisoftInstall lays it out), against a small wss peer on 127.0.0.1 standing in for the cloud service,
+   // reached through the web proxy of the practice's network.
    // The settings (FhCloudUrl) and PelraLix's core are statics, so these tests share the service statics' collection.
    [Collection("Service statics")]
    public class CloudTests : IDisposable
@@ -31,6 +33,7 @@ namespace Tests
       readonly string root = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
       readonly string practiceDb;
       readonly WebSocketServer server;
+      readonly TunnelProxy proxy = new TunnelProxy();
       readonly FhConnection fhCon;
 
       public CloudTests()
@@ -60,10 +63,12 @@ namespace Tests
          server.AddWebSocketService<CloudPeer>("/calveza");
          CloudPeer.Received = new BlockingCollection<FhMessage>();
          CloudPeer.Replies = new BlockingCollection<FhMessage>();
+         CloudPeer.FailOnce = null;
          server.Start();
 
          string config = Path.Combine(root, "DallaLia.exe.config");
-         File.WriteAllText(config, "<configuration><appSettings><add key=\"FhCloudUrl\" value=\"wss://127.0.0.1:" + port + "/calveza\" /></appSettings></configuration>");
+         File.WriteAllText(config, "<configuration><appSettings><add key=\"FhCloudUrl\" value=\"wss://127.0.0.1:" + port + "/calveza\" /><add key=\"FhProxyUrl\" value=\"http://127.0.0.1:" + proxy.Port
+            + "\" /><add key=\"FhConnectionRetrySecs\" value=\"1\" /></appSettings></configuration>");
          ConfigurationField.SetValue(null, ConfigurationTests.OpenSettings(config));
 
          fhCon = new FhConnection(core, new global::PelraLix.FhConfigRec(dbPath) { PracticeGuid = "G1", MobileApiKey = "MKEY", DralanoApiKey = "DKEY", HL7PollIntervalSecs = 1, HL7SendPatients = true });
@@ -76,6 +81,7 @@ namespace Tests
          fhCon.KillConnection(true);
          fhCon.Dispose();
          server.Stop();
+         proxy.Dispose();
          ConfigurationField.SetValue(null, savedConfiguration);
          ImplField.SetValue(null, savedImpl);
          SQLiteConnection.ClearAllPools();
@@ -105,8 +111,9 @@ namespace Tests
       static FhMessage NextRequest()
       {
          FhMessage msg;
+         var waited = Stopwatch.StartNew();
          do
-            Assert.True(CloudPeer.Received.TryTake(out msg, 20000), "no request from the practice");
+            Assert.True(CloudPeer.Received.TryTake(out msg, 20000) && waited.ElapsedMilliseconds < 20000, "no request from the practice");
          while (msg.Type == "PING");
          return msg;
       }
@@ -117,9 +124,9 @@ namespace Tests
          while (NextRequest().Type != "CALVEZA.MOBILE.CONNECT") { }
       }
 
-      static FhMessage Request(FhMessage req)
+      static FhMessage Request(FhMessage req, string session = "S1")
       {
-         req.SessionId = "S1";
+         req.SessionId = session;
          CloudPeer.Session.Send(req.Serialize());
          FhMessage res;
          Assert.True(CloudPeer.Replies.TryTake(out res, 20000), "no reply from the practice");
@@ -151,6 +158,33 @@ namespace Tests
          var providers = Request(FhMessage.MakeRequest("MOBILE.GET.PROVIDERS"));
          Assert.Equal("OK", providers.Type);
          Assert.Equal("DR1", providers.GetArg<ELLERA.Common.Models.ProviderInfo[]>(0).Single().UserId);
+      }
+
+      static void SignIn(string session)
+      {
+         Assert.Equal("OK", Request(FhMessage.MakeRequest("MOBILE.CALVEZA.AUTH").PushArg("MKEY").PushArg("jdoe").PushArg("secret").PushArg("{\"DeviceId\":\"D1\"}"), session).Type);
+      }
+
+      static string LockAppointment(string session) => Request(FhMessage.MakeRequest("MOBILE.LOCK.APPOINTMENT").PushArg(5), session).Type;
+
+      [Fact]
+      public void HupReconnectsThroughTheProxyWithoutTheClosedSessionsLocksAndRetriesAFailedApi()
+      {
+         Sql("insert into OHAPP ([ID], [Date], [Start Time], [Length], [Provider], [Chart Number], [Status]) values (5, '2025-03-04', '09:30:00', 30, 'DR1', 'X', '0')");
+         Connected();
+         // A mobile session's appointment lock ends with the session: when the app hangs up and when the socket closes.
+         SignIn("S1");
+         Assert.Equal("OK", LockAppointment("S1"));
+         Assert.Equal("OK", Request(FhMessage.MakeRequest("MOBILE.HUP"), "S1").Type);
+         SignIn("S2");
+         Assert.Equal("OK", LockAppointment("S2"));
+
+         CloudPeer.FailOnce = "CALVEZA.DRALANO.CONNECT";
+         CloudPeer.Session.Send(FhMessage.MakeRequest("HUP").PushArg("127.0.0.1").PushArg(1).Serialize());
+         Assert.Equal(new[] { "CALVEZA.CONNECT", "CALVEZA.DRALANO.CONNECT", "CALVEZA.MOBILE.CONNECT", "CALVEZA.DRALANO.CONNECT" }, Enumerable.Range(0, 4).Select(i => NextRequest().Type));
+         Assert.Equal(2, proxy.Tunnels);
+         SignIn("S3");
+         Assert.Equal("OK", LockAppointment("S3"));
       }
 
       [Fact]
@@ -189,6 +223,7 @@ namespace Tests
       {
          internal static BlockingCollection<FhMessage> Received, Replies;
          internal static CloudPeer Session;
+         internal static string FailOnce;   // a request type answered once with a temporary error
 
          internal new void Send(string data) => base.Send(data);
 
@@ -202,13 +237,65 @@ namespace Tests
             }
             Session = this;
             var res = FhMessage.MakeResponse("OK", msg.Id);
-            if (msg.Type == "CALVEZA.CONNECT")
+            if (msg.Type == FailOnce)
+            {
+               FailOnce = null;
+               res = FhMessage.MakeError(msg.Id, "T", "BUSY", "Try again later");
+            }
+            else if (msg.Type == "CALVEZA.CONNECT")
                res.PushArg(msg.GetArg<string>(0)).PushArg(1);
             else if (msg.Type.EndsWith(".CONNECT"))
                res.PushArg(msg.GetArg<string>(0));
             Send(res.Serialize());
             Received.Add(msg);
          }
+      }
+
+      // A web proxy on 127.0.0.1 that tunnels each CONNECT to its target, counting the tunnels.
+      class TunnelProxy : IDisposable
+      {
+         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+         internal int Tunnels;
+         internal int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+         internal TunnelProxy()
+         {
+            listener.Start();
+            new Thread(() =>
+            {
+               try
+               {
+                  while (true)
+                  {
+                     var client = listener.AcceptTcpClient();
+                     new Thread(() => Tunnel(client)) { IsBackground = true }.Start();
+                  }
+               }
+               catch (SocketException) { }   // stopped
+            }) { IsBackground = true }.Start();
+         }
+
+         void Tunnel(TcpClient client)
+         {
+            var stream = client.GetStream();
+            var header = new StringBuilder();
+            while (!header.ToString().EndsWith("\r\n\r\n"))
+            {
+               int b = stream.ReadByte();
+               if (b < 0)
+                  return;
+               header.Append((char)b);
+            }
+            string[] target = header.ToString().Split(' ')[1].Split(':');
+            var server = new TcpClient(target[0], int.Parse(target[1])).GetStream();
+            Interlocked.Increment(ref Tunnels);
+            var established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+            stream.Write(established, 0, established.Length);
+            server.CopyToAsync(stream);
+            stream.CopyToAsync(server);
+         }
+
+         public void Dispose() => listener.Stop();
       }
    }
 }
