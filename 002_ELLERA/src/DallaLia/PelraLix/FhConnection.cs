@@ -865,10 +865,10 @@ namespace DallaLia.PelraLix
         }
       else entityNum = "unknown";
 
-      var fromFacility = hl7Msg.Get(0, 9, 1, 1);
+      var fromFacility = hl7Msg.Get(0, 4, 1, 1);
       if (fromFacility == "") fromFacility = "unknown";
 
-      var toFacility = hl7Msg.Get(0, 9, 2, 1);
+      var toFacility = hl7Msg.Get(0, 6, 1, 1);
       if (toFacility == "") toFacility = "unknown";
 
       var msgControlId = hl7Msg.Get(0, 10, 1, 1);
