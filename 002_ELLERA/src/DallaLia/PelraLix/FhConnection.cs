@@ -245,9 +245,7 @@ namespace DallaLia.PelraLix
         {
         Timer.Elapsed += (object s, System.Timers.ElapsedEventArgs a) =>
         {
-        // The timer object itself is used as the lock here, while the other members lock on this.
-        // WakeTime is therefore written under two different locks.
-        lock (Timer)       // Not ever changing the Timer for this instance, so we can use it as our lock
+        lock (this)
           {
           WakeTime = DateTime.MaxValue;
           WakeSem.Release();
