@@ -422,12 +422,16 @@ namespace DallaLia.PelraLix
         lock (this)
           {
           Timer.Stop();
-          // After an immediate wake, a future trigger poll is re-armed on the timer, because
-          // Timer.Stop cancels it and nothing else would bring the loop back on time.
-          if (NextTriggerPollTime != DateTime.MaxValue && NextTriggerPollTime.Subtract(DateTime.Now).TotalSeconds > 1)
+          // After an immediate wake, the sooner of a future trigger poll and connection attempt is
+          // re-armed on the timer, because Timer.Stop cancels it and nothing else would bring the
+          // loop back on time.
+          var next = NextTriggerPollTime.Subtract(DateTime.Now).TotalSeconds > 1 ? NextTriggerPollTime : DateTime.MaxValue;
+          if (TryConnectionsTime < next && TryConnectionsTime.Subtract(DateTime.Now).TotalSeconds > 1)
+            next = TryConnectionsTime;
+          if (next != DateTime.MaxValue)
             {
-            WakeTime = NextTriggerPollTime;
-            double secs = NextTriggerPollTime.Subtract(DateTime.Now).TotalSeconds;
+            WakeTime = next;
+            double secs = next.Subtract(DateTime.Now).TotalSeconds;
             Timer.Interval = secs * 1000;
             Timer.Start();
             }
