@@ -27,6 +27,7 @@ namespace DallaLia.PelraLix
     internal FhCoreBase Impl;
     private LoopStateMgr LoopState = new LoopStateMgr();     // Encapsulates state of event loop
     private WebSocket Sock;                                  // Our current websocket, if any
+    private string[] Proxy;                                  // Proxy url, user and password for every new socket, if any
     private System.Timers.Timer PingTimer;                   // Timer to generate next ping
     private System.Timers.Timer ConnectTimer;                // Timer to terminate connection process if it's taking too long
     private bool MessageReceived;                            // True if a message has been received since the last connection attempt
@@ -136,7 +137,11 @@ namespace DallaLia.PelraLix
     internal void DeregisterMobileSession(string sessionId)
       {
       lock (MobileSessions)
-        if (MobileSessions.ContainsKey(sessionId)) MobileSessions.Remove(sessionId);
+        if (MobileSessions.ContainsKey(sessionId))
+          {
+          MobileSessions[sessionId].Dispose();
+          MobileSessions.Remove(sessionId);
+          }
       }
 
     /// <summary> Finds a MobileSession instance by session id </summary>
@@ -240,9 +245,7 @@ namespace DallaLia.PelraLix
         {
         Timer.Elapsed += (object s, System.Timers.ElapsedEventArgs a) =>
         {
-        // The timer object itself is used as the lock here, while the other members lock on this.
-        // WakeTime is therefore written under two different locks.
-        lock (Timer)       // Not ever changing the Timer for this instance, so we can use it as our lock
+        lock (this)
           {
           WakeTime = DateTime.MaxValue;
           WakeSem.Release();
@@ -419,12 +422,16 @@ namespace DallaLia.PelraLix
         lock (this)
           {
           Timer.Stop();
-          // After an immediate wake, a future trigger poll is re-armed on the timer, because
-          // Timer.Stop cancels it and nothing else would bring the loop back on time.
-          if (NextTriggerPollTime != DateTime.MaxValue && NextTriggerPollTime.Subtract(DateTime.Now).TotalSeconds > 1)
+          // After an immediate wake, the sooner of a future trigger poll and connection attempt is
+          // re-armed on the timer, because Timer.Stop cancels it and nothing else would bring the
+          // loop back on time.
+          var next = NextTriggerPollTime.Subtract(DateTime.Now).TotalSeconds > 1 ? NextTriggerPollTime : DateTime.MaxValue;
+          if (TryConnectionsTime < next && TryConnectionsTime.Subtract(DateTime.Now).TotalSeconds > 1)
+            next = TryConnectionsTime;
+          if (next != DateTime.MaxValue)
             {
-            WakeTime = NextTriggerPollTime;
-            double secs = NextTriggerPollTime.Subtract(DateTime.Now).TotalSeconds;
+            WakeTime = next;
+            double secs = next.Subtract(DateTime.Now).TotalSeconds;
             Timer.Interval = secs * 1000;
             Timer.Start();
             }
@@ -514,10 +521,19 @@ namespace DallaLia.PelraLix
       // Only TLS 1.2 is enabled, because .NET Framework 4.5.2 does not enable it by default.
       Sock.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
       Sock.WaitTime = TimeSpan.FromSeconds(CLOUD_TIMEOUT_SECS);
+      if (Proxy != null)
+        Sock.SetProxy(Proxy[0], Proxy[1], Proxy[2]);
       Sock.OnOpen += new EventHandler(Sock_Opened);
       Sock.OnClose += new EventHandler<CloseEventArgs>(Sock_Closed);
       Sock.OnError += new EventHandler<WebSocketSharp.ErrorEventArgs>(Sock_Error);
       Sock.OnMessage += new EventHandler<MessageEventArgs>(Sock_MessageReceived);
+      }
+
+    /// <summary> Sets the proxy on the socket and keeps it for the sockets created later </summary>
+    private void SetProxy(string url, string user, string password)
+      {
+      Proxy = new[] { url, user, password };
+      Sock.SetProxy(url, user, password);
       }
 
     /// <summary> Connection thread body </summary>
@@ -548,7 +564,7 @@ namespace DallaLia.PelraLix
         if (Configuration.FhProxyUrl.ToLower() != "none")
           {
           Log.Info(LogTag, "Using proxy override '{0}'", Configuration.FhProxyUrl);
-          Sock.SetProxy(Configuration.FhProxyUrl, Configuration.FhProxyUser, Configuration.FhProxyPassword);
+          SetProxy(Configuration.FhProxyUrl, Configuration.FhProxyUser, Configuration.FhProxyPassword);
           }
         // else, explicitly not using a proxy, so nothing to do
         }
@@ -568,7 +584,7 @@ namespace DallaLia.PelraLix
             {
             var creds = CredentialCache.DefaultNetworkCredentials;  // May or may not really do anything
             Log.Info(LogTag, "Using system proxy '{0}'{1}", purl.AbsoluteUri, creds == null || String.IsNullOrEmpty(creds.UserName) ? "" : " (with credentials)");
-            Sock.SetProxy(purl.AbsoluteUri, creds != null ? creds.UserName : "", creds != null ? creds.Password : "");
+            SetProxy(purl.AbsoluteUri, creds != null ? creds.UserName : "", creds != null ? creds.Password : "");
             }
           else
             Log.Debug(LogTag, "Default proxy returned '{0}', not using proxy", purl.ToString());
@@ -851,10 +867,10 @@ namespace DallaLia.PelraLix
         }
       else entityNum = "unknown";
 
-      var fromFacility = hl7Msg.Get(0, 9, 1, 1);
+      var fromFacility = hl7Msg.Get(0, 4, 1, 1);
       if (fromFacility == "") fromFacility = "unknown";
 
-      var toFacility = hl7Msg.Get(0, 9, 2, 1);
+      var toFacility = hl7Msg.Get(0, 6, 1, 1);
       if (toFacility == "") toFacility = "unknown";
 
       var msgControlId = hl7Msg.Get(0, 10, 1, 1);
@@ -1011,7 +1027,11 @@ namespace DallaLia.PelraLix
 
       // Close all sessions that were established while we were connected
       lock (MobileSessions)
+        {
+        foreach (var kv in MobileSessions)
+          kv.Value.Dispose();
         MobileSessions.Clear();
+        }
 
       // Send CLOSED error to anyone waiting for a response
       KeyValuePair<long, Action<FhMessage>>[] pending = null;
@@ -1399,6 +1419,9 @@ namespace DallaLia.PelraLix
       // connected.
       NotifyConnection(LogTag, Cfg.PracticeDbPath);
 
+      // An API that failed for another reason than a bad key is tried again after the retry time
+      if (hardError)
+        LoopState.Raise_TryConnectionsTime(DateTime.Now.AddSeconds(Configuration.FhConnectionRetrySecs));
       }
 
     /// <summary> Called when a sock message is received </summary>
