@@ -543,13 +543,13 @@ namespace DallaLia.PelraLix
 
       if (runDbScripts)
         {
-        // Scripts are retried every 60 seconds while the database is locked. The loop sleeps in
+        // Scripts are retried every 60 seconds while the database is locked or a script fails. The loop sleeps in
         // 1-second steps so a quit request is noticed quickly.
         while (!LoopState.Check_Quit())
           {
           if (Impl.RunPracticeDbScripts(LogTag, Cfg.PracticeDbPath))
             break;   // Success
-          Log.Error(LogTag, "Practice scripts could not be run due to a database lock. Will retry in {0} seconds...", PRACTICE_SCRIPTS_RETRY_SECS);
+          Log.Error(LogTag, "Practice scripts could not all be run (a database lock or a failed script). Will retry in {0} seconds...", PRACTICE_SCRIPTS_RETRY_SECS);
           DateTime retryTime = DateTime.Now.AddSeconds(PRACTICE_SCRIPTS_RETRY_SECS);
           while (DateTime.Now < retryTime && !LoopState.Check_Quit())
             Thread.Sleep(1000);
