@@ -230,6 +230,29 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void CefUpdateStreamedAfterTheReplyIsUnpacked()
+		{
+			var zip = typeof(CefDistribution.CefDistribution).Assembly.GetManifestResourceStream(CefDistribution.CefDistribution.GetCefResourceName("Medisoft", 24));
+			var tail = new byte[zip.Length];
+			zip.Read(tail, 0, tail.Length);
+			var data = Path.Combine(Path.GetTempPath(), "cef-test-" + Guid.NewGuid().ToString("N"));
+			var oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);  // the plug-in's browser folder is under LocalApplicationData
+			try
+			{
+				using (new FakeRpc(req => req.Type == "GET.CEF" ? Ok(req, 7) : throw new Exception(req.Type)) { Tail = tail })
+					LorvoNo.InitializeCef(".");
+				Assert.Equal(7, LorvoNo.GetCefVersion());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
+				if (Directory.Exists(data))
+					Directory.Delete(data, true);
+			}
+		}
+
 		static FhMessage Ok(FhMessage req, params object[] args)
 		{
 			var rsp = FhMessage.MakeResponse("OK", req.Id);
@@ -298,6 +321,7 @@ namespace Tests
 		readonly Func<FhMessage, FhMessage> Answer;
 		readonly Thread Worker;
 		volatile bool Done;
+		internal byte[] Tail;
 
 		internal FakeRpc(Func<FhMessage, FhMessage> answer)
 		{
@@ -320,6 +344,15 @@ namespace Tests
 				var buf = new char[int.Parse(line)];
 				reader.ReadBlock(buf, 0, buf.Length);
 				var reply = Answer(FhMessage.Deserilize(new string(buf))).Serialize();
+				if (Tail != null)
+				{
+					// A stream after the reply, sent in the same write as the reply as a fast service's may arrive.
+					var bytes = Encoding.UTF8.GetBytes(reply.Length + "\n" + reply + Tail.Length + "\n").Concat(Tail).ToArray();
+					Pipe.Write(bytes, 0, bytes.Length);
+					Pipe.Flush();
+					Pipe.Disconnect();
+					continue;
+				}
 				writer.WriteLine(reply.Length);
 				writer.Write(reply);
 				writer.Flush();

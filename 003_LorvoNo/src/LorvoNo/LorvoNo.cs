@@ -305,6 +305,23 @@ namespace LorvoNo
             internal long StrmLen;
         }
 
+        // Hands a reader one byte per read, so that the reader takes in no byte of a stream that follows the reply.
+        private class ByteByByteStream : Stream
+        {
+            private readonly Stream Inner;
+            internal ByteByByteStream(Stream inner) { Inner = inner; }
+            public override int Read(byte[] buffer, int offset, int count) { return Inner.Read(buffer, offset, Math.Min(count, 1)); }
+            public override bool CanRead { get { return true; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return false; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+        }
+
         internal static SendReceiveRPC_Result SendReceiveRPCStream(string server, FhMessage request, Action waitAction)
         {
             return SendReceiveRPC_Internal(server, request, waitAction, true);
@@ -321,7 +338,7 @@ namespace LorvoNo
                 FhMessage rsp = null;
                 long strmLen = 0;
                 
-                using (var reader = new StreamReader(serverPipe, Encoding.UTF8, false, 65535, true))
+                using (var reader = new StreamReader(wantStream ? new ByteByByteStream(serverPipe) : (Stream)serverPipe, Encoding.UTF8, false, 65535, true))
                 using (var writer = new StreamWriter(serverPipe, Encoding.UTF8, 65535, true))
                 {
                     serverPipe.Connect(CONNECT_TIMEOUT_MS);
@@ -384,6 +401,7 @@ namespace LorvoNo
         private static void CheckForCefUpdate(string server)
         {
             var cxResult = null as SendReceiveRPC_Result;
+            string cefTemp = null;
 
             try
             {
@@ -395,7 +413,7 @@ namespace LorvoNo
                 int verno = rsp.GetArg<int>(0);
 
                 // Download CEF update to a temp file
-                var cefTemp = Path.GetTempFileName();
+                cefTemp = Path.GetTempFileName();
                 using (var fs = File.Create(cefTemp)) cxResult.Strm.CopyTo(fs, 65535);
                 var cefFolder = GetCefPath();
                 if (Directory.Exists(cefFolder)) Directory.Delete(cefFolder, true);
@@ -407,6 +425,7 @@ namespace LorvoNo
             finally
             {
                 if (cxResult != null && cxResult.Strm != null) cxResult.Strm.Dispose();
+                if (cefTemp != null) File.Delete(cefTemp);
             }
         }
 
