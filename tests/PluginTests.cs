@@ -138,12 +138,14 @@ namespace Tests
 <Answer><DisplayText>Blood type</DisplayText><FieldType>PickList</FieldType><FieldLength></FieldLength><Values><Value>A</Value><Value>&lt;B&gt;</Value></Values></Answer>
 </Answers></QuestionBlock></QuestionBlocks></MedicalHistoryTemplate>";
 			var puts = 0;
+			var refuse = false;
 			Func<FhMessage, FhMessage> service = req =>
 			{
+				if (req.Type == "PUT.MED.HISTORY.TEMPLATE" && refuse) return FhMessage.MakeError(req.Id, "P", "E", "refused");
 				if (req.Type == "PUT.MED.HISTORY.TEMPLATE") { puts++; stored = req.GetArg<string>(1); }
 				return Ok(req, stored);
 			};
-			var form = new FakeForm { SectionText = "Family" };
+			var form = new FakeForm { SectionText = "Family", ConfirmAnswer = false };
 			var presenter = new IntakeMedHistoryPresenter(form, Ctx());
 			using (new FakeRpc(service))
 			{
@@ -151,6 +153,13 @@ namespace Tests
 				presenter.OnOK();
 				Assert.Equal(0, puts);  // nothing changed, nothing sent
 				presenter.OnAddSection();
+				refuse = true;
+				form.Closed = null;
+				presenter.OnOK();  // the server refuses: the error is shown, the form stays open with its edits
+				Assert.Null(form.Closed);
+				Assert.Contains("refused", form.Errors.Single());
+				Assert.False(presenter.OnClosing());
+				refuse = false;
 				presenter.OnOK();
 			}
 			Assert.Equal(1, puts);

@@ -149,11 +149,11 @@ namespace LorvoNo.Forms
 			}
 		}
 
-		private void Save()
+		private bool Save()
 		{
 			// If nothing changed, nothing is sent.
 			if (!Modified)
-				return;
+				return true;
 			StringBuilder sb = new StringBuilder();
 			// Element names must match the ones Load reads. Each text value is passed through
 			// SecurityElement.Escape so that characters such as < or & in user text keep the XML
@@ -207,8 +207,10 @@ namespace LorvoNo.Forms
 				catch (Exception ex)
 				{
 					Form.ShowErrorDlg(ex.Message);
+					return false;
 				}
 			}
+			return true;
 		}
 
 		private void RefreshForm(bool questionsOnly)
@@ -366,7 +368,8 @@ namespace LorvoNo.Forms
 		{
 			try
 			{
-				Save();
+				if (!Save())
+					return;
 				// This is cleared before Close so that OnClosing does not ask about unsaved
 				// changes.
 				Modified = false;
