@@ -99,6 +99,22 @@ namespace Tests
 			Assert.Equal(new[] { "11100|" + new string('b', 40) + "|Biopsy", "11200|Dr|Drain" }, core.Returned);
 			Assert.Equal(7, multi.GetArg<int>(0));
 			Assert.Equal(new[] { "1", "11", "", "1", "25", "null", "null", "null" }, Enumerable.Range(1, multi.ArgCount - 1).Select(i => multi.GetArg<string>(i)));
+
+			// A Medisoft practice (on the Advantage stand-in) keeps each selection under a new session, also once its results table exists.
+			var root = Path.Combine(Path.GetTempPath(), "cpt-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(root, "PRACTICE1"));
+			MedisoftInstall.Program.Create(Path.Combine(root, "PRACTICE1", "MWDDF.ADD"), MedisoftInstall.Program.PracticeTables);
+			presenter.CoreImpl = new CoreMedisoft(".", root + @"\PRACTICE1");
+			try
+			{
+				using (new FakeRpc(req => Ok(req, Convert.ToBase64String(new byte[] { 0 }))))  // GET.HASH.FOR.KEY: an empty key
+					Assert.Equal(new[] { "OK|1", "OK|2" }, new[] { presenter.MakeResult(codes), presenter.MakeResult(codes) }.Select(r => r.Type + "|" + r.GetArg<string>(0)));
+			}
+			finally
+			{
+				SQLiteConnection.ClearAllPools();
+				Directory.Delete(root, true);
+			}
 		}
 
 		[Fact]
