@@ -51,11 +51,23 @@ internal class ICD10LookupForm : FormBase, ICD10LookupPresenter.IICD10LookupForm
 						if (!a.IsBrowserInitialized)
 							return;
 
-						var frame = BrowserCtl.GetMainFrame ();
-						var request = frame.CreateRequest (true);
-						request.Method	= "GET";
-						request.Url		= Presenter.GetDisplayUrl ();
-						frame.LoadRequest (request);
+						try
+						{
+							var frame = BrowserCtl.GetMainFrame ();
+							var request = frame.CreateRequest (true);
+							request.Method	= "GET";
+							request.Url		= Presenter.GetDisplayUrl ();
+							frame.LoadRequest (request);
+						}
+						catch (Exception ex)
+						{
+							// OnLoad's catch does not reach this event: the error is shown and the form closed on the UI thread.
+							this.BeginInvoke ((Action) (() =>
+							{
+								MessageBox.Show (ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+								Close ();
+							}));
+						}
 					};
 
 			BrowserCtl.LoadError += (s, a) =>
