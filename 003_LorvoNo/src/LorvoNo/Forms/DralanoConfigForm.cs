@@ -118,9 +118,10 @@ namespace LorvoNo.Forms
             }
 
             // This runs after the loading block, even when loading failed. In that case OrigConfig
-            // may be null and the dialog opens disabled. The link counts as enabled only when a
-            // practice key is stored.
+            // may be null and the dialog opens disabled, Enable/Disable too. The link counts as
+            // enabled only when a practice key is stored.
             this.SetState(this.OrigConfig != null && !String.IsNullOrEmpty(OrigConfig.DralanoApiKey));
+            this.EnableDisableCtl.Enabled = this.OrigConfig != null;
         }
         /// <summary>
         /// Enable and disable UI to mirror connection state
@@ -256,8 +257,6 @@ namespace LorvoNo.Forms
                     }
                     else
                     {
-                        // Only the enable path reports a failed reply to the user. If a disable
-                        // request fails, the dialog stays as it was with no message.
                         MessageBox.Show(this, response.ErrMessage, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                 }
@@ -284,6 +283,10 @@ namespace LorvoNo.Forms
                         this.DralanoApiKey.Text = "";
 
                         SetState(false);
+                    }
+                    else
+                    {
+                        MessageBox.Show(this, response.ErrMessage, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                 }
 

@@ -55,8 +55,9 @@ namespace LorvoNo.Forms
             }
 
             // This runs after the ScopeExit block, so it also runs when loading failed; OrigConfig
-            // is then null and the panel shows as disabled.
+            // is then null and the panel and Enable/Disable show as disabled.
             SetState(OrigConfig != null && !String.IsNullOrEmpty(OrigConfig.DralerexPlusApiKey));
+            EnableDisableCtl.Enabled = OrigConfig != null;
         }
 		
         /// <summary>
@@ -150,15 +151,18 @@ namespace LorvoNo.Forms
                     if (MessageBox.Show(this, "Disabling this interface will invalidate your API key.  You will not be able to re-enable it again without the assistance of your draleRex Implementation Consultant.", "WARNING", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)
                         return;
 
-                    // If the clear call returns anything but OK, the key stays and no message is
+                    // If the clear call returns anything but OK, the key stays and the error is
                     // shown.
-                    if (SendReceiveRPC(Ctx.Server, FhMessage.MakeRequest("EMDSPLUS.CLEAR.KEY").PushArg(Ctx.DbPath), Application.DoEvents).Type == "OK")
+                    var resp = SendReceiveRPC(Ctx.Server, FhMessage.MakeRequest("EMDSPLUS.CLEAR.KEY").PushArg(Ctx.DbPath), Application.DoEvents);
+                    if (resp.Type == "OK")
                     {
                         CntConfig.DralerexPlusApiKey = "";
                         OrigConfig.DralerexPlusApiKey = "";
                         DralerexPlusApiKey.Text = "";
                         SetState(false);
                     }
+                    else
+                        MessageBox.Show(this, resp.ErrMessage, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
         }
