@@ -378,7 +378,7 @@ namespace LorvoNo.Forms
 			}
 
 			// OK stays enabled only while at least one node is checked. Select All cascades with
-			// Checking set, so this line is not reached from there.
+			// Checking set, so it sets OK itself.
 			OkCtl.Enabled = ( CheckedCt > 0 );
 		}
 
@@ -408,6 +408,8 @@ namespace LorvoNo.Forms
 				// unchecks it.
 				SelectAll = !SelectAll;
 			}
+
+			OkCtl.Enabled = ( CheckedCt > 0 );
 		}
 
 		void RecurseNodes( TreeNodeCollection nodes, Action<TreeNode> func )
@@ -441,6 +443,10 @@ namespace LorvoNo.Forms
 			if ( disposing && ( components != null ) )
 			{
 				components.Dispose();
+			}
+			if ( disposing && ( BoldFont != null ) )
+			{
+				BoldFont.Dispose();
 			}
 			base.Dispose( disposing );
 		}
