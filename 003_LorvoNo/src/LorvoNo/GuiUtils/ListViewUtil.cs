@@ -25,6 +25,7 @@ namespace LorvoNo.GuiUtils
 
             for (int i = 0; i < lv.Items.Count; i++)
             {
+                if (colNo >= lv.Items[i].SubItems.Count) continue;  // an item without this column's sub-item
                 int wd1 = TextRenderer.MeasureText(lv.Items[i].SubItems[colNo].Text, lv.Items[i].Font).Width;
                 if (lv.Items[i].Font.Bold) wd1 += 6;
                 wd = Math.Max(wd, wd1);
