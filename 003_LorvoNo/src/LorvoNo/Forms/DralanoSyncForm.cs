@@ -168,9 +168,7 @@ namespace LorvoNo.Forms
                                 {
                                     try
                                     {
-                                        // This cancel uses the request name "HL7.EXPORT", not the
-                                        // "DRALANO.HL7.EXPORT" name used elsewhere in this method.
-                                        req = FhMessage.MakeRequest("HL7.EXPORT").PushArg("cancel").PushArg(expId);
+                                        req = FhMessage.MakeRequest("DRALANO.HL7.EXPORT").PushArg("cancel").PushArg(expId);
                                         resp = LorvoNo.SendReceiveRPC(Ctx.Server, req, null);
                                         if (resp.Type != "OK")
                                             throw new Exception(resp.ErrMessage);
