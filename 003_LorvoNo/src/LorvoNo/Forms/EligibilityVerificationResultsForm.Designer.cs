@@ -118,7 +118,6 @@ namespace LorvoNo.Forms
 
                 RichTextCtl = new RichTextBox();
                 RichTextCtl.Dock = DockStyle.Fill;
-                RichTextCtl.Font = ValueFont;
                 if (tabControl != null)
                     tabControl.TabPages[1].Controls.Add(RichTextCtl);
                 else
@@ -129,6 +128,7 @@ namespace LorvoNo.Forms
                 UnderlineLabelFont = new Font(FontFamily.GenericSansSerif, FontSize, FontStyle.Bold | FontStyle.Underline);
 
                 ValueFont = new Font(FontFamily.GenericMonospace, FontSize);
+                RichTextCtl.Font = ValueFont;
 
                 RichTextCtl.SelectionTabs = new int[] { 150 };
 
