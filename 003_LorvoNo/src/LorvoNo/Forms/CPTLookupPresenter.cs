@@ -257,8 +257,9 @@ namespace LorvoNo.Forms
                 {
                     Form.ShowErrorDlg(ex.Message);
                     // After a failure the tree is emptied, so the form never shows a half-built
-                    // hierarchy.
+                    // hierarchy, and the next search reloads.
                     RootGroups.Clear();
+                    CodeDate = DateTime.MinValue;
                 }
             }
 
