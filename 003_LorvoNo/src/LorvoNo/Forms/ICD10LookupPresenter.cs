@@ -55,9 +55,9 @@ internal class ICD10LookupPresenter
 			query = 
 					string.Format (@"{{
 				'ApplicationKey': '{0}'
-			, 'OriginatingVocabularyList': [{{'Code': '{1}', 'CodeType': 1}}]
+			, 'OriginatingVocabularyList': [{{'Code': {1}, 'CodeType': 1}}]
 			}}",
-					AppKey, initText);
+					AppKey, Newtonsoft.Json.JsonConvert.ToString (initText, '\''));
 			break;
 
 		case 10:
@@ -65,9 +65,9 @@ internal class ICD10LookupPresenter
 			query = 
 					string.Format (@"{{
 				'ApplicationKey': '{0}'
-			, 'OriginatingVocabularyList': [{{'Code': '{1}', 'CodeType': 3}}]
+			, 'OriginatingVocabularyList': [{{'Code': {1}, 'CodeType': 3}}]
 			}}",
-					AppKey, initText);
+					AppKey, Newtonsoft.Json.JsonConvert.ToString (initText, '\''));
 			break;
 
 		default:
