@@ -99,6 +99,22 @@ namespace Tests
 			Assert.Equal(new[] { "11100|" + new string('b', 40) + "|Biopsy", "11200|Dr|Drain" }, core.Returned);
 			Assert.Equal(7, multi.GetArg<int>(0));
 			Assert.Equal(new[] { "1", "11", "", "1", "25", "null", "null", "null" }, Enumerable.Range(1, multi.ArgCount - 1).Select(i => multi.GetArg<string>(i)));
+
+			// A Medisoft practice (on the Advantage stand-in) keeps each selection under a new session, also once its results table exists.
+			var root = Path.Combine(Path.GetTempPath(), "cpt-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(root, "PRACTICE1"));
+			MedisoftInstall.Program.Create(Path.Combine(root, "PRACTICE1", "MWDDF.ADD"), MedisoftInstall.Program.PracticeTables);
+			presenter.CoreImpl = new CoreMedisoft(".", root + @"\PRACTICE1");
+			try
+			{
+				using (new FakeRpc(req => Ok(req, Convert.ToBase64String(new byte[] { 0 }))))  // GET.HASH.FOR.KEY: an empty key
+					Assert.Equal(new[] { "OK|1", "OK|2" }, new[] { presenter.MakeResult(codes), presenter.MakeResult(codes) }.Select(r => r.Type + "|" + r.GetArg<string>(0)));
+			}
+			finally
+			{
+				SQLiteConnection.ClearAllPools();
+				Directory.Delete(root, true);
+			}
 		}
 
 		[Fact]
@@ -138,12 +154,14 @@ namespace Tests
 <Answer><DisplayText>Blood type</DisplayText><FieldType>PickList</FieldType><FieldLength></FieldLength><Values><Value>A</Value><Value>&lt;B&gt;</Value></Values></Answer>
 </Answers></QuestionBlock></QuestionBlocks></MedicalHistoryTemplate>";
 			var puts = 0;
+			var refuse = false;
 			Func<FhMessage, FhMessage> service = req =>
 			{
+				if (req.Type == "PUT.MED.HISTORY.TEMPLATE" && refuse) return FhMessage.MakeError(req.Id, "P", "E", "refused");
 				if (req.Type == "PUT.MED.HISTORY.TEMPLATE") { puts++; stored = req.GetArg<string>(1); }
 				return Ok(req, stored);
 			};
-			var form = new FakeForm { SectionText = "Family" };
+			var form = new FakeForm { SectionText = "Family", ConfirmAnswer = false };
 			var presenter = new IntakeMedHistoryPresenter(form, Ctx());
 			using (new FakeRpc(service))
 			{
@@ -151,6 +169,13 @@ namespace Tests
 				presenter.OnOK();
 				Assert.Equal(0, puts);  // nothing changed, nothing sent
 				presenter.OnAddSection();
+				refuse = true;
+				form.Closed = null;
+				presenter.OnOK();  // the server refuses: the error is shown, the form stays open with its edits
+				Assert.Null(form.Closed);
+				Assert.Contains("refused", form.Errors.Single());
+				Assert.False(presenter.OnClosing());
+				refuse = false;
 				presenter.OnOK();
 			}
 			Assert.Equal(1, puts);
@@ -230,6 +255,29 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void CefUpdateStreamedAfterTheReplyIsUnpacked()
+		{
+			var zip = typeof(CefDistribution.CefDistribution).Assembly.GetManifestResourceStream(CefDistribution.CefDistribution.GetCefResourceName("Medisoft", 24));
+			var tail = new byte[zip.Length];
+			zip.Read(tail, 0, tail.Length);
+			var data = Path.Combine(Path.GetTempPath(), "cef-test-" + Guid.NewGuid().ToString("N"));
+			var oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);  // the plug-in's browser folder is under LocalApplicationData
+			try
+			{
+				using (new FakeRpc(req => req.Type == "GET.CEF" ? Ok(req, 7) : throw new Exception(req.Type)) { Tail = tail })
+					LorvoNo.InitializeCef(".");
+				Assert.Equal(7, LorvoNo.GetCefVersion());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
+				if (Directory.Exists(data))
+					Directory.Delete(data, true);
+			}
+		}
+
 		static FhMessage Ok(FhMessage req, params object[] args)
 		{
 			var rsp = FhMessage.MakeResponse("OK", req.Id);
@@ -298,6 +346,7 @@ namespace Tests
 		readonly Func<FhMessage, FhMessage> Answer;
 		readonly Thread Worker;
 		volatile bool Done;
+		internal byte[] Tail;
 
 		internal FakeRpc(Func<FhMessage, FhMessage> answer)
 		{
@@ -320,6 +369,15 @@ namespace Tests
 				var buf = new char[int.Parse(line)];
 				reader.ReadBlock(buf, 0, buf.Length);
 				var reply = Answer(FhMessage.Deserilize(new string(buf))).Serialize();
+				if (Tail != null)
+				{
+					// A stream after the reply, sent in the same write as the reply as a fast service's may arrive.
+					var bytes = Encoding.UTF8.GetBytes(reply.Length + "\n" + reply + Tail.Length + "\n").Concat(Tail).ToArray();
+					Pipe.Write(bytes, 0, bytes.Length);
+					Pipe.Flush();
+					Pipe.Disconnect();
+					continue;
+				}
 				writer.WriteLine(reply.Length);
 				writer.Write(reply);
 				writer.Flush();
