@@ -14,5 +14,5 @@ mkdir -p stubs/Servers/run
 stubs/Servers/start.sh > stubs/Servers/run/servers.log 2>&1 &
 trap 'kill $! 2>/dev/null' EXIT
 sleep 3
-cd 002_ELLERA/bin/Debug/net48
+cd DallaLia/bin/Debug/net48
 MONO_IOMAP=all mono DallaLia.exe --interactive
