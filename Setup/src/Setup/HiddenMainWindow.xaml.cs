@@ -170,7 +170,7 @@ namespace Setup
             {
                 // This opens the key under SERVICE_NAME, not the display name used elsewhere; if
                 // the key is missing, key is null and the setting is skipped, so setup goes on.
-                key?.SetValue("DelayedAutostart", (Int32)1, RegistryValueKind.DWord);
+                key?.SetValue("DelayedAutostart", 1, RegistryValueKind.DWord);
             }
 
             // set installed date
