@@ -24,8 +24,7 @@ namespace Setup
             InitializeComponent();
             _keepHidden = new KeepHidden(this);
 
-            var tempDir = System.IO.Path.GetTempPath();
-            log = new LoggerQuick(DallaLia.Constants.PROCESS_NAME, true, tempDir);
+            log = new LoggerQuick(DallaLia.Constants.PROCESS_NAME, true, System.IO.Path.GetTempPath());
 
             _keepHidden.Show();
         }
@@ -75,8 +74,7 @@ namespace Setup
                     if (stream != null)
                     {
                         String fileName = resourceName.Substring(idx + "Components.".Length);
-                        string dir = destDir + @"\" + fileName;
-                        success = Yaulw.Installer.Common.ExtractResourceStreamToFile(stream, dir, true);
+                        success = Yaulw.Installer.Common.ExtractResourceStreamToFile(stream, destDir + @"\" + fileName, true);
                         if (success)
                             log.Info("Extracting Resource '{0}' succeeded", resourceName);
                         else
@@ -247,8 +245,7 @@ namespace Setup
                 return false;
             }
 
-            int ExitCode = process.ExitCode;
-            return (ExitCode == 0);
+            return (process.ExitCode == 0);
         }
 
     }
