@@ -12,7 +12,7 @@ using Yaulw.File;
 namespace Setup
 {
     /// <summary>
-    /// Interaction logic for MainWindow.xaml
+    /// Interaction logic for HiddenMainWindow.xaml
     /// </summary>
     public partial class HiddenMainWindow : System.Windows.Window
     {
