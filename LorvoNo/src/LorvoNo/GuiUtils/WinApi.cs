@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 
-using nint = System.IntPtr;
-
 namespace LorvoNo.GuiUtils
 {
     public static class WinApi
@@ -11,14 +9,14 @@ namespace LorvoNo.GuiUtils
         /// wParam is marshalled as a Win32 BOOL, so true is sent as 1.
         /// </summary>
         [DllImport("user32.dll")]
-        public static extern int SendMessage(nint hWnd, int wMsg, bool wParam, int lParam);
+        public static extern int SendMessage(IntPtr hWnd, int wMsg, bool wParam, int lParam);
 
         /// <summary>
         /// Flags combine the RDW_ constants below with bitwise OR, e.g. RDW_INVALIDATE |
         /// RDW_UPDATENOW = 0x0101 for an immediate repaint.
         /// </summary>
         [DllImport("user32.dll")]
-        public static extern int RedrawWindow(nint hWnd, nint lprcUpdate, nint hrgnUpdate, uint flags);
+        public static extern int RedrawWindow(IntPtr hWnd, IntPtr lprcUpdate, IntPtr hrgnUpdate, uint flags);
         public const UInt32 RDW_INVALIDATE = 0x0001;
         public const UInt32 RDW_INTERNALPAINT = 0x0002;
         public const UInt32 RDW_ERASE = 0x0004;
