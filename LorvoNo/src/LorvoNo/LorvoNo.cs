@@ -213,8 +213,7 @@ namespace LorvoNo
             FhMessage rsp = SendReceiveRPC(server, req, null);
             if (rsp.Type == "OK")
             {
-                var newData = rsp.GetArg<FhConfigRec>(0);
-                return newData;
+                return rsp.GetArg<FhConfigRec>(0);
             }
             else throw new Exception(rsp.ErrMessage);
         }
