@@ -220,8 +220,8 @@ namespace LorvoNo
 
         internal static void SaveFhConfig(string server, string dbPath, FhConfigRec newData, FhConfigRec origData)
         {
-            string origJson = JsonConvert.SerializeObject(newData);
-            string newJson = JsonConvert.SerializeObject(origData);
+            string newJson = JsonConvert.SerializeObject(newData);
+            string origJson = JsonConvert.SerializeObject(origData);
             if (origJson == newJson) return;
 
             var req = FhMessage.MakeRequest("FHCONFIG.SAVE").PushArg(dbPath).PushArg(newData).PushArg(origData);
