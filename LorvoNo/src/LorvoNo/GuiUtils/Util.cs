@@ -21,8 +21,7 @@ namespace LorvoNo.GuiUtils
             foreach (Control child in parent.Controls)
             {
                 yield return child;
-                var children = EnumControls(child);
-                foreach (var child1 in children) yield return child1;
+                foreach (var child1 in EnumControls(child)) yield return child1;
             }
         }
     }
