@@ -213,16 +213,15 @@ namespace LorvoNo
             FhMessage rsp = SendReceiveRPC(server, req, null);
             if (rsp.Type == "OK")
             {
-                var newData = rsp.GetArg<FhConfigRec>(0);
-                return newData;
+                return rsp.GetArg<FhConfigRec>(0);
             }
             else throw new Exception(rsp.ErrMessage);
         }
 
         internal static void SaveFhConfig(string server, string dbPath, FhConfigRec newData, FhConfigRec origData)
         {
-            string origJson = JsonConvert.SerializeObject(newData);
-            string newJson = JsonConvert.SerializeObject(origData);
+            string newJson = JsonConvert.SerializeObject(newData);
+            string origJson = JsonConvert.SerializeObject(origData);
             if (origJson == newJson) return;
 
             var req = FhMessage.MakeRequest("FHCONFIG.SAVE").PushArg(dbPath).PushArg(newData).PushArg(origData);
