@@ -68,7 +68,7 @@ namespace DallaLia
           IsNotNullAndNotEmpty(_Configuration.AppSettings.Settings[setting]))
       {
         KeyValueConfigurationElement element = _Configuration.AppSettings.Settings[setting];
-        return IsNotNullAndNotEmpty((object)element.Value);
+        return IsNotNullAndNotEmpty(element.Value);
       }
 
       return false;
