@@ -127,8 +127,7 @@ namespace DallaLia
                 onlinedVersion = onlinedVersion.Trim();
                 try
                 {
-                    System.Version onlineVersion = new System.Version(onlinedVersion);
-                    return onlineVersion;
+                    return new System.Version(onlinedVersion);
                 }
                 catch (Exception ex)
                 {

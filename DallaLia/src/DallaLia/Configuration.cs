@@ -185,16 +185,14 @@ namespace DallaLia
     {
       get
       {
-        string txt = RetrieveSetting("FhProxyUrl");
-        return txt;
+        return RetrieveSetting("FhProxyUrl");
       }
     }
     public static string FhProxyUser
     {
       get
       {
-        string txt = RetrieveSetting("FhProxyUser");
-        return txt;
+        return RetrieveSetting("FhProxyUser");
       }
     }
     public static string FhProxyPassword
@@ -230,8 +228,7 @@ namespace DallaLia
     {
       get
       {
-        string txt = RetrieveSetting("HL7MessageDir");
-        return txt;
+        return RetrieveSetting("HL7MessageDir");
       }
     }
 
@@ -267,8 +264,7 @@ namespace DallaLia
     {
       get
       {
-        string txt = RetrieveSetting("OnlineSchedAdminUrl");
-        return txt;
+        return RetrieveSetting("OnlineSchedAdminUrl");
       }
     }
 

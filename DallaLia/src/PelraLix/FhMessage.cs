@@ -74,9 +74,7 @@ namespace PelraLix
 		public static FhMessage MakeRequest (string type)
 		{
 			lock (typeof (FhMessage)) {
-				FhMessage	msg = new FhMessage (type, Interlocked.Increment (ref LastMsgId), 'S');
-
-				return msg;
+				return new FhMessage (type, Interlocked.Increment (ref LastMsgId), 'S');
 			}
 		}
 
@@ -86,12 +84,10 @@ namespace PelraLix
 		/// </summary>
 		public static FhMessage MakeError (long msgId, string errType, string errCode, string errMessageFmt, params object[] fmtArgs)
 		{
-			FhMessage	rsp = MakeResponse ("ERR", msgId)
+			return MakeResponse ("ERR", msgId)
 										.PushArg (errType)
 										.PushArg (errCode)
 										.PushArg (fmtArgs.Length > 0 ? string.Format (errMessageFmt, fmtArgs) : errMessageFmt);
-
-			return rsp;
 		}
 
 		/// <summary>
@@ -99,9 +95,7 @@ namespace PelraLix
 		/// </summary>
 		public static FhMessage MakeResponse (string type, long msgId)
 		{
-			FhMessage	msg = new FhMessage (type, msgId, 'R');
-
-			return msg;
+			return new FhMessage (type, msgId, 'R');
 		}
 
 		public void AllocNewId ()
