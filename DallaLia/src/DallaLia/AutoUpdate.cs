@@ -276,7 +276,7 @@ namespace DallaLia
 					    else
 					    {
 						    // Compare dates
-						    long dttimestamp = System.IO.File.GetLastWriteTimeUtc(targetPath).Ticks / 600000000;
+						    long dttimestamp = System.IO.File.GetLastWriteTimeUtc(targetPath).Ticks / TimeSpan.TicksPerMinute;
 						    oldver = dttimestamp.ToString();
 						    download = dttimestamp < Int64.Parse(newver);
 					    }
@@ -289,7 +289,7 @@ namespace DallaLia
 							    webc.DownloadFile(baseurl + file, targetPath);
 
 							    if (!newver.Contains('.'))
-								    System.IO.File.SetLastWriteTimeUtc(targetPath, new DateTime(Int64.Parse(newver) * 600000000));
+								    System.IO.File.SetLastWriteTimeUtc(targetPath, new DateTime(Int64.Parse(newver) * TimeSpan.TicksPerMinute));
 						    }
 						    catch (Exception ex)
 						    {
