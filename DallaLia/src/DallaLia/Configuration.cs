@@ -199,8 +199,7 @@ namespace DallaLia
     {
       get
       {
-        string txt = RetrieveSetting("FhProxyPassword");
-        return txt;
+        return RetrieveSetting("FhProxyPassword");
       }
     }
 
