@@ -708,8 +708,7 @@ namespace DallaLia.PelraLix
 		{
 			if (req.ArgCount != 1) return FhMessage.MakeError(req.Id, "P", "0", "PelraLix:RpcPostTrigger - invalid arg count");
 
-			string dbPath;
-			dbPath = req.GetArg<string>(0);
+			var dbPath = req.GetArg<string>(0);
 			if ((dbPath ?? "").Trim() == "") return FhMessage.MakeError(req.Id, "P", "0", "PelraLix:RpcPostTrigger - No dbPath provided");
 
 			var con = FindConnection(dbPath);
@@ -741,8 +740,7 @@ namespace DallaLia.PelraLix
 		{
 			var dbPath = req.GetArg<string>(0);
 			RegisterDbPath(Log.NO_CON, dbPath);	// Don't really care about the return value from this...
-			var ret = FhMessage.MakeError(req.Id, "P", "CODE", GetCoreCodeDllBase64(apiVersion));			// Special error message
-			return ret;
+			return FhMessage.MakeError(req.Id, "P", "CODE", GetCoreCodeDllBase64(apiVersion));			// Special error message
 		}
 
 		private static FhMessage RpcGetLocalAdvantageScripts(FhMessage req)
@@ -804,8 +802,7 @@ namespace DallaLia.PelraLix
 				RegisterDbPath(Log.NO_CON, dbPath);	// Don't really care about the return value from this...
 			}
 
-			var ret = FhMessage.MakeError(req.Id, "P", "CODE", GetCoreCodeDllBase64(apiVersion));			// Special error message
-			return ret;
+			return FhMessage.MakeError(req.Id, "P", "CODE", GetCoreCodeDllBase64(apiVersion));			// Special error message
 		}
 	
 		private static FhMessage RpcGetSetting(FhMessage req)
@@ -882,8 +879,7 @@ namespace DallaLia.PelraLix
 		{
 			var dbPath = req.GetArg<string>(0);
 			var cfgRec = LocalDatabase.LoadFhConfig(dbPath);
-			var ret = FhMessage.MakeResponse("OK", req.Id);
-			return ret.PushArg(cfgRec);
+			return FhMessage.MakeResponse("OK", req.Id).PushArg(cfgRec);
 		}
 
 		//
@@ -1063,7 +1059,6 @@ namespace DallaLia.PelraLix
 			{
 				initialKey = "*NEW";
 			}
-			FhConfigRec cfgRec1;
 			using (var keyWait = FhConnection.GetConnectionNotifySem(dbPath))
 			{
 				LocalDatabase.ReadWriteCfgRec(dbPath, dbrec => { setKeyFunc(dbrec, initialKey); });		// Allocate new key
@@ -1076,8 +1071,7 @@ namespace DallaLia.PelraLix
 				}
 			}
 			Log.Debug(Log.NO_CON, "PelraLix:CreateApiKey - Done waiting");
-			cfgRec1 = LocalDatabase.LoadFhConfig(dbPath);
-			var allocKey = getKeyFunc(cfgRec1);
+			var allocKey = getKeyFunc(LocalDatabase.LoadFhConfig(dbPath));
 			if (String.IsNullOrWhiteSpace(allocKey) || allocKey[0] == '*')
 			{
 				return FhMessage.MakeError(msgId, "T", "ERROR", "Unable to allocate a new API key");
@@ -1276,8 +1270,7 @@ namespace DallaLia.PelraLix
 				{
 					session.TempFnam = Path.GetTempFileName();
 					
-					var conn = new System.Data.SQLite.SQLiteConnection();
-					session.TempCon = new DbCon(conn, "Data Source=" + session.TempFnam + ";FailIfMissing=False");
+					session.TempCon = new DbCon(new System.Data.SQLite.SQLiteConnection(), "Data Source=" + session.TempFnam + ";FailIfMissing=False");
 					using (var stmt = session.TempCon.NewStmt())
 					{
 						stmt.Exec("pragma synchronous=off");
@@ -1435,8 +1428,7 @@ namespace DallaLia.PelraLix
 				{
 					session.TempFnam = Path.GetTempFileName();
 
-					var conn = new System.Data.SQLite.SQLiteConnection();
-					session.TempCon = new DbCon(conn, "Data Source=" + session.TempFnam + ";FailIfMissing=False");
+					session.TempCon = new DbCon(new System.Data.SQLite.SQLiteConnection(), "Data Source=" + session.TempFnam + ";FailIfMissing=False");
 					using (var stmt = session.TempCon.NewStmt())
 					{
 						stmt.Exec("pragma synchronous=off");
@@ -1604,8 +1596,7 @@ namespace DallaLia.PelraLix
 									while (stmt.Read())
 									{
 										var apptId = stmt.I("ApptId");
-										var rowId = stmt.I("rowid");
-										maxRow = rowId;
+										maxRow = stmt.I("rowid");
 										recCt++;
 
 										try
@@ -1675,8 +1666,7 @@ namespace DallaLia.PelraLix
 			if (ver == 0) ver = 3;
 			var dotnetDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
 			var dll = File.ReadAllBytes(String.Format("{0}LorvoNo.{1}.dll", dotnetDir, ver));
-			var ret = Convert.ToBase64String(dll);
-			return ret;
+			return Convert.ToBase64String(dll);
 		}
 
 		//
