@@ -1848,15 +1848,15 @@ namespace DallaLia.PelraLix
 
 			var con = FindConnection(rec => rec.PracticeGuid.ToUpper() == practiceGuid.ToUpper());
 			if (con == null) return FhMessage.MakeError(req.Id, "P", "PRACTICE.GUID.NOT.FOUND", "Practice not found");
-			var msgStr = FhMessage.MakeRequest(subType);
-			msgStr.SessionId = "TEST";
+			var testMsg = FhMessage.MakeRequest(subType);
+			testMsg.SessionId = "TEST";
 
 			// push the remaining args onto the end of the message.
 			for (int ix = skipArgs; ix < req.ArgCount; ix++)
 			{
-				msgStr.PushArg(req.GetArg<string>(ix));
+				testMsg.PushArg(req.GetArg<string>(ix));
 			}
-			FhMessage ret = con.Impl.DispatchMessage(con, msgStr);				
+			FhMessage ret = con.Impl.DispatchMessage(con, testMsg);				
 
 			ret.Id = req.Id;
 			return ret;
