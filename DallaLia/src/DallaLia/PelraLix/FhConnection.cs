@@ -1187,8 +1187,7 @@ namespace DallaLia.PelraLix
         // Cache off the practice guid in non-real-time to the db
         if (makeNew)
           {
-          var newPracticeGuid = res.GetArg<string>(0);
-          Cfg.PracticeGuid = newPracticeGuid;
+          Cfg.PracticeGuid = res.GetArg<string>(0);
           LocalDatabase.SetPracticeGuid(Cfg.PracticeDbPath, Cfg.PracticeGuid);
           }
         else
