@@ -272,7 +272,7 @@ namespace LorvoNo.Forms
 							parentNodes.Add( treeNode );
 							// Selection is restored by reference identity, so it only works when
 							// the presenter reuses the same node objects across refreshes.
-							if ( preserveSelection && ( object ) nodeBase == ( object ) selectedNodeBase )
+							if ( preserveSelection && nodeBase == selectedNodeBase )
 							{
 								treeNodeToSelect = treeNode;
 							}
@@ -306,7 +306,7 @@ namespace LorvoNo.Forms
 				}
 				catch ( Exception ex )
 				{
-					( ( IFormBase ) this ).ShowErrorDlg( ex.Message );
+					ShowErrorDlg( ex.Message );
 				}
 			}
 			if ( treeNodeToSelect != null )
