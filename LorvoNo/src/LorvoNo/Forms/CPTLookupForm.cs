@@ -228,12 +228,12 @@ namespace LorvoNo.Forms
 						// A node counts as a match if it is in Presenter.Matches itself or any
 						// descendant is; the result bubbles up so ancestors of a match survive
 						// "Show Matches Only" filtering.
-						bool containsMatch0 = Presenter.Matches.Contains( nodeBase );
+						bool isMatch = Presenter.Matches.Contains( nodeBase );
 						bool containsMatch = false;
 						var parentNodes = parentTreeNode == null ? ResultsTreeCtl.Nodes : parentTreeNode.Nodes;
 						var treeNode = new TreeNode( nodeBase.FullDesc ) { Tag = nodeBase };
 
-						if ( containsMatch0 )
+						if ( isMatch )
 						{
 							treeNode.NodeFont = BoldFont;
 
