@@ -198,9 +198,9 @@ namespace LorvoNo.Forms
                     // Codes are paged 2000 at a time, with arguments (effDate, offset, page size).
                     // A page shorter than 2000 ends the loop. An exact multiple of 2000 costs one
                     // extra request that comes back empty.
-                    for (int numReq = 0; ; numReq += 2000)
+                    for (int offset = 0; ; offset += 2000)
                     {
-                        req = FhMessage.MakeRequest("GET.CPT.CODES").PushArg(effDate).PushArg(numReq).PushArg(2000);
+                        req = FhMessage.MakeRequest("GET.CPT.CODES").PushArg(effDate).PushArg(offset).PushArg(2000);
                         resp = LorvoNo.SendReceiveRPC(Ctx.Server, req);
 
                         if (resp.Type != "OK")
