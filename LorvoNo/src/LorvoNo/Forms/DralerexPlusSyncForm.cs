@@ -77,7 +77,7 @@ internal class DralerexPlusSyncForm : FormBase
 			{
 				// This worker does all the RPC and file work while the UI thread sits in
 				// statDlg.ShowDialog; progress goes only through statDlg calls.
-				Thread stat = new Thread (() =>
+				Thread genThread = new Thread (() =>
 					{
 						string		result = "";
 						PelraLix.FhMessage	req, rsp;
@@ -258,11 +258,11 @@ internal class DralerexPlusSyncForm : FormBase
 						statDlg.SetComplete ();
 					});
 
-				stat.Start ();
+				genThread.Start ();
 				// ShowDialog returns Cancel when the user cancelled. Join waits for the worker
 				// before statDlg is disposed.
 				bool wasCanceled = (statDlg.ShowDialog (this) == DialogResult.Cancel);
-				stat.Join ();
+				genThread.Join ();
 				if (!wasCanceled)
 					this.Close ();
 			}
