@@ -152,8 +152,7 @@ namespace LorvoNo.Forms
 
                     if (LorvoNo.GetSetting(this.Ctx.Server, "DebugWebServices").ToLower() == "true")
                     {
-                        string msg = "EligibilityVerificationResults url: " + result.Url + "\r\n... req: " + result.Body;
-                        LorvoNo.ServerLogDebug(this.Ctx.Server, msg);
+                        LorvoNo.ServerLogDebug(this.Ctx.Server, "EligibilityVerificationResults url: " + result.Url + "\r\n... req: " + result.Body);
                     }
                 }
 
