@@ -119,7 +119,7 @@ namespace LorvoNo.Forms
                 // key, anything else clears it.
                 if (DralerexPlusApiKey.Text.Trim() == "")
                 {
-                    // Only one HL7 interface may be active, so enabling is refused while an Dralano
+                    // Only one HL7 interface may be active, so enabling is refused while a Dralano
                     // key is set.
                     if (!String.IsNullOrEmpty(CntConfig.DralanoApiKey))
                     {
