@@ -1747,11 +1747,11 @@ namespace DallaLia.PelraLix
 		}
 		private static FhMessage RpcGetCptCodes(FhMessage req)
 		{
-			DateTime ifChangedSince = req.GetArg<DateTime>(0);
-			int cptGroupId = req.GetArg<int>(1);
-			int cptIdMin = req.GetArg<int>(2);
+			DateTime effDate = req.GetArg<DateTime>(0);
+			int startIx = req.GetArg<int>(1);
+			int maxCount = req.GetArg<int>(2);
 			FhMessage res = FhMessage.MakeResponse("OK", req.Id);
-			LocalDatabase.EnumCptCodes(ifChangedSince, cptGroupId, cptIdMin, row => { res.PushArg(row); });
+			LocalDatabase.EnumCptCodes(effDate, startIx, maxCount, row => { res.PushArg(row); });
 			return res;
 		}
 
