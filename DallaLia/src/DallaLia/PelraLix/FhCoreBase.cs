@@ -914,8 +914,7 @@ namespace DallaLia.PelraLix
             }
 
             // If the slot would end after end of day in schedule, go to next day
-            var ts = slotStartDt.TimeOfDay;
-            if (ts.TotalMinutes + intervalMinutes > endMinutes)
+            if (slotStartDt.TimeOfDay.TotalMinutes + intervalMinutes > endMinutes)
             {
                slotStartDt = slotStartDt.Date.AddDays(1).AddMinutes(startMinutes);
                Log.Debug(fhCon.LogTag, "=> Moved to next day: {0}", slotStartDt.ToString());
@@ -1142,7 +1141,7 @@ namespace DallaLia.PelraLix
       {
          if (value != null && value.Length > maxLen)
             value = value.Substring(0, maxLen);
-         AddPar(s, parName, (object)value);
+         AddPar(s, parName, value);
       }
 
       protected void AddPar(DbStmt s, string parName, string value, Dictionary<string, int> maxLenMap)
@@ -1756,7 +1755,7 @@ namespace DallaLia.PelraLix
          //  Many messages with the same appointment ID may be sent, but the trigger ID must be
          //  different to avoid collisions. Appointment key value = "appointment-id.trigger-id"
          string cachedMsg = FindCachedHL7(fhCon, AppointmentMsgUtil.MakeCacheRecKey(appointmentId));
-         string apptKey = cachedMsg == null || mode == HL7Mode.Add ? AppointmentMsgUtil.MakeApptKey(appointmentId, (int)triggerId) : AppointmentMsgUtil.GetApptKey(appointmentId, cachedMsg);
+         string apptKey = cachedMsg == null || mode == HL7Mode.Add ? AppointmentMsgUtil.MakeApptKey(appointmentId, triggerId) : AppointmentMsgUtil.GetApptKey(appointmentId, cachedMsg);
          var msg = new HL7Message();        // append segments to this
          int seg = 0;
             
