@@ -922,7 +922,6 @@ namespace DallaLia.PelraLix
          }
 
          // Construct results array
-         JArray availObj = new JArray();
          JObject resultObj = new JObject();
          resultObj["intResult"] = 1;
          resultObj["strMessage"] = "";
@@ -1528,7 +1527,6 @@ namespace DallaLia.PelraLix
 
       HL7Message MakePatientHL7(FhConnection fhCon, TriggerRec tr)
       {
-         string chartNo = tr.KeyValue;
          if (tr.Action == TriggerRec.ActionEnum.Delete)
          {
             Log.Error(fhCon.LogTag, "MakePatientHL7 - Patient deletes are not implemented");
