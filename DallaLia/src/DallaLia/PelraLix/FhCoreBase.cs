@@ -843,19 +843,19 @@ namespace DallaLia.PelraLix
          if (fhCon.ValidateSchedToken((string)jobj["strGUID"], token) == null)
             return FhMessage.MakeError(req.Id, "P", "BADTOKEN", "Invalid token");
 
-         var insListObj = new JArray();
+         var reasonListObj = new JArray();
          EnumAppointmentReasonList(fhCon, (code, name) =>
          {
             var tmp = new JObject();
             tmp["strReasonCode"] = code;
             tmp["strReasonDescription"] = name;
-            insListObj.Add(tmp);
+            reasonListObj.Add(tmp);
          });
 
          JObject resultObj = new JObject();
          resultObj["intResult"] = 1;
          resultObj["strMessage"] = "";
-         resultObj["strReasonList"] = insListObj;
+         resultObj["strReasonList"] = reasonListObj;
          return FhMessage.MakeResponse("OK", req.Id).PushArg(resultObj.ToString(Newtonsoft.Json.Formatting.None));
       }
 
@@ -2053,7 +2053,7 @@ namespace DallaLia.PelraLix
          int segPatient = msg.FindNextSeg("PID", 0);
          if (segPatient < 1)
             Throw("Missing PID");
-         int segInsurance = msg.FindNextSeg("PD1", segPatient);
+         int segPD1 = msg.FindNextSeg("PD1", segPatient);
          int segVisit = msg.FindNextSeg("PV1", segPatient);      // patient/provider pair
          string timestamp = msg.Get(0, 7, 1, 1);
          string timeZoneSuffix = "";
@@ -2079,13 +2079,13 @@ namespace DallaLia.PelraLix
             charge.SSN = msg.Get(segPatient, 19, 1, 1);
 
             // Use the first AN ID.
-            if (segInsurance > 0)
+            if (segPD1 > 0)
             {
-               for (int ct = 1; ct <= msg.RepeatCt(segInsurance, 4); ct++)
+               for (int ct = 1; ct <= msg.RepeatCt(segPD1, 4); ct++)
                {
-                  if (msg.Get(segInsurance, 4, 13, ct) == "AN")
+                  if (msg.Get(segPD1, 4, 13, ct) == "AN")
                   {
-                     charge.ProviderID = msg.Get(segInsurance, 4, 1, ct);
+                     charge.ProviderID = msg.Get(segPD1, 4, 1, ct);
                      break;
                   }
                }
@@ -2640,9 +2640,9 @@ namespace DallaLia.PelraLix
                   if (String.Compare(val, name, true) == 0)
                   {
                      // New reason code?
-                     var rr = key.Substring(LocalDatabase.MobileSbReasonKeyPrefix(fhCon).Length);
-                     if (PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, rr))
-                        reasonCode = rr;
+                     var keyReasonCode = key.Substring(LocalDatabase.MobileSbReasonKeyPrefix(fhCon).Length);
+                     if (PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, keyReasonCode))
+                        reasonCode = keyReasonCode;
                      else
                         reasonCode = "";
                   }
