@@ -209,7 +209,7 @@ namespace DallaLia.PelraLix {
 			if (s.IsEof || s.I(caseAlias + "_CaseCaseNo", -1) == -1)
 				return null;
 
-			CaseInfo dc = new CaseInfo() {
+			return new CaseInfo() {
 				CaseNumber = s.I(caseAlias + "_CaseCaseNo", 0),
 				Description = s.S(caseAlias + "_CaseDesc"),
 				CaseClosed = s.S(caseAlias + "_CaseClosed", "False").ToLower() == "true",
@@ -226,7 +226,6 @@ namespace DallaLia.PelraLix {
 				Insurance3PolicyNumber = s.S(caseAlias + "_CasePolicyNo3"),
 				ChartId = chartNo
 			};
-			return dc;
 		}
 
 		private PatientInfo LoadPatientInfoRec(DbStmt s) {
@@ -1105,8 +1104,7 @@ namespace DallaLia.PelraLix {
 
 				// Signed Forms Data
 				if (data.SignedFormNames != null && data.SignedFormNames.Length != 0) {
-					string signedformDataStr = GetSignedFormData(fhCon, data.SignedFormNames, data.PatientSignatureFirstName, data.PatientSignatureLastName, practiceName);
-					AddVal(null, "SignedForms", signedformDataStr);
+					AddVal(null, "SignedForms", GetSignedFormData(fhCon, data.SignedFormNames, data.PatientSignatureFirstName, data.PatientSignatureLastName, practiceName));
 				}
 
 				if (!fromScheduler) {
@@ -2010,18 +2008,15 @@ namespace DallaLia.PelraLix {
 				pi.Insurances = new List<InsuranceInfo>();
 				bool isPat = s.S("PatCode") == s.S("Insured1Code");
 				if (haveIns1) {
-					InsuranceInfo ii = MakeInsuranceInfo(s, "1", "Primary", isPat);
-					pi.Insurances.Add(ii);
+					pi.Insurances.Add(MakeInsuranceInfo(s, "1", "Primary", isPat));
 				}
 				if (haveIns1 && haveIns2) {
 					isPat = s.S("PatCode") == s.S("Insured2Code");
-					InsuranceInfo ii = MakeInsuranceInfo(s, "2", "Second", isPat);
-					pi.Insurances.Add(ii);
+					pi.Insurances.Add(MakeInsuranceInfo(s, "2", "Second", isPat));
 				}
 				if (haveIns1 && haveIns2 && haveIns3) {
 					isPat = s.S("PatCode") == s.S("Insured3Code");
-					InsuranceInfo ii = MakeInsuranceInfo(s, "3", "Tert", isPat);
-					pi.Insurances.Add(ii);
+					pi.Insurances.Add(MakeInsuranceInfo(s, "3", "Tert", isPat));
 				}
 
 				LoadProviderNPI(pi.Provider, s);
@@ -2117,8 +2112,7 @@ namespace DallaLia.PelraLix {
 			using (DbCon dbCon = NewPracticeCon(fhCon, true))
 			using (DbStmt s = dbCon.NewStmt()) {
 				s.AddPars("fnam", (fnam ?? "").ToUpper(), "lnam", (lnam ?? "").ToUpper(), "dob", dob, "zip", (zip ?? "").ToUpper());
-				string query = "select [Chart Number], [Web Enabled], [Appointments Allowed], [Phone 1], [Phone 2], [Phone 3] from [MWPAT] where upper(ifnull([First Name],'')) = :fnam and upper(ifnull([Last Name],'')) = :lnam and [Date of Birth] = :dob and upper(ifnull([Zip Code],'')) = :zip";
-				s.Open(query);
+				s.Open("select [Chart Number], [Web Enabled], [Appointments Allowed], [Phone 1], [Phone 2], [Phone 3] from [MWPAT] where upper(ifnull([First Name],'')) = :fnam and upper(ifnull([Last Name],'')) = :lnam and [Date of Birth] = :dob and upper(ifnull([Zip Code],'')) = :zip");
 				const string EABC = "No patient found matching fnam='{0}', lnam='{1}', homePhone='{2}', cellPhone='{3}', dob='{4}', zip='{5}'";
 
 				Func<string, string> digitsOnly = inStr => {
@@ -2300,8 +2294,7 @@ namespace DallaLia.PelraLix {
 			using (DbCon dbCon = NewPracticeCon(fhCon, true))
 			using (DbStmt s = dbCon.NewStmt()) {
 				s.AddPar("today", DateTime.Now.Date);
-				string query = "select [ID], [Chart Number] from [OHAPP] where [Date] >= :today and isnull([Chart Number],'') <> '' and [Status] <> '4'";
-				s.Open(query);
+				s.Open("select [ID], [Chart Number] from [OHAPP] where [Date] >= :today and isnull([Chart Number],'') <> '' and [Status] <> '4'");
 				while (s.Read())
 					func(s.I("ID"), s.S("Chart Number"));
 			}
