@@ -1829,11 +1829,11 @@ namespace DallaLia.PelraLix {
 				const string SQL = "select a.[Date],a.[Start Time],a.[Provider],p.[Last Name],p.[First Name],p.[Middle Initial],p.[Credentials] from OHAPP as a left join MWPHY as p on p.Code = a.Provider where ID = :id";
 				ts.AddPar("id", appointmentId);
 				if (ts.Open(SQL)) {
-					DateTime dynDt = ts.T("Date", DateTime.MinValue);
-					DateTime dynTm = ts.T("Start Time", DateTime.MinValue);
-					if (dynDt != DateTime.MinValue) {
-						outDate = dynDt.ToString("d");
-						outTime = dynTm.ToString("hh:mm:ss tt");
+					DateTime apptDate = ts.T("Date", DateTime.MinValue);
+					DateTime apptTime = ts.T("Start Time", DateTime.MinValue);
+					if (apptDate != DateTime.MinValue) {
+						outDate = apptDate.ToString("d");
+						outTime = apptTime.ToString("hh:mm:ss tt");
 					}
 					outProvId = ts.S("Provider", null);
 					outProvName = FormatProvName(ts.S("First Name"), ts.S("Middle Initial"), ts.S("Last Name"), ts.S("Credentials"));
@@ -2108,12 +2108,12 @@ namespace DallaLia.PelraLix {
 			}
 		}
 
-		public override string QueryPatientSched(FhConnection fhCon, string fnam, string lnam, string homePhone_, string cellPhone_, DateTime dob, string zip) {
+		public override string QueryPatientSched(FhConnection fhCon, string fnam, string lnam, string homePhone, string cellPhone, DateTime dob, string zip) {
 			using (DbCon dbCon = NewPracticeCon(fhCon, true))
 			using (DbStmt s = dbCon.NewStmt()) {
 				s.AddPars("fnam", (fnam ?? "").ToUpper(), "lnam", (lnam ?? "").ToUpper(), "dob", dob, "zip", (zip ?? "").ToUpper());
 				s.Open("select [Chart Number], [Web Enabled], [Appointments Allowed], [Phone 1], [Phone 2], [Phone 3] from [MWPAT] where upper(ifnull([First Name],'')) = :fnam and upper(ifnull([Last Name],'')) = :lnam and [Date of Birth] = :dob and upper(ifnull([Zip Code],'')) = :zip");
-				const string EABC = "No patient found matching fnam='{0}', lnam='{1}', homePhone='{2}', cellPhone='{3}', dob='{4}', zip='{5}'";
+				const string NoMatchFormat = "No patient found matching fnam='{0}', lnam='{1}', homePhone='{2}', cellPhone='{3}', dob='{4}', zip='{5}'";
 
 				Func<string, string> digitsOnly = inStr => {
 					string _ret = "";
@@ -2126,8 +2126,8 @@ namespace DallaLia.PelraLix {
 					}
 					return _ret;
 				};
-				string homePhoneDigits = digitsOnly(homePhone_);
-				string cellPhoneDigits = digitsOnly(cellPhone_);
+				string homePhoneDigits = digitsOnly(homePhone);
+				string cellPhoneDigits = digitsOnly(cellPhone);
 
 				Func<bool> isPhoneMatch = () => {
 					string ph1 = digitsOnly(s.S("Phone 1", ""));
@@ -2143,7 +2143,7 @@ namespace DallaLia.PelraLix {
 						break;
 				}
 				if (s.IsEof) {
-					Log.Error(fhCon.LogTag, "FhCoreMedisoft:QueryPatientSched - " + EABC, fnam, lnam, homePhone_, cellPhone_, dob, zip);
+					Log.Error(fhCon.LogTag, "FhCoreMedisoft:QueryPatientSched - " + NoMatchFormat, fnam, lnam, homePhone, cellPhone, dob, zip);
 					return null;
 				}
 				bool isWebEnabled = s.I("Web Enabled", 0) != 0;
@@ -2376,15 +2376,15 @@ namespace DallaLia.PelraLix {
 		}
 
 		public override string AppointmentTriggerToHL7EventType(int logTag, TriggerRec tr) {
-			string olStatus = null;
-			string neStatus = null;
+			string oldStatus = null;
+			string newStatus = null;
 			if (tr.Values.ContainsKey("Status")) {
-				olStatus = tr.Values["Status"].OldValue;
-				neStatus = tr.Values["Status"].NewValue;
+				oldStatus = tr.Values["Status"].OldValue;
+				newStatus = tr.Values["Status"].NewValue;
 			}
 
 			if (tr.Action == TriggerRec.ActionEnum.Insert) {
-				if (!IsActiveApptStatus(neStatus)) {
+				if (!IsActiveApptStatus(newStatus)) {
 					Log.Debug(logTag, "FhCoreMedisoft:AppointmentTriggerToHL7EventType - Ignoring new appointment {0} with cancelled status", tr.KeyValue);
 					return null;
 				}
@@ -2392,7 +2392,7 @@ namespace DallaLia.PelraLix {
 					return "S12";
 			}
 			if (tr.Action == TriggerRec.ActionEnum.Delete) {
-				if (!IsActiveApptStatus(olStatus)) {
+				if (!IsActiveApptStatus(oldStatus)) {
 					Log.Debug(logTag, "FhCoreMedisoft:AppointmentTriggerToHL7EventType - Ignoring delete for {0} with cancelled status", tr.KeyValue);
 					return null;
 				}
@@ -2400,15 +2400,15 @@ namespace DallaLia.PelraLix {
 					return "S15";
 			}
 			if (tr.Action == TriggerRec.ActionEnum.Update) {
-				if (!IsActiveApptStatus(olStatus) && IsActiveApptStatus(neStatus))
+				if (!IsActiveApptStatus(oldStatus) && IsActiveApptStatus(newStatus))
 					return "S12";
-				else if (IsActiveApptStatus(olStatus) && !IsActiveApptStatus(neStatus)) {
-					if (neStatus == MS_MISSED) // missed (no show)
+				else if (IsActiveApptStatus(oldStatus) && !IsActiveApptStatus(newStatus)) {
+					if (newStatus == MS_MISSED) // missed (no show)
 						return "S26";
 					else
 						return "S15"; // cancelled
 				}
-				else if (!IsActiveApptStatus(olStatus) && !IsActiveApptStatus(neStatus)) {
+				else if (!IsActiveApptStatus(oldStatus) && !IsActiveApptStatus(newStatus)) {
 					Log.Debug(logTag, "FhCoreMedisoft::AppointmentTriggerToHL7EventType - Ignoring update for {0} with cancelled status", tr.KeyValue);
 					return null;
 				}
