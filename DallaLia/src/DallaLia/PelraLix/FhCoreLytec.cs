@@ -154,7 +154,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail] with(updlock, 
 		/// </summary>
 		bool IsActiveApptStatus(string status)
 		{ 
-			return (status != "6" && status != "7" && status != "8" && status != "9");
+			return (status != LT_MISSED && status != LT_CANCEL && status != LT_RESCHEDULED && status != LT_RECALL);
 		}
 
 		/// <summary>
@@ -2582,7 +2582,7 @@ where p.[Chart Number] = @chartNo";
 				s.AddPar("today", DateTime.Now.Date);
 				// Only upcoming patient appointments with an active status are exported, from
 				// today onward.
-				var sqlGetAppt = "select [Unique ID], [Chart] from [Appointment] where [Appt Date] >= @today and isnull([Chart],'') <> '' and [Status] not in (6,7,8,9)";
+				var sqlGetAppt = "select [Unique ID], [Chart] from [Appointment] where [Appt Date] >= @today and isnull([Chart],'') <> '' and [Status] not in (" + InactiveApptStatuses + ")";
 				s.Open(sqlGetAppt);
 				while(s.Read())
 				{
@@ -2761,7 +2761,7 @@ where p.[Chart Number] = @chartNo";
 				{
 					// When an active appointment becomes inactive, status 6 gets its own event and
 					// every other inactive status is reported as a cancellation.
-					return newStatus == "6" ? "S26" : "S15";
+					return newStatus == LT_MISSED ? "S26" : "S15";
 				}
 				else if (!IsActiveApptStatus(oldStatus) && !IsActiveApptStatus(newStatus))
 				{
