@@ -1081,7 +1081,7 @@ where p.[Chart Number] = @chartNo"));
 				var dropdowns = DropdownLists;
 				string race1, race2;
 				SplitRaceString(ds.S("Race"), out race1, out race2);
-				var ret = new ELLERA.Common.Models.PatientIntake()
+				return new ELLERA.Common.Models.PatientIntake()
 				{
 					ChartNumber = ds.S("Chart Number"),
 					LastName = ds.S("Last Name"),
@@ -1158,7 +1158,6 @@ where p.[Chart Number] = @chartNo"));
 					Ins3State = hasTert ? ds.S("Ins3PatState", ds.S("Ins3GuarState", "")) : "",
 					Ins3ZipCode = hasTert ? (!ds.IsNull("Ins3PatZip") ? LytecUtil.MakeZip(ds.S("Ins3PatZip"), ds.S("Ins3PatZip4")) : LytecUtil.MakeZip(ds.S("Ins3GuarZip"), ds.S("Ins3GuarZip4"))) : ""
 				};
-				return ret;
 			}
 		}
 
@@ -1362,8 +1361,7 @@ where p.[Chart Number] = @chartNo"));
 				AddVal("Signature First Name", null, data.PatientSignatureFirstName ?? "");
 				if (data.SignedFormNames != null && data.SignedFormNames.Length > 0)
 				{
-					string xdt = GetSignedFormData(fhCon, data.SignedFormNames, data.PatientSignatureFirstName, data.PatientSignatureLastName, practiceName);
-					AddVal(null, "SignedForms", xdt);
+					AddVal(null, "SignedForms", GetSignedFormData(fhCon, data.SignedFormNames, data.PatientSignatureFirstName, data.PatientSignatureLastName, practiceName));
 				}
 				sbDoc.Append(@"</table>");
 				sbDoc.Append(@"</body>");
@@ -2582,8 +2580,7 @@ where p.[Chart Number] = @chartNo";
 				s.AddPar("today", DateTime.Now.Date);
 				// Only upcoming patient appointments with an active status are exported, from
 				// today onward.
-				var sqlGetAppt = "select [Unique ID], [Chart] from [Appointment] where [Appt Date] >= @today and isnull([Chart],'') <> '' and [Status] not in (" + InactiveApptStatuses + ")";
-				s.Open(sqlGetAppt);
+				s.Open("select [Unique ID], [Chart] from [Appointment] where [Appt Date] >= @today and isnull([Chart],'') <> '' and [Status] not in (" + InactiveApptStatuses + ")");
 				while(s.Read())
 				{
 					func(s.I("Unique ID"), s.S("Chart"));
