@@ -2015,15 +2015,15 @@ where p.[Chart Number] = @chartNo"));
 
 		public override bool CheckTableLock(DbCon con, string tableName)
 		{
-			using (var ts2 = con.NewStmt())
+			using (var ts = con.NewStmt())
 			{
-				ts2.AddPar("tableName", tableName);
-				ts2.Open(@"select count(*) ct from sys.dm_tran_locks where resource_type = 'OBJECT' and resource_associated_entity_id = object_id(@tableName, 'U')");
-				if (ts2.IsEof)
+				ts.AddPar("tableName", tableName);
+				ts.Open(@"select count(*) ct from sys.dm_tran_locks where resource_type = 'OBJECT' and resource_associated_entity_id = object_id(@tableName, 'U')");
+				if (ts.IsEof)
 					return false;
 				// True means no object-level locks are held on the table. A missing result is also
 				// reported as false.
-				return ts2.I("ct") == 0;
+				return ts.I("ct") == 0;
 			}
 		}
 
@@ -2175,12 +2175,12 @@ where p.[Chart Number] = @chartNo"));
 
 					var balanceSql = sql.ToString();
 
-					using (DbStmt s4 = practiceCon.NewStmt())
+					using (DbStmt s = practiceCon.NewStmt())
 					{
-						s4.AddPar("chartNo", chartNo);
-						if (s4.Open(balanceSql))
+						s.AddPar("chartNo", chartNo);
+						if (s.Open(balanceSql))
 						{
-							return s4.D("Pat Portion", 0);
+							return s.D("Pat Portion", 0);
 						}
 					}
 				}
@@ -2466,9 +2466,9 @@ where p.[Chart Number] = @chartNo";
 				ts.AddPar("id", apptId);
 				if (ts.Open(sql))
 				{
-					var apptDateColB = ts.T("Appt Date", DateTime.MinValue);
-					var apptTimeColB = ts.T("Appt Time", DateTime.MinValue);
-					outApptDate = new DateTime(apptDateColB.Year, apptDateColB.Month, apptDateColB.Day, apptTimeColB.Hour, apptTimeColB.Minute, apptTimeColB.Second);
+					var apptDate = ts.T("Appt Date", DateTime.MinValue);
+					var apptTime = ts.T("Appt Time", DateTime.MinValue);
+					outApptDate = new DateTime(apptDate.Year, apptDate.Month, apptDate.Day, apptTime.Hour, apptTime.Minute, apptTime.Second);
 					outProvId = ts.S("Provider", null);
 					outProvName = ts.S("Name", null);
 				}
@@ -2508,7 +2508,7 @@ where p.[Chart Number] = @chartNo";
 		}
 		#region Query Patient Sched
 
-		public override string QueryPatientSched(FhConnection fhCon, string fnam, string lnam, string homePhone_, string cellPhone_, DateTime dob, string zip)
+		public override string QueryPatientSched(FhConnection fhCon, string fnam, string lnam, string homePhone, string cellPhone, DateTime dob, string zip)
 		{
 			throw new NotImplementedException();
 		}
