@@ -550,8 +550,8 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail] with(updlock, 
 					//! Get slot for new time / resource
 					lockRec.Stmt.AddPar("apptDt", appt.StartDateTime);
 					lockRec.Stmt.AddPar("resId", int.Parse(appt.ResourceId));
-					// Here the next slot is counted within the new resource and time only, unlike
-					// the insert path, which counts across all resources.
+					// Here the next slot is counted within the new resource and time, as on the
+					// insert path.
 					lockRec.Stmt.Open("select isnull(max(Slot) + 1, 0) [nextSlot] from Appointment with(updlock) where [Appt Date] + cast(cast([Appt Time] as time) as datetime) = @apptDt and [Resource] = @resId");
 					slot = lockRec.Stmt.I("nextSlot");
 
