@@ -1857,7 +1857,7 @@ where p.[Chart Number] = @chartNo"));
 
 
 
-		#region New StackHl7/Sched port
+		#region Construction
 
 		FhCoreLytec() : base('@')
 		{
