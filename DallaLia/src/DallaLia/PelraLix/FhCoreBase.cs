@@ -843,19 +843,19 @@ namespace DallaLia.PelraLix
          if (fhCon.ValidateSchedToken((string)jobj["strGUID"], token) == null)
             return FhMessage.MakeError(req.Id, "P", "BADTOKEN", "Invalid token");
 
-         var insListObj = new JArray();
+         var reasonListObj = new JArray();
          EnumAppointmentReasonList(fhCon, (code, name) =>
          {
             var tmp = new JObject();
             tmp["strReasonCode"] = code;
             tmp["strReasonDescription"] = name;
-            insListObj.Add(tmp);
+            reasonListObj.Add(tmp);
          });
 
          JObject resultObj = new JObject();
          resultObj["intResult"] = 1;
          resultObj["strMessage"] = "";
-         resultObj["strReasonList"] = insListObj;
+         resultObj["strReasonList"] = reasonListObj;
          return FhMessage.MakeResponse("OK", req.Id).PushArg(resultObj.ToString(Newtonsoft.Json.Formatting.None));
       }
 
@@ -914,8 +914,7 @@ namespace DallaLia.PelraLix
             }
 
             // If the slot would end after end of day in schedule, go to next day
-            var ts = slotStartDt.TimeOfDay;
-            if (ts.TotalMinutes + intervalMinutes > endMinutes)
+            if (slotStartDt.TimeOfDay.TotalMinutes + intervalMinutes > endMinutes)
             {
                slotStartDt = slotStartDt.Date.AddDays(1).AddMinutes(startMinutes);
                Log.Debug(fhCon.LogTag, "=> Moved to next day: {0}", slotStartDt.ToString());
@@ -923,7 +922,6 @@ namespace DallaLia.PelraLix
          }
 
          // Construct results array
-         JArray availObj = new JArray();
          JObject resultObj = new JObject();
          resultObj["intResult"] = 1;
          resultObj["strMessage"] = "";
@@ -1142,7 +1140,7 @@ namespace DallaLia.PelraLix
       {
          if (value != null && value.Length > maxLen)
             value = value.Substring(0, maxLen);
-         AddPar(s, parName, (object)value);
+         AddPar(s, parName, value);
       }
 
       protected void AddPar(DbStmt s, string parName, string value, Dictionary<string, int> maxLenMap)
@@ -1529,7 +1527,6 @@ namespace DallaLia.PelraLix
 
       HL7Message MakePatientHL7(FhConnection fhCon, TriggerRec tr)
       {
-         string chartNo = tr.KeyValue;
          if (tr.Action == TriggerRec.ActionEnum.Delete)
          {
             Log.Error(fhCon.LogTag, "MakePatientHL7 - Patient deletes are not implemented");
@@ -1756,7 +1753,7 @@ namespace DallaLia.PelraLix
          //  Many messages with the same appointment ID may be sent, but the trigger ID must be
          //  different to avoid collisions. Appointment key value = "appointment-id.trigger-id"
          string cachedMsg = FindCachedHL7(fhCon, AppointmentMsgUtil.MakeCacheRecKey(appointmentId));
-         string apptKey = cachedMsg == null || mode == HL7Mode.Add ? AppointmentMsgUtil.MakeApptKey(appointmentId, (int)triggerId) : AppointmentMsgUtil.GetApptKey(appointmentId, cachedMsg);
+         string apptKey = cachedMsg == null || mode == HL7Mode.Add ? AppointmentMsgUtil.MakeApptKey(appointmentId, triggerId) : AppointmentMsgUtil.GetApptKey(appointmentId, cachedMsg);
          var msg = new HL7Message();        // append segments to this
          int seg = 0;
             
@@ -2056,7 +2053,7 @@ namespace DallaLia.PelraLix
          int segPatient = msg.FindNextSeg("PID", 0);
          if (segPatient < 1)
             Throw("Missing PID");
-         int segInsurance = msg.FindNextSeg("PD1", segPatient);
+         int segPD1 = msg.FindNextSeg("PD1", segPatient);
          int segVisit = msg.FindNextSeg("PV1", segPatient);      // patient/provider pair
          string timestamp = msg.Get(0, 7, 1, 1);
          string timeZoneSuffix = "";
@@ -2082,13 +2079,13 @@ namespace DallaLia.PelraLix
             charge.SSN = msg.Get(segPatient, 19, 1, 1);
 
             // Use the first AN ID.
-            if (segInsurance > 0)
+            if (segPD1 > 0)
             {
-               for (int ct = 1; ct <= msg.RepeatCt(segInsurance, 4); ct++)
+               for (int ct = 1; ct <= msg.RepeatCt(segPD1, 4); ct++)
                {
-                  if (msg.Get(segInsurance, 4, 13, ct) == "AN")
+                  if (msg.Get(segPD1, 4, 13, ct) == "AN")
                   {
-                     charge.ProviderID = msg.Get(segInsurance, 4, 1, ct);
+                     charge.ProviderID = msg.Get(segPD1, 4, 1, ct);
                      break;
                   }
                }
@@ -2643,9 +2640,9 @@ namespace DallaLia.PelraLix
                   if (String.Compare(val, name, true) == 0)
                   {
                      // New reason code?
-                     var rr = key.Substring(LocalDatabase.MobileSbReasonKeyPrefix(fhCon).Length);
-                     if (PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, rr))
-                        reasonCode = rr;
+                     var keyReasonCode = key.Substring(LocalDatabase.MobileSbReasonKeyPrefix(fhCon).Length);
+                     if (PelraLix.GetCoreImpl(throwOnFailure: true).IsAppointmentReasonActive(fhCon, keyReasonCode))
+                        reasonCode = keyReasonCode;
                      else
                         reasonCode = "";
                   }

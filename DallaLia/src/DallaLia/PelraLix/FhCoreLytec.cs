@@ -154,7 +154,7 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail] with(updlock, 
 		/// </summary>
 		bool IsActiveApptStatus(string status)
 		{ 
-			return (status != "6" && status != "7" && status != "8" && status != "9");
+			return (status != LT_MISSED && status != LT_CANCEL && status != LT_RESCHEDULED && status != LT_RECALL);
 		}
 
 		/// <summary>
@@ -550,8 +550,8 @@ values((select isnull(max([Unique Id]), 0) + 1 from [Audit Trail] with(updlock, 
 					//! Get slot for new time / resource
 					lockRec.Stmt.AddPar("apptDt", appt.StartDateTime);
 					lockRec.Stmt.AddPar("resId", int.Parse(appt.ResourceId));
-					// Here the next slot is counted within the new resource and time only, unlike
-					// the insert path, which counts across all resources.
+					// Here the next slot is counted within the new resource and time, as on the
+					// insert path.
 					lockRec.Stmt.Open("select isnull(max(Slot) + 1, 0) [nextSlot] from Appointment with(updlock) where [Appt Date] + cast(cast([Appt Time] as time) as datetime) = @apptDt and [Resource] = @resId");
 					slot = lockRec.Stmt.I("nextSlot");
 
@@ -1081,7 +1081,7 @@ where p.[Chart Number] = @chartNo"));
 				var dropdowns = DropdownLists;
 				string race1, race2;
 				SplitRaceString(ds.S("Race"), out race1, out race2);
-				var ret = new ELLERA.Common.Models.PatientIntake()
+				return new ELLERA.Common.Models.PatientIntake()
 				{
 					ChartNumber = ds.S("Chart Number"),
 					LastName = ds.S("Last Name"),
@@ -1148,7 +1148,7 @@ where p.[Chart Number] = @chartNo"));
 					Ins2State = hasSec ? ds.S("Ins2PatState", ds.S("Ins2GuarState", "")) : "",
 					Ins2ZipCode = hasSec ? (!ds.IsNull("Ins2PatZip") ? LytecUtil.MakeZip(ds.S("Ins2PatZip"), ds.S("Ins2PatZip4")) : LytecUtil.MakeZip(ds.S("Ins2GuarZip"), ds.S("Ins2GuarZip4"))) : "",
 					Ins3Name = hasTert ? ds.S("Ins3Name", "") : "",
-					Ins3Relationship = FixupCode(dropdowns.RelationshipList, hasTert ? (hasTert ? InsuredRelationship(ds.S("Tert Ins Relation")) : "") : ""),
+					Ins3Relationship = FixupCode(dropdowns.RelationshipList, hasTert ? InsuredRelationship(ds.S("Tert Ins Relation")) : ""),
 					Ins3LastName = hasTert ? ds.S("Ins3PatLname", ds.S("Ins3GuarLname", "")) : "",
 					Ins3FirstName = hasTert ? ds.S("Ins3PatFname", ds.S("Ins3GuarFname", "")) : "",
 					Ins3MiddleName = hasTert ? ds.S("Ins3PatMname", ds.S("Ins3GuarMname", "")) : "",
@@ -1158,7 +1158,6 @@ where p.[Chart Number] = @chartNo"));
 					Ins3State = hasTert ? ds.S("Ins3PatState", ds.S("Ins3GuarState", "")) : "",
 					Ins3ZipCode = hasTert ? (!ds.IsNull("Ins3PatZip") ? LytecUtil.MakeZip(ds.S("Ins3PatZip"), ds.S("Ins3PatZip4")) : LytecUtil.MakeZip(ds.S("Ins3GuarZip"), ds.S("Ins3GuarZip4"))) : ""
 				};
-				return ret;
 			}
 		}
 
@@ -1362,8 +1361,7 @@ where p.[Chart Number] = @chartNo"));
 				AddVal("Signature First Name", null, data.PatientSignatureFirstName ?? "");
 				if (data.SignedFormNames != null && data.SignedFormNames.Length > 0)
 				{
-					string xdt = GetSignedFormData(fhCon, data.SignedFormNames, data.PatientSignatureFirstName, data.PatientSignatureLastName, practiceName);
-					AddVal(null, "SignedForms", xdt);
+					AddVal(null, "SignedForms", GetSignedFormData(fhCon, data.SignedFormNames, data.PatientSignatureFirstName, data.PatientSignatureLastName, practiceName));
 				}
 				sbDoc.Append(@"</table>");
 				sbDoc.Append(@"</body>");
@@ -1859,7 +1857,7 @@ where p.[Chart Number] = @chartNo"));
 
 
 
-		#region New StackHl7/Sched port
+		#region Construction
 
 		FhCoreLytec() : base('@')
 		{
@@ -2017,15 +2015,15 @@ where p.[Chart Number] = @chartNo"));
 
 		public override bool CheckTableLock(DbCon con, string tableName)
 		{
-			using (var ts2 = con.NewStmt())
+			using (var ts = con.NewStmt())
 			{
-				ts2.AddPar("tableName", tableName);
-				ts2.Open(@"select count(*) ct from sys.dm_tran_locks where resource_type = 'OBJECT' and resource_associated_entity_id = object_id(@tableName, 'U')");
-				if (ts2.IsEof)
+				ts.AddPar("tableName", tableName);
+				ts.Open(@"select count(*) ct from sys.dm_tran_locks where resource_type = 'OBJECT' and resource_associated_entity_id = object_id(@tableName, 'U')");
+				if (ts.IsEof)
 					return false;
 				// True means no object-level locks are held on the table. A missing result is also
 				// reported as false.
-				return ts2.I("ct") == 0;
+				return ts.I("ct") == 0;
 			}
 		}
 
@@ -2177,12 +2175,12 @@ where p.[Chart Number] = @chartNo"));
 
 					var balanceSql = sql.ToString();
 
-					using (DbStmt s4 = practiceCon.NewStmt())
+					using (DbStmt s = practiceCon.NewStmt())
 					{
-						s4.AddPar("chartNo", chartNo);
-						if (s4.Open(balanceSql))
+						s.AddPar("chartNo", chartNo);
+						if (s.Open(balanceSql))
 						{
-							return s4.D("Pat Portion", 0);
+							return s.D("Pat Portion", 0);
 						}
 					}
 				}
@@ -2468,9 +2466,9 @@ where p.[Chart Number] = @chartNo";
 				ts.AddPar("id", apptId);
 				if (ts.Open(sql))
 				{
-					var apptDateColB = ts.T("Appt Date", DateTime.MinValue);
-					var apptTimeColB = ts.T("Appt Time", DateTime.MinValue);
-					outApptDate = new DateTime(apptDateColB.Year, apptDateColB.Month, apptDateColB.Day, apptTimeColB.Hour, apptTimeColB.Minute, apptTimeColB.Second);
+					var apptDate = ts.T("Appt Date", DateTime.MinValue);
+					var apptTime = ts.T("Appt Time", DateTime.MinValue);
+					outApptDate = new DateTime(apptDate.Year, apptDate.Month, apptDate.Day, apptTime.Hour, apptTime.Minute, apptTime.Second);
 					outProvId = ts.S("Provider", null);
 					outProvName = ts.S("Name", null);
 				}
@@ -2510,7 +2508,7 @@ where p.[Chart Number] = @chartNo";
 		}
 		#region Query Patient Sched
 
-		public override string QueryPatientSched(FhConnection fhCon, string fnam, string lnam, string homePhone_, string cellPhone_, DateTime dob, string zip)
+		public override string QueryPatientSched(FhConnection fhCon, string fnam, string lnam, string homePhone, string cellPhone, DateTime dob, string zip)
 		{
 			throw new NotImplementedException();
 		}
@@ -2582,8 +2580,7 @@ where p.[Chart Number] = @chartNo";
 				s.AddPar("today", DateTime.Now.Date);
 				// Only upcoming patient appointments with an active status are exported, from
 				// today onward.
-				var sqlGetAppt = "select [Unique ID], [Chart] from [Appointment] where [Appt Date] >= @today and isnull([Chart],'') <> '' and [Status] not in (6,7,8,9)";
-				s.Open(sqlGetAppt);
+				s.Open("select [Unique ID], [Chart] from [Appointment] where [Appt Date] >= @today and isnull([Chart],'') <> '' and [Status] not in (" + InactiveApptStatuses + ")");
 				while(s.Read())
 				{
 					func(s.I("Unique ID"), s.S("Chart"));
@@ -2761,7 +2758,7 @@ where p.[Chart Number] = @chartNo";
 				{
 					// When an active appointment becomes inactive, status 6 gets its own event and
 					// every other inactive status is reported as a cancellation.
-					return newStatus == "6" ? "S26" : "S15";
+					return newStatus == LT_MISSED ? "S26" : "S15";
 				}
 				else if (!IsActiveApptStatus(oldStatus) && !IsActiveApptStatus(newStatus))
 				{
