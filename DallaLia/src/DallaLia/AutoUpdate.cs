@@ -27,19 +27,19 @@ namespace DallaLia
             if (nDelay < 0)
                 nDelay = 15;
             
-            Log.Info(0, "TryToUpdateIfNeeded called at {0} with delay {1} and CheckDT {2}", DateTime.Now.ToLongTimeString(), nDelay.ToString(), bCheckDTStamp);
+            Log.Info(Log.NO_CON, "TryToUpdateIfNeeded called at {0} with delay {1} and CheckDT {2}", DateTime.Now.ToLongTimeString(), nDelay.ToString(), bCheckDTStamp);
             if (bCheckDTStamp)
             {
                 DateTime last_update_dt = GetLastUpdated();
                 if ((System.DateTime.Now - last_update_dt).TotalDays >= 1)
                 {
-                    Log.Info(0, "LaunchUpdateThread called with Delay {0}", nDelay);
+                    Log.Info(Log.NO_CON, "LaunchUpdateThread called with Delay {0}", nDelay);
                     LaunchUpdateThread(nDelay);
                 }
             }
             else
             {
-                Log.Info(0, "LaunchUpdateThread called with Delay {0}", nDelay);
+                Log.Info(Log.NO_CON, "LaunchUpdateThread called with Delay {0}", nDelay);
                 LaunchUpdateThread(nDelay);
             }
         }
@@ -65,12 +65,12 @@ namespace DallaLia
                 // Try to delete the file
                 try
                 {
-                    Log.Info(0, "Deleting {0}", fileToDelete);
+                    Log.Info(Log.NO_CON, "Deleting {0}", fileToDelete);
                     File.Delete(fileToDelete);
                 }
                 catch (Exception dex)
                 {
-                    Log.Error(0, "{0}", dex.Message);
+                    Log.Error(Log.NO_CON, "{0}", dex.Message);
                     lastDeleteException = dex;
                     continue;
                 }
@@ -131,12 +131,12 @@ namespace DallaLia
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(0, "The url:{0} to check the service version could not be parsed: {1}", Configuration.CHECK_VERSION_URL, ex.Message);
+                    Log.Error(Log.NO_CON, "The url:{0} to check the service version could not be parsed: {1}", Configuration.CHECK_VERSION_URL, ex.Message);
                 }
             }
             else
             {
-                Log.Error(0, "The url:{0} to check the service version could not be accessed", Configuration.CHECK_VERSION_URL);
+                Log.Error(Log.NO_CON, "The url:{0} to check the service version could not be accessed", Configuration.CHECK_VERSION_URL);
             }
             return null;
         }
@@ -149,12 +149,12 @@ namespace DallaLia
             {
                 if ((OnlineVersion.Major == aboutToBecomeOldVersion.Major) && (OnlineVersion > aboutToBecomeOldVersion))
                 {
-                    Log.Info(0, "Newer CALVEZA Service Found Online");
+                    Log.Info(Log.NO_CON, "Newer CALVEZA Service Found Online");
                     return true;
                 }
                 else
                 {
-                    Log.Info(0, "CALVEZA Service is already up to date");
+                    Log.Info(Log.NO_CON, "CALVEZA Service is already up to date");
                     return false;
                 }
             }
@@ -200,7 +200,7 @@ namespace DallaLia
                 UpdateThreadParams tstart = (UpdateThreadParams)o;
                 nDelay = tstart.nDelay;
             }
-            Log.Info(0, "CheckForUpdatesAndUpdate called with nDelay {0}", nDelay);
+            Log.Info(Log.NO_CON, "CheckForUpdatesAndUpdate called with nDelay {0}", nDelay);
             if (nDelay > 0)
             {
                 System.Threading.Thread.Sleep(nDelay);
@@ -216,12 +216,12 @@ namespace DallaLia
                     if (File.Exists(destinationPath))
                     {
                         SetLastUpdated(System.DateTime.Now);
-                        Log.Info(0, "Updating to newer Service '{0}' via '{1}'", OnlineVersion.ToString(), destinationPath);
+                        Log.Info(Log.NO_CON, "Updating to newer Service '{0}' via '{1}'", OnlineVersion.ToString(), destinationPath);
                         Yaulw.Installer.Common.PSetupSpwan(destinationPath, "", false);
                     }
                     else
                     {
-                        Log.Info(0, "Failed to download the file to update the service, please download and install manually: '{0}'", Configuration.DOWNLOAD_MINISETUP_URL);
+                        Log.Info(Log.NO_CON, "Failed to download the file to update the service, please download and install manually: '{0}'", Configuration.DOWNLOAD_MINISETUP_URL);
                     }
                 }
             }
@@ -285,7 +285,7 @@ namespace DallaLia
 					    {
 						    try
 						    {
-							    Log.Info(0, "Updating file '{0}' (old = {1}, new = {2})", file, oldver, newver);
+							    Log.Info(Log.NO_CON, "Updating file '{0}' (old = {1}, new = {2})", file, oldver, newver);
 							    webc.DownloadFile(baseurl + file, targetPath);
 
 							    if (!newver.Contains('.'))
@@ -293,7 +293,7 @@ namespace DallaLia
 						    }
 						    catch (Exception ex)
 						    {
-							    Log.Exception(0, ex, "Update failed for '{0}'", file);
+							    Log.Exception(Log.NO_CON, ex, "Update failed for '{0}'", file);
 						    }
 					    }
 				    }
@@ -301,7 +301,7 @@ namespace DallaLia
 		    }
 		    catch (Exception ex)
 		    {
-			    Log.Exception(0, ex, "CheckForFileUpdates failed");
+			    Log.Exception(Log.NO_CON, ex, "CheckForFileUpdates failed");
 		    }
 	    }
 

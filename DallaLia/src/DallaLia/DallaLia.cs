@@ -32,7 +32,7 @@ namespace DallaLia {
     }
 
     private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e) {
-      Log.Exception(0, (Exception)e.ExceptionObject, "CurrentDomain_UnhandledException");
+      Log.Exception(Log.NO_CON, (Exception)e.ExceptionObject, "CurrentDomain_UnhandledException");
     }
 
     internal void InteractiveStart() {
@@ -50,13 +50,13 @@ namespace DallaLia {
         if (sError != null) {
           throw new Exception($"Unable to load DallaLia configuration file: {sError}");
         }
-        Log.Info(0, "Starting Auto-Update Timer.");
+        Log.Info(Log.NO_CON, "Starting Auto-Update Timer.");
         AutoUpdate.StartAutoTimer_ServiceStarted();
         // The work runs on its own thread so OnStart returns quickly to the service controller.
         Thread thread = new Thread(() => { PelraLix.PelraLix.ThreadMain(); });
         thread.Start();
       } catch (Exception ex) {
-        Log.Exception(0, ex, "Unhandled exception in OnStart. Service exiting.");
+        Log.Exception(Log.NO_CON, ex, "Unhandled exception in OnStart. Service exiting.");
         Stop();
       }
     }
@@ -68,11 +68,11 @@ namespace DallaLia {
         Exiting = true;
         PelraLix.PelraLix.Shutdown();
       } catch (Exception ex) {
-        Log.Exception(0, ex, "Unable to stop PelraLix");
+        Log.Exception(Log.NO_CON, ex, "Unable to stop PelraLix");
       }
       try {
         AutoUpdate.StopAutoTimer_ServiceStopped();
-        Log.Info(0, "End Auto-Update Timer stopped.");
+        Log.Info(Log.NO_CON, "End Auto-Update Timer stopped.");
       } catch (Exception) {
         // ignore
       }

@@ -83,7 +83,7 @@ namespace DallaLia {
       string sDbPath = GetDbFile(prodName).Replace('\\', Path.DirectorySeparatorChar); // native SQLite takes the path as written
       SQLiteConnection con = new SQLiteConnection();
       DbCon ret = new DbCon(con, "Data Source=" + sDbPath + ";FailIfMissing=False");
-      ret.SetLogger(msg => Log.Debug(0, "{0}", msg.Trim().Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ").Replace("\t", " ")));
+      ret.SetLogger(msg => Log.Debug(Log.NO_CON, "{0}", msg.Trim().Replace("\r\n", " ").Replace("\n", " ").Replace("\r", " ").Replace("\t", " ")));
       // Holding this lock blocks other threads until the conversion is done, so none of them can
       // use a half-converted file.
       lock (typeof(LocalDatabase)) { // lock the type so only one thread converts the db
@@ -95,16 +95,16 @@ namespace DallaLia {
             if (s.Open("select name from sqlite_master where type='table' and name='GT'") && s.Open("select val from GT where key = '" + DbVerKey + "'"))
               ver = s.I("val");
             if (ver == 0)
-              Log.Info(0, "Creating db");
+              Log.Info(Log.NO_CON, "Creating db");
             if (ver < 1) {
-              if (ver != 0) Log.Info(0, "Converting db to version 1");
+              if (ver != 0) Log.Info(Log.NO_CON, "Converting db to version 1");
               s.Exec("create table GT (key text primary key collate nocase, val text)");
             }
             if (ver < 2 && ver != 0) {
-              Log.Info(0, "Converting db to version 2");
+              Log.Info(Log.NO_CON, "Converting db to version 2");
             }
             if (ver < 3 && ver != 0) {
-              Log.Info(0, "Converting db to version 3");
+              Log.Info(Log.NO_CON, "Converting db to version 3");
               // Rewrites the API-key part of intake/charge keys, starting at the '$', into the
               // user form. Keys are gathered first because they are updated while being read.
               if (s.Open("select key from GT where key like '" + IntakeKeyPrefix + "%.$%' or key like '" + ChargeKeyPrefix + "%.$%'")) {
@@ -127,7 +127,7 @@ namespace DallaLia {
               }
             }
             if (ver < 4 && ver != 0) {
-              Log.Info(0, "Converting db to version 4");
+              Log.Info(Log.NO_CON, "Converting db to version 4");
               // Rebuilds GT by copying its rows into a fresh table with the same schema.
               s.Exec("alter table GT rename to GTold");
               s.Exec("create table GT (key text primary key collate nocase, val text)");
@@ -137,7 +137,7 @@ namespace DallaLia {
             // Also runs on a fresh database. Dropping the CPT tables empties the cache, so the
             // next CheckForCptUpdate downloads again.
             if (ver < 5) {
-              Log.Info(0, "Converting db to version 5");
+              Log.Info(Log.NO_CON, "Converting db to version 5");
               // CPT codes
               s.Exec("drop table if exists CPTCode");
               s.Exec("create table CPTCode (Code text, IsHCPCS int, Description text, BillDescription text, VersionInDate int, VersionOutDate int)");
@@ -190,10 +190,10 @@ namespace DallaLia {
           if (!string.IsNullOrWhiteSpace(ovrrd)) {
             int newDate;
             if (int.TryParse(ovrrd, out newDate)) {
-              Log.Debug(0, "CheckForCptUpdate - overriding rev {0} to {1}", verDate, newDate);
+              Log.Debug(Log.NO_CON, "CheckForCptUpdate - overriding rev {0} to {1}", verDate, newDate);
               verDate = newDate;
             } else {
-              Log.Error(0, "CheckForCptUpdate - unable to parse cpt rev '{0}'", ovrrd);
+              Log.Error(Log.NO_CON, "CheckForCptUpdate - unable to parse cpt rev '{0}'", ovrrd);
             }
           }
         }
@@ -212,7 +212,7 @@ namespace DallaLia {
             // Statement logging is turned off during the bulk inserts so each row is not logged.
             DbCon.LogMethod save = s.SetLogger(null);
 
-            Log.Info(0, "Downloading CPT codes, version {0}", verDate);
+            Log.Info(Log.NO_CON, "Downloading CPT codes, version {0}", verDate);
             HttpWebResponse rsp = Util.HttpCall(url, null, new[] { "Authorization", "dralerex-auth " + key });
             if (rsp.StatusCode != HttpStatusCode.OK) using (rsp) throw new Exception($"CPT API (codes) returned {(int)rsp.StatusCode} {rsp.StatusDescription}");
             var codesArr = Newtonsoft.Json.Linq.JArray.Parse(Util.GetWebResponseBody(rsp));
@@ -237,7 +237,7 @@ namespace DallaLia {
             // remove non-HCPCS where there is an HCPCS for the same code
             s.Exec("delete from CPTCode where IsHCPCS=0 and exists(select * from CPTCode c2 where CPTCode.Code = c2.Code and c2.IsHCPCS=1)");
 
-            Log.Info(0, "Downloading CPT categories");
+            Log.Info(Log.NO_CON, "Downloading CPT categories");
             rsp = Util.HttpCall(url + "/categories", null, new[] { "Authorization", "dralerex-auth " + key });
             if (rsp.StatusCode != HttpStatusCode.OK) using (rsp) throw new Exception($"CPT API (categories) returned {(int)rsp.StatusCode} {rsp.StatusDescription}");
             var catsArr = Newtonsoft.Json.Linq.JArray.Parse(Util.GetWebResponseBody(rsp));
@@ -260,7 +260,7 @@ namespace DallaLia {
             s.Exec("commit");
             s.SetLogger(save);
           } catch (Exception ex) {
-            Log.Exception(0, ex, "CPT download failed");
+            Log.Exception(Log.NO_CON, ex, "CPT download failed");
             try {
               s.Exec("rollback");
             } catch (Exception) {
@@ -322,7 +322,7 @@ namespace DallaLia {
       coreImpl.EnumSharedDbPractices(dbPath => sharedDbPaths.Add(dbPath.Trim()));
       // wipe out a connection if no practice is in shared db to match what we got from the shared db
       if (sharedDbPaths.Count == 0) {
-        Log.Error(0, "LocalDatabase:EnumConnections - no practices loaded from shared db");
+        Log.Error(Log.NO_CON, "LocalDatabase:EnumConnections - no practices loaded from shared db");
         return ret;
       }
       using (DbCon con = GetCon())
@@ -338,7 +338,7 @@ namespace DallaLia {
         // the IN list is never empty.
         int delCount = s.Exec("delete from GT where key like 'fhcon.%' and key not in (" + inStr.Substring(1) + ")");
         if (delCount > 0)
-          Log.Info(0, "{0} connection records deleted with no corresponding practice record", delCount);
+          Log.Info(Log.NO_CON, "{0} connection records deleted with no corresponding practice record", delCount);
         s.Open("select * from GT where key like 'fhcon.%'");
         while (s.Read()) {
           FhConfigRec rec = JsonConvert.DeserializeObject<FhConfigRec>(s.S("val"));

@@ -21,11 +21,11 @@ namespace DallaLia
 					string str = ReadDefaultTemplate(defaultResourceName);
 					if (str == null)
 					{
-						Log.Error(0, "LocalStorage:ReadFile - File '{0}' not found, and no default resource found with this name", path);
+						Log.Error(Log.NO_CON, "LocalStorage:ReadFile - File '{0}' not found, and no default resource found with this name", path);
 						return null;
 					}
 
-					Log.Debug(0, "LocalStorage:ReadFile - extracting default resource '{0}' to file '{1}'", defaultResourceName, path);
+					Log.Debug(Log.NO_CON, "LocalStorage:ReadFile - extracting default resource '{0}' to file '{1}'", defaultResourceName, path);
 					using (StreamWriter wr = new StreamWriter(File.Open(path, System.IO.FileMode.Create)))
 					{
 						wr.Write(str);
@@ -34,7 +34,7 @@ namespace DallaLia
 					return str;
 				}
 
-				Log.Error(0, "LocalStorage:ReadFile - File '{0}' not found, and no default resource prefix provided", path);
+				Log.Error(Log.NO_CON, "LocalStorage:ReadFile - File '{0}' not found, and no default resource prefix provided", path);
 				return null;
 			}
 

@@ -41,7 +41,7 @@ namespace DallaLia
 					log_config.UseExclusiveFileLock = false;
 					Base = Yaulw.File.Logging.AddGlobalLoggerConfiguration(Yaulw.Assembly.AssemblyW.GetAssemblyName(Yaulw.Assembly.AssemblyW.AssemblyST.EntryAssemblyInfo), log_config);
 
-					Info(0, "Logger Started at {0} ({1}) with logging level {2}, "
+					Info(NO_CON, "Logger Started at {0} ({1}) with logging level {2}, "
 						+ "Service version {3}, OS version '{4}', host '{5}', uptime {6:F2} days",
 						DateTime.Now.ToString(),
 						System.TimeZoneInfo.Local.GetUtcOffset(DateTime.UtcNow).TotalHours,
@@ -54,7 +54,7 @@ namespace DallaLia
 				}
 				catch (Exception e)
 				{
-					Exception(0, e, "Log:Setup_Logger failed!");
+					Exception(NO_CON, e, "Log:Setup_Logger failed!");
 				}
 			}
 		}

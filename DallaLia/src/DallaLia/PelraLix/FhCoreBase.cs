@@ -422,7 +422,7 @@ namespace DallaLia.PelraLix
                key = apiKey + cookie;
             } while (TestCookies.ContainsKey(key));
             TestCookies.Add(key, DateTime.Now.Ticks);
-            Log.Debug(0, "Generated test cookie");
+            Log.Debug(Log.NO_CON, "Generated test cookie");
             return cookie;
          }
       }
@@ -1171,7 +1171,7 @@ namespace DallaLia.PelraLix
             return code;
          if (!DropdownDefaults.ContainsKey(ddEnum))
          {
-            Log.Error(0, "FhCoreBase:FixupCode - Unhandled dropdown!");
+            Log.Error(Log.NO_CON, "FhCoreBase:FixupCode - Unhandled dropdown!");
             return code;
          }
          return DropdownDefaults[ddEnum];

@@ -1421,7 +1421,7 @@ namespace DallaLia.PelraLix {
 				return new FhCoreMedisoft(practiceDir, binDir, productVersion, serverType);
 			}
 			catch(Exception ex) {
-				Log.Debug(0, "FhCoreMedisoft:Create - {0}", ex.Message);
+				Log.Debug(Log.NO_CON, "FhCoreMedisoft:Create - {0}", ex.Message);
 				return null;
 			}
 		}
@@ -1557,7 +1557,7 @@ namespace DallaLia.PelraLix {
 							productVersion = FileVersionInfo.GetVersionInfo(binDestDir + @"\OHP.EXE").FileVersion;
 						}
 						catch (Exception ex) {
-							Log.Error(0, "Unable to load version info from '{0}\\OHP.EXE' ({1})", binDestDir, ex.Message);
+							Log.Error(Log.NO_CON, "Unable to load version info from '{0}\\OHP.EXE' ({1})", binDestDir, ex.Message);
 							continue;
 						}
 
@@ -1575,14 +1575,14 @@ namespace DallaLia.PelraLix {
 								throw new Exception("Unable to find 'Type'");
 						}
 						catch (Exception ex) {
-							Log.Error(0, "Unable to load connection type from '{0}\\LastCon.cfg' ({1})", binDestDir, ex.Message);
+							Log.Error(Log.NO_CON, "Unable to load connection type from '{0}\\LastCon.cfg' ({1})", binDestDir, ex.Message);
 							continue;
 						}
 
 						// find the data directory
 						outDataDir = (string)rkInstall.GetValue("MEDIDATADIR");
 						if (outDataDir == null) {
-							Log.Error(0, @"No MEDIDATADIR in HKLM\Software\Medisoft\" + version + @"\Install");
+							Log.Error(Log.NO_CON, @"No MEDIDATADIR in HKLM\Software\Medisoft\" + version + @"\Install");
 							continue;
 						}
 						outBinDir = binDestDir;
@@ -1595,11 +1595,11 @@ namespace DallaLia.PelraLix {
 						// success
 						outProductVersion = productVersion;
 						outServerType = serverType;
-						Log.Debug(0, "Found Medisoft in '{0}', version {1}, data dir '{2}'", outBinDir, outProductVersion, outDataDir);
+						Log.Debug(Log.NO_CON, "Found Medisoft in '{0}', version {1}, data dir '{2}'", outBinDir, outProductVersion, outDataDir);
 						return true;
 					}
 				}
-				Log.Debug(0, "Medisoft detection failed");
+				Log.Debug(Log.NO_CON, "Medisoft detection failed");
 			}
 			return false;
 		}
@@ -1699,7 +1699,7 @@ namespace DallaLia.PelraLix {
 
 		public override void EnumSharedDbPractices(Action<string> func) {
 			if (DataDir == null) {
-				Log.Info(0, "FhCoreMedisoft - Shared db path isn't known yet");
+				Log.Info(Log.NO_CON, "FhCoreMedisoft - Shared db path isn't known yet");
 				return;
 			}
 			try {
@@ -1714,7 +1714,7 @@ namespace DallaLia.PelraLix {
 				}
 			}
 			catch (Advantage.Data.Provider.AdsException ex) {
-				Log.Error(0, "FhCoreMedisoft:EnumPractices - Unable to load MWDBList ({0}). This is normal if nobody has logged on to Medisoft yet.", ex.Message);
+				Log.Error(Log.NO_CON, "FhCoreMedisoft:EnumPractices - Unable to load MWDBList ({0}). This is normal if nobody has logged on to Medisoft yet.", ex.Message);
 			}
 		}
 
@@ -1944,7 +1944,7 @@ namespace DallaLia.PelraLix {
 				else
 					sql += " where upper(p.[Chart Number]) = :chartNo";
 
-				Log.Debug(0, "FhCoreMedisoft:QueryPatientInfo - {0}", sql);
+				Log.Debug(Log.NO_CON, "FhCoreMedisoft:QueryPatientInfo - {0}", sql);
 				s.Open(sql);
 
 				if (s.IsEof) {
